@@ -1,0 +1,10 @@
+using System;
+
+namespace Model
+{
+	[Serializable]
+	public class AccessTokenRequest
+	{
+		public string accessToken;
+	}
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace Model
+{
+	[Serializable]
+	public class DomainResponse
+	{
+		public Meta meta;
+	}
+	[Serializable]
+	public class Meta
+	{
+		public string domain;
+	}
+}

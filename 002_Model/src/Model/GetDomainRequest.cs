@@ -1,0 +1,10 @@
+using System;
+
+namespace Model
+{
+	[Serializable]
+	public class GetDomainRequest
+	{
+		public string walletAddress;
+	}
+}

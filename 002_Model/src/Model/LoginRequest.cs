@@ -1,0 +1,11 @@
+using System;
+
+namespace Model
+{
+	[Serializable]
+	public class LoginRequest
+	{
+		public string email;
+		public string password;
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Model
+{
+	[Serializable]
+	public class LoginResponse
+	{
+		public string payload;
+		public string token;
+	}
+}

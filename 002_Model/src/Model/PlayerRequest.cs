@@ -1,0 +1,13 @@
+using System;
+
+namespace Model
+{
+	[Serializable]
+	public class PlayerRequest
+	{
+		public string playerWallet;
+		public string domainName;
+		public int connectionId;
+		public string matchId;
+	}
+}

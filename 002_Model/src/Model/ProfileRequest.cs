@@ -1,0 +1,11 @@
+using System;
+
+namespace Model
+{
+	[Serializable]
+	public class ProfileRequest
+	{
+		public string walletAddress;
+		public string domainAddress;
+	}
+}

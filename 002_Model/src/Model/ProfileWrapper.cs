@@ -1,0 +1,11 @@
+using System;
+
+namespace Model
+{
+	[Serializable]
+	public class ProfileWrapper
+	{
+        
+		public ProfileResponse profile;
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Model
+{
+	[Serializable]
+	public class PushDataRequest
+	{
+		public string token;
+		public string message;
+	}
+}

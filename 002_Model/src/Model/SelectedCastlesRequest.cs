@@ -1,0 +1,11 @@
+using System;
+
+namespace Model
+{
+	[Serializable]
+	public class SelectedCastlesRequest
+	{
+		public string playerWallet;
+		public string opponentWallet;
+	}
+}

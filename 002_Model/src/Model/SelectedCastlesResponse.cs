@@ -1,0 +1,11 @@
+using System;
+
+namespace Model
+{
+	[Serializable]
+	public class SelectedCastlesResponse
+	{
+		public int playerCastle;
+		public int opponentCastle;
+	}
+}

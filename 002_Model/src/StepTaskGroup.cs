@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public class StepTaskGroup
+{
+    public StepType stepType;
+    public TaskItem[] tasks;
+}

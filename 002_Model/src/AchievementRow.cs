@@ -3,6 +3,7 @@ using System;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Model;
 
 public class AchievementRow : MonoBehaviour, ILocalizable
 {

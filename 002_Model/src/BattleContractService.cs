@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using Thirdweb;
 using Thirdweb.Unity;
+using Model;
 
 public static class BattleContractService
 {

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Model;
 
 public class DetailsPlayerMatch : MonoBehaviour
 {

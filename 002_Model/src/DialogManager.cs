@@ -4,6 +4,7 @@ using Thirdweb.Examples.Scripts.Smartcontract;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
+using Model;
 
 public class DialogManager : MonoBehaviour
 {

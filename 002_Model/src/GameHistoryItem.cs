@@ -1,6 +1,7 @@
 // GameHistoryItem.cs
 using UnityEngine;
 using TMPro;
+using Model;
 
 public class GameHistoryItem : MonoBehaviour
 {

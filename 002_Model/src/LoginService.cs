@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Thirdweb.Examples.Scripts.Utils.API;
 using UnityEngine;
 using UnityEngine.Networking;
+using Model;
 
 public static class LoginService
 {

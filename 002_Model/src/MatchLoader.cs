@@ -9,6 +9,7 @@ using UnityEngine.ResourceManagement.ResourceProviders;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.Video;
+using Model;
 
 public class MatchLoader : MonoBehaviour
 {

@@ -7,6 +7,7 @@ using System.Numerics;
 using System.Threading.Tasks;
 using Mirror;
 using UnityEngine;
+using Model;
 
 
 public class MatchMaker : NetworkBehaviour

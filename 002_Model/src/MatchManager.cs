@@ -5,6 +5,7 @@ using System.Linq;
 using Mirror;
 using Thirdweb.Examples.Scripts.Network;
 using UnityEngine;
+using Model;
 
 public class MatchManager : NetworkBehaviour
 {

@@ -5,6 +5,7 @@ using Thirdweb.Unity;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Model;
 
 public class MatchRow : MonoBehaviour
 {

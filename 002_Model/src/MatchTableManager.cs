@@ -2,6 +2,7 @@ using Thirdweb.Examples;
 using UnityEngine;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Model;
 
 public class MatchTableManager : MonoBehaviour
 {

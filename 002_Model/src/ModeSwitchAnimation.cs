@@ -2,6 +2,7 @@ using DG.Tweening;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Model;
 
     public class ModeSwitchAnimation : MonoBehaviour
     {

@@ -6,6 +6,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SocialPlatforms;
+using Model;
 
 public class MoreLastGamesForm : MonoBehaviour
 {

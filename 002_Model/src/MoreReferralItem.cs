@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using UnityEngine.EventSystems;
+using Model;
 
 
 public class MoreReferralItem : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler

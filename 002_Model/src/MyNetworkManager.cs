@@ -9,6 +9,7 @@ using System.Net;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using Thirdweb.Examples.Scripts.Services;
+using Model;
 
 public class MyNetworkManager : NetworkManager
 {

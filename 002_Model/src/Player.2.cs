@@ -8,6 +8,7 @@ using Nethereum.Util;
 using Thirdweb;
 using Thirdweb.Examples;
 using UnityEngine;
+using Model;
 
 // Custom SyncList as Mirror does not support ScriptableObjects out of the box
 public class SyncListScriptableCard : SyncList<string>

@@ -10,6 +10,7 @@ using Thirdweb;
 using Thirdweb.Examples;
 using Newtonsoft.Json.Linq;
 using System.Linq.Expressions;
+using Model;
 
 public partial class Player : NetworkBehaviour
 {

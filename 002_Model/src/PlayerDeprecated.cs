@@ -3,6 +3,7 @@ using DG.Tweening;
 using Mirror;
 using Newtonsoft.Json;
 using UnityEngine;
+using Model;
 
 public partial class Player : NetworkBehaviour
 {

@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 
 using Thirdweb.Examples.Scripts.Utils.API;
+using Model;
 
 public static class ProfileService
 {

@@ -2,6 +2,7 @@ using System.Collections;
 using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
+using Model;
 
 public class ReferralTable : MonoBehaviour
 {

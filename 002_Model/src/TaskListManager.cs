@@ -5,6 +5,7 @@ using DG.Tweening;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Model;
 
 public class TaskListManager : MonoBehaviour
 {

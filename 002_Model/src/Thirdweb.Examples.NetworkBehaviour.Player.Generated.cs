@@ -1,5 +1,6 @@
 using Mirror;
 using UnityEngine;
+using Model;
 
 public partial class Player : NetworkBehaviour
 {

@@ -1,5 +1,6 @@
 using TMPro;
 using UnityEngine;
+using Model;
 
 public class TransactionHistoryItem : MonoBehaviour
 {

@@ -2,6 +2,7 @@ using Mirror;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Networking;
+using Model;
 
 public static class UDService
 {

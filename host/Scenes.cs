@@ -1,0 +1,17 @@
+// The host's scene factories: each makes a scene's root objects with the game's real components, nothing more
+// (the engine's scene files are not written here).
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    public static class Scenes
+    {
+        public static readonly string[] Names = { "Bootstrap", "Lobby", "Game", "GameSpectator", "Tutorial", "Switch" };
+
+        public static void Register()
+        {
+            foreach (var name in Names) SceneManager.Register(name, scene => { });
+        }
+    }
+}

@@ -11,7 +11,7 @@ public static class BattleContractService
     public static async Task<BigInteger> GetTotalGamesDrawn(string address)
     {
         var contract = await ThirdwebManager.Instance.GetContract(
-            contractAddress: EnvironmentManager.Current.battleContract,
+            address: EnvironmentManager.Current.battleContract,
             chainId: 137,
             abi: EnvironmentManager.Current.battleContractAbi);
         var totalDrawnOf = await contract.Read<BigInteger>("getTotalDrawnOf", address);
@@ -22,7 +22,7 @@ public static class BattleContractService
     public static async Task<BigInteger> GetTotalGamesLost(string address)
     {
         var contract = await ThirdwebManager.Instance.GetContract(
-            contractAddress: EnvironmentManager.Current.battleContract,
+            address: EnvironmentManager.Current.battleContract,
             chainId: 137,
             abi: EnvironmentManager.Current.battleContractAbi);
         
@@ -34,7 +34,7 @@ public static class BattleContractService
     public static async Task<BigInteger> GetTotalGamesWin(string address)
     {
         var contract = await ThirdwebManager.Instance.GetContract(
-            contractAddress: EnvironmentManager.Current.battleContract,
+            address: EnvironmentManager.Current.battleContract,
             chainId: 137,
             abi: EnvironmentManager.Current.battleContractAbi);
         
@@ -46,7 +46,7 @@ public static class BattleContractService
     public static async Task<BigInteger> GetCryptoPnl(string address)
     {
         var contract = await ThirdwebManager.Instance.GetContract(
-            contractAddress: EnvironmentManager.Current.battleContract,
+            address: EnvironmentManager.Current.battleContract,
             chainId: 137,
             abi: EnvironmentManager.Current.battleContractAbi);
         
@@ -58,7 +58,7 @@ public static class BattleContractService
     public static async Task<BigInteger[]> GetAllPlayedGames(string walletAddress)
     {
         var contract = await ThirdwebManager.Instance.GetContract(
-            contractAddress: EnvironmentManager.Current.battleContract,
+            address: EnvironmentManager.Current.battleContract,
             chainId: 137,
             abi: EnvironmentManager.Current.battleContractAbi);
         var getAllPlayedOf = await contract.Read<BigInteger[]>("getAllPlayedOf", walletAddress);
@@ -69,7 +69,7 @@ public static class BattleContractService
     public static async Task<GameDetails> GetGameDetails(BigInteger gameId)
     {
         var contract = await ThirdwebManager.Instance.GetContract(
-            contractAddress: EnvironmentManager.Current.battleContract,
+            address: EnvironmentManager.Current.battleContract,
             chainId: 137,
             abi: EnvironmentManager.Current.battleContractAbi);
         

@@ -147,6 +147,19 @@ public class LocalizationManager : MonoBehaviour
 	{
 		return _currentLanguage;
 	}
+
+	// The text of a key in the current language; the key itself when there is none
+	// (server messages and plain sentences are passed in as keys too).
+	public string GetLocalizedValue(string key)
+	{
+		if (_localizedText != null && _currentLanguage != null && key != null
+		    && _localizedText[_currentLanguage].TryGetValue(key, out JToken value))
+		{
+			return value.ToString();
+		}
+
+		return key;
+	}
 	
 	private void UpdateAllLocalizedTexts()
 	{

@@ -56,6 +56,30 @@ public class MatchMaker : NetworkBehaviour
     }
 
 
+    public override void OnStartServer()
+    {
+        StartCoroutine(FetchGamesLoop());
+    }
+
+    private IEnumerator FetchGamesLoop()
+    {
+        while (true)
+        {
+            if (!isFetching) FetchGames();
+            yield return new WaitForSeconds(5f);
+        }
+    }
+
+    private async void FetchGames()
+    {
+        isFetching = true;
+        string json = await OperatorService.GetGamesAsync();
+        isFetching = false;
+        if (json == null || json == lastGamesHash) return;
+        lastGamesHash = json;
+        ProcessGamesData(JsonUtility.FromJson<GamesArray>(json));
+    }
+
     [Server]
     public void ProcessGamesData(GamesArray data)
     {

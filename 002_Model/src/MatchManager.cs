@@ -1358,7 +1358,7 @@ public class MatchManager : NetworkBehaviour
     {
         bool hasChoiceAbility = false;
         var playerData = GetLocalPlayerData();
-        var cardServer = serverDeck.cards.FirstOrDefault(c => c.card && c.card.id == cardId);
+        var cardServer = serverDeck.cards.FirstOrDefault(c => c.card != null && c.card.id == cardId);
         var card = cardServer?.card;
         
         if (card == null)

@@ -99,6 +99,19 @@ public static class OperatorService
         }
     }
 
+    public static async Task<string> GetGamesAsync()
+    {
+        UnityWebRequest request = UnityWebRequest.Get(OperatorUrl + "/games");
+        await request.SendWebRequest();
+
+        if (request.result != UnityWebRequest.Result.Success)
+        {
+            Debug.LogError("/games Error: " + request.error);
+            return null;
+        }
+        return request.downloadHandler.text;
+    }
+
     private static UnityWebRequest CreateProfileRequest(string url, string jsonData)
     {
         UnityWebRequest request = new UnityWebRequest(url, "POST");

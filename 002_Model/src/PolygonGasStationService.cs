@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 
 public static class PolygonGasStationService
 {
-    private const string Url = "https://gasstation.polygon.technology/v2";
+    private static readonly string Url = Environment.GetEnvironmentVariable("GAS_STATION_URL") ?? "https://gasstation.polygon.technology/v2";
 
     [Serializable]
     private class GasStationCategory

@@ -6,8 +6,9 @@ namespace Model
     [System.Serializable]
     public enum MatchType
     {
-        PvP,
-        AI
+        Crypto,
+        Free,
+        Agent
     }
     
     [Serializable]

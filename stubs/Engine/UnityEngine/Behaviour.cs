@@ -184,8 +184,8 @@ namespace UnityEngine
         internal void Step(bool endOfFrame = false)
         {
             if (done) return;
+            if (endOfFrame != waiting is WaitForEndOfFrame) return;
             if (Blocked(endOfFrame)) return;
-            if (waiting is WaitForEndOfFrame && !endOfFrame) return;
             waiting = null;
             while (stack.Count > 0)
             {

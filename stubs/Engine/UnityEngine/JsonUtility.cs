@@ -47,7 +47,7 @@ namespace UnityEngine
         public static IEnumerable<FieldInfo> SerializedFields(Type type)
         {
             var chain = new List<Type>();
-            for (var t = type; t != null && t != typeof(object) && t.Assembly != typeof(Object).Assembly; t = t.BaseType) chain.Insert(0, t);
+            for (var t = type; t != null && t != typeof(object) && !(t.Assembly == typeof(Object).Assembly && typeof(Object).IsAssignableFrom(t)); t = t.BaseType) chain.Insert(0, t);
             foreach (var t in chain)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.Name.Contains('<') && Serializable(f.FieldType))
@@ -61,13 +61,15 @@ namespace UnityEngine
             if (t.IsArray) return t.GetArrayRank() == 1 && Serializable(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
             if (t.Assembly == typeof(Object).Assembly && t.IsValueType) return true;
-            return !t.IsAbstract && !t.IsInterface && !t.IsGenericType && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t);
+            return !t.IsAbstract && !t.IsInterface && !t.ContainsGenericParameters && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t);
         }
 
         static object Create(Type type)
         {
             if (typeof(ScriptableObject).IsAssignableFrom(type)) return ScriptableObject.CreateInstance(type);
             if (type.IsValueType) return Activator.CreateInstance(type);
+            if (type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null)
+                return System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
             return Activator.CreateInstance(type, true);
         }
 

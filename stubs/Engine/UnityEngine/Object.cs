@@ -77,6 +77,7 @@ namespace UnityEngine
         internal object MemberwiseCloneObject() => MemberwiseClone();
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>();
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
@@ -93,6 +94,7 @@ namespace UnityEngine
         }
     }
 
+    public enum FindObjectsSortMode { None, InstanceID }
     public enum HideFlags { None = 0, DontSave = 52 }
     public enum PrimitiveType { Cube }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
@@ -175,6 +177,7 @@ namespace UnityEngine
             t.Attach(this);
             t.CopyFrom(old);
             components[0] = t;
+            t.TakePlaceOf(old);
             old.destroyed = true;
         }
 

@@ -136,6 +136,13 @@ namespace UnityEngine
         }
     }
 
+    public static class GUIUtility
+    {
+        /// <summary>The clipboard: kept in memory (no desktop here); copies are logged.</summary>
+        static string buffer = "";
+        public static string systemCopyBuffer { get => buffer; set { buffer = value ?? ""; Debug.Log($"[Clipboard] {buffer}"); } }
+    }
+
     public class TextAsset : Object
     {
         public string text { get; }

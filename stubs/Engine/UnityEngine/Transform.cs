@@ -37,6 +37,16 @@ namespace UnityEngine
             if (this is RectTransform a && other is RectTransform b) a.CopyRect(b);
         }
 
+        internal void TakePlaceOf(Transform old)
+        {
+            _parent = old._parent;
+            if (_parent != null) _parent.children[_parent.children.IndexOf(old)] = this;
+            children.AddRange(old.children);
+            foreach (var c in children) c._parent = this;
+            old.children.Clear();
+            old._parent = null;
+        }
+
         public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)

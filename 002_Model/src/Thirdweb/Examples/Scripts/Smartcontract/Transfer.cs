@@ -3,6 +3,7 @@ using System.Numerics;
 using System.Text.RegularExpressions;
 using Nethereum.Util;
 using Nethereum.Web3;
+using Thirdweb.Unity;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using System.Numerics;
 using Nethereum.Util;
 using Nethereum.Web3;
+using Thirdweb.Unity;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -73,7 +74,7 @@ namespace Thirdweb.Examples.Scripts.Smartcontract
             try
             {
                 var result = await ThirdwebManager.Instance.GetActiveWallet().GetBalance(137, null);
-                var matic = Utils.ToEth(result.ToString(), 4, true);
+                var matic = Thirdweb.Utils.ToEth(result.ToString(), 4, true);
 
                 _currentMatic = matic;
                 maticCountText.text = $"POL: {matic}";

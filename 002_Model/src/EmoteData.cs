@@ -1,0 +1,9 @@
+using System;
+using UnityEngine;
+
+[Serializable]
+public struct EmoteData
+{
+    public Sprite colorSprite;
+    public Sprite graySprite;
+}

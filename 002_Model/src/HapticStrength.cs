@@ -1,0 +1,6 @@
+public enum HapticStrength
+{
+    Weak,
+    Medium,
+    Long
+}

@@ -1,0 +1,13 @@
+public enum SoundType
+{
+    Discard,
+    Delay,
+    Shuffle,
+    DelayOne,
+    Turn,
+    Spectator,
+    Smile,
+    Timer,
+    ErrorAction,
+    AchievementPopup
+}

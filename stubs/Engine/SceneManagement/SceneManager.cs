@@ -47,6 +47,12 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
+        internal static void Reset()
+        {
+            loaded.Clear();
+            active = null;
+        }
+
         /// <summary>The host registers how each scene is made (its root objects and their components).</summary>
         public static void Register(string name, Action<Scene> factory) => factories[name] = factory;
         public static bool Has(string name) => factories.ContainsKey(name);

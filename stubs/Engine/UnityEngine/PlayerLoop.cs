@@ -51,6 +51,18 @@ namespace UnityEngine
             SynchronizationContext.SetSynchronizationContext(Context);
         }
 
+        /// <summary>Ends the running world (every object, DontDestroyOnLoad's too, timers and posted work), as quitting
+        /// the player does; the host's tests start each job in a fresh world.</summary>
+        public static void Reset()
+        {
+            foreach (var go in GameObject.all.ToArray()) if (go.transform.parent == null) DestroyNow(go);
+            timers.Clear();
+            toDestroy.Clear();
+            behaviours.Clear();
+            while (posted.TryDequeue(out _)) { }
+            SceneManagement.SceneManager.Reset();
+        }
+
         internal static float Realtime => (float)clock.Elapsed.TotalSeconds;
 
         internal static void Add(Behaviour b) => behaviours.Add(b);

@@ -2,6 +2,8 @@
 //   show                                 the active scene, its active objects with their texts, the last log lines
 //   type <Component>[#n].<field> <text>  types text into that input field (or text field) of the n-th such component
 //   press <Component>[#n].<method> [args] what a button wired to that method does
+//   connect                              one more client (another player): its Player is Player#2, #3, ...
+//   disconnect                           this client's link to the server drops (as a lost connection does)
 //   wait <seconds>                       lets the game run
 //   quit
 using System;
@@ -49,9 +51,11 @@ namespace Host
                     case "show": Console.WriteLine(Show()); break;
                     case "type": Type(rest); break;
                     case "press": Press(rest); break;
+                    case "connect": Connect(); break;
+                    case "disconnect": Mirror.NetworkClient.connection?.Disconnect(); break;
                     case "wait": waitUntil = Time.time + float.Parse(rest, CultureInfo.InvariantCulture); break;
                     case "quit": Quit = true; break;
-                    default: Console.WriteLine($"> unknown command '{verb}' (show, type, press, wait, quit)"); break;
+                    default: Console.WriteLine($"> unknown command '{verb}' (show, type, press, connect, disconnect, wait, quit)"); break;
                 }
             }
             catch (Exception e) { Console.WriteLine($"> {verb} failed: {(e is TargetInvocationException t ? t.InnerException : e).Message}"); }
@@ -123,6 +127,14 @@ namespace Host
             var values = method.GetParameters().Select((p, i) => Convert(args[i], p.ParameterType)).ToArray();
             method.Invoke(target, values);
             Console.WriteLine($"> pressed {target.GetType().Name}.{member}");
+        }
+
+        static void Connect()
+        {
+            var conn = Mirror.NetworkClient.ConnectAnother();
+            if (conn?.identity == null) { Console.WriteLine("> no server to connect to"); return; }
+            int n = GameObject.FindObjectsOfType<Player>().ToList().IndexOf(conn.identity.GetComponent<Player>()) + 1;
+            Console.WriteLine($"> connected another client: Player#{n}");
         }
 
         static object Convert(string s, System.Type type)

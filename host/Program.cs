@@ -42,7 +42,8 @@ namespace Host
             return 0;
         }
 
-        /// <summary>Steps 1-4 of the start: paths and settings, the game's load hooks, scene factories, Bootstrap.</summary>
+        /// <summary>Steps 1-5 of the start: paths and settings, the game's load hooks, scene factories, Bootstrap, and the
+        /// game server (player mode: started on the first frame, before the client path of MyNetworkManager.Start runs).</summary>
         public static void Start(bool batchMode)
         {
             Application.dataPath = Setting("GAME_ASSETS", FindAssets());
@@ -51,6 +52,7 @@ namespace Host
             Directory.CreateDirectory(Application.persistentDataPath);
             Application.isBatchMode = batchMode;
             Application.version = Setting("GAME_VERSION", "1.0");
+            Application.internetReachability = Setting("GAME_OFFLINE", "") == "1" ? NetworkReachability.NotReachable : NetworkReachability.ReachableViaLocalAreaNetwork;
             PlayerLoop.Install();
             var game = typeof(EnvironmentManager).Assembly;
             RuntimeInitializeOnLoadMethodAttribute.RunAll(game, RuntimeInitializeLoadType.SubsystemRegistration,
@@ -58,6 +60,8 @@ namespace Host
             Scenes.Register();
             SceneManager.Load("Bootstrap", LoadSceneMode.Single);
             RuntimeInitializeOnLoadMethodAttribute.RunAll(game, RuntimeInitializeLoadType.AfterSceneLoad);
+            if (batchMode) Bootstrap.SpawnMatchMakerWhenServerStarts();
+            else if (Setting("GAME_NO_SERVER", "") != "1") PlayerLoop.Post(Bootstrap.StartServer); // first frame, before MyNetworkManager.Start
         }
 
         static string Setting(string name, string fallback) => Environment.GetEnvironmentVariable(name) is string v && v != "" ? v : fallback;

@@ -12,6 +12,10 @@ namespace Host
         public static void Register()
         {
             foreach (var name in Names) SceneManager.Register(name, scene => { });
+            SceneManager.Register("Bootstrap", Bootstrap.Make);
+            SceneManager.Register("Lobby", Lobby.Make);
+            SceneManager.Register("Switch", Switch.Make);
+            SceneManager.Register("Game", GameScene.Make);
         }
     }
 }

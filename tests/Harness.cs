@@ -27,6 +27,15 @@ public static class Harness
         return backendUrl;
     }
 
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     /// <summary>A fresh world started as the host starts it (player mode unless batchMode), pointed at the back end.</summary>
     public static void Start(bool batchMode = false)
     {
@@ -34,6 +43,8 @@ public static class Harness
         PlayerLoop.Reset();
         Environment.SetEnvironmentVariable("GAME_DATA", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "castle-game-tests", Guid.NewGuid().ToString("N")));
         PlayerPrefs.Reload();
+        int gamePort = FreePort();
+        PlayerLoop.Post(() => EnvironmentManager.Current.networkPort = (ushort)gamePort); // first in the first frame: the game server on a free port
         Host.Program.Start(batchMode);
         EnvironmentManager.Current.apiUrl = backendUrl;
     }

@@ -912,6 +912,8 @@ public class MatchMaker : NetworkBehaviour
                     }
                 }
             }
+            if (matchType == MatchType.Free)
+                FinishedFreeMatch(matchID);
             UpdatePlayersUI();
         }
     }

@@ -91,6 +91,7 @@ public class MyNetworkManager : NetworkManager
     {
         if (Application.isBatchMode)
         {
+            GetComponent<TelepathyTransport>().port = EnvironmentManager.Current.networkPort;
             base.Start();
             LogInit.Info("[NetworkManager] Start Server]");
             return;

@@ -113,6 +113,8 @@ public partial class Player : NetworkBehaviour
     public override void OnStartLocalPlayer()
     {
         LocalPlayer = this;
+        if (MatchLoader.Instance != null)
+            StartCoroutine(MatchLoader.Instance.LoadLobbyReplacingCurrent());
     }
 
     //* ---------------------------------- SERVER RPC ---------------------------------- *//

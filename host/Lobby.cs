@@ -1,0 +1,19 @@
+// The host's Lobby scene, loaded by MatchLoader once the client's player is spawned (and again on the way back from a
+// match, the spectator view or the tutorial).
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    public static class Lobby
+    {
+        public static void Make(Scene scene)
+        {
+            var roots = new List<GameObject>();
+            var canvas = Bootstrap.Root("Canvas", roots);
+            canvas.AddComponent<Canvas>();
+            foreach (var root in roots) root.SetActive(true);
+        }
+    }
+}

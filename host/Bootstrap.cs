@@ -33,6 +33,8 @@ namespace Host
             Root("DeckAudioService", roots).AddComponent<DeckAudioService>();
             Root("GlobalSceneFader", roots).AddComponent<GlobalSceneFader>();
             Root("ThirdwebManager", roots).AddComponent<ThirdwebManager>();
+            Root("LocalizationManager", roots).AddComponent<LocalizationManager>();
+            Root("SoundManager", roots).AddComponent<SoundManager>();
 
             foreach (var root in roots) root.SetActive(true);
         }

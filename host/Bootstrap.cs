@@ -35,6 +35,7 @@ namespace Host
             Root("ThirdwebManager", roots).AddComponent<ThirdwebManager>();
             Root("LocalizationManager", roots).AddComponent<LocalizationManager>();
             Root("SoundManager", roots).AddComponent<SoundManager>();
+            LobbySettings.Start(roots);
 
             foreach (var root in roots) root.SetActive(true);
         }

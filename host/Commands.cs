@@ -2,8 +2,9 @@
 //   show                                 the active scene, its active objects with their texts, the last log lines
 //   type <Component>[#n].<field> <text>  types text into that input field (or text field) of the n-th such component
 //   press <Component>[#n].<method> [args] what a button wired to that method does
+//   drag <Component>[#n] <object>|<x> <y>  drags that object onto the named one (or by x, y) and lets go
 //   connect                              one more client (another player): its Player is Player#2, #3, ...
-//   disconnect                           this client's link to the server drops (as a lost connection does)
+//   disconnect [n]                       this client's link to the server drops (as a lost connection does); with n, Player#n's
 //   wait <seconds>                       lets the game run
 //   quit
 using System;
@@ -51,8 +52,9 @@ namespace Host
                     case "show": Console.WriteLine(Show()); break;
                     case "type": Type(rest); break;
                     case "press": Press(rest); break;
+                    case "drag": Drag(rest); break;
                     case "connect": Connect(); break;
-                    case "disconnect": Mirror.NetworkClient.connection?.Disconnect(); break;
+                    case "disconnect": (rest == "" ? Mirror.NetworkClient.connection : ((Mirror.NetworkBehaviour)Find("Player#" + rest)).connectionToClient)?.Disconnect(); break;
                     case "wait": waitUntil = Time.time + float.Parse(rest, CultureInfo.InvariantCulture); break;
                     case "quit": Quit = true; break;
                     default: Console.WriteLine($"> unknown command '{verb}' (show, type, press, connect, disconnect, wait, quit)"); break;
@@ -127,6 +129,29 @@ namespace Host
             var values = method.GetParameters().Select((p, i) => Convert(args[i], p.ParameterType)).ToArray();
             method.Invoke(target, values);
             Console.WriteLine($"> pressed {target.GetType().Name}.{member}");
+        }
+
+        /// <summary>drag <Component>[#n] <object> | <x> <y>: the pointer drags that component's object onto the named object
+        /// (which it enters as a 2D trigger when it has a collider) or by (x, y), and lets go.</summary>
+        static void Drag(string rest)
+        {
+            var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var dragged = Find(words[0]).gameObject;
+            var drop = words.Length == 2 ? GameObject.Find(words[1]) ?? throw new ArgumentException($"no {words[1]}") : null;
+            var delta = drop != null ? new Vector2(0, 1) : new Vector2(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture));
+            var data = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
+            foreach (var h in dragged.GetComponents<UnityEngine.EventSystems.IPointerDownHandler>()) h.OnPointerDown(data);
+            data.position = delta;
+            data.delta = delta;
+            foreach (var h in dragged.GetComponents<UnityEngine.EventSystems.IBeginDragHandler>()) h.OnBeginDrag(data);
+            foreach (var h in dragged.GetComponents<UnityEngine.EventSystems.IDragHandler>()) h.OnDrag(data);
+            var collider = drop != null ? drop.GetComponent<Collider2D>() : null;
+            if (collider != null)
+                foreach (var c in dragged.GetComponents<MonoBehaviour>())
+                    c.GetType().GetMethod("OnTriggerEnter2D", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(c, new object[] { collider });
+            data.pointerEnter = drop;
+            foreach (var h in dragged.GetComponents<UnityEngine.EventSystems.IEndDragHandler>()) h.OnEndDrag(data);
+            Console.WriteLine($"> dragged {dragged.name}{(drop != null ? " onto " + drop.name : "")}");
         }
 
         static void Connect()

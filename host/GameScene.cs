@@ -1,7 +1,8 @@
 // The host's Game scene (the match screen) and its addressable panels (the stone game, the waiting timer): the game's
-// real components on the objects its code finds by name, with the references it reads wired; the rest are the
-// engine's blank placeholders.
+// real components on the objects its code finds by name, with the references it reads wired (the castles from
+// Assets/Addressables/CastleSkinDatabase.json, one plain object per castle); the rest are the engine's blank placeholders.
 using System.Collections.Generic;
+using System.IO;
 using Mirror;
 using TMPro;
 using UnityEngine;
@@ -80,10 +81,23 @@ namespace Host
             Prefabs.Wire(cards, "cardPrefab", Card());
             Prefabs.Wire(cards, "cardOpponentPrefab", CardBack());
 
-            Bootstrap.Root("DragManager", roots).AddComponent<DragManager>();
-            Bootstrap.Root("GameAlertManager", roots).AddComponent<GameAlertManager>();
-            Bootstrap.Root("CastleBattleDisplayManager", roots).AddComponent<CastleBattleDisplayManager>();
+            var drag = Bootstrap.Root("DragManager", roots).AddComponent<DragManager>();
+            Prefabs.Wire(drag, "currentlyDragging", null); // no card is dragged or opened yet
+            Prefabs.Wire(drag, "currentlyOpenedCard", null);
+            var alerts = Bootstrap.Root("GameAlertManager", roots);
+            var alertPanel = Bootstrap.Child(alerts, "AlertPanel");
+            var alertManager = alerts.AddComponent<GameAlertManager>();
+            Prefabs.Wire(alertManager, "alertText", Prefabs.Text(alertPanel.transform, "AlertText", ""));
+            Prefabs.Wire(alertManager, "alertPanel", alertPanel);
+            var castles = Bootstrap.Root("CastleBattleDisplayManager", roots).AddComponent<CastleBattleDisplayManager>();
+            var skins = JsonUtility.FromJson<CastleSkinDatabase>(File.ReadAllText(Path.Combine(Application.dataPath, "Addressables", "CastleSkinDatabase.json")));
+            foreach (var skin in skins.castles)
+                Addressables.RegisterFactory("Castles/" + skin.castleName, () => new GameObject("Castle " + skin.castleName));
+            Prefabs.Wire(castles, "castleSkinDatabase", skins);
+            Prefabs.Wire(castles, "playerSpawnPoint", Bootstrap.Child(castles.gameObject, "PlayerCastle").transform);
+            Prefabs.Wire(castles, "opponentSpawnPoint", Bootstrap.Child(castles.gameObject, "OpponentCastle").transform);
             Bootstrap.Root("PlayGameSound", roots).AddComponent<PlayGameSound>();
+            LobbySettings.Make(canvas, roots);
 
             foreach (var root in roots) root.SetActive(true);
         }
@@ -121,8 +135,12 @@ namespace Host
             var go = new GameObject("StoneGame");
             go.SetActive(false);
             var stone = go.AddComponent<StoneGame>();
-            stone.notificationAlert = Prefabs.Text(go.transform, "Alert", "");
-            stone.timerCounter = Prefabs.Text(go.transform, "Timer", "");
+            Prefabs.Wire(stone, "notificationAlert", Prefabs.Text(go.transform, "Alert", ""));
+            Prefabs.Wire(stone, "timerCounter", Prefabs.Text(go.transform, "Timer", ""));
+            var effects = Bootstrap.Child(go, "ComponentObjects"); // a draw stops the effects found under it by name
+            Prefabs.Wire(stone, "rockEffect", Bootstrap.Child(effects, "Rock"));
+            Prefabs.Wire(stone, "scissorsEffect", Bootstrap.Child(effects, "Scissors"));
+            Prefabs.Wire(stone, "paperEffect", Bootstrap.Child(effects, "Paper"));
             go.SetActive(true);
             return go;
         }

@@ -13,6 +13,10 @@ namespace Host
             var roots = new List<GameObject>();
             var canvas = Bootstrap.Root("Canvas", roots);
             canvas.AddComponent<Canvas>();
+            LobbyMatch.Make(canvas, roots);
+            LobbySettings.Make(canvas, roots);
+            LobbyAccount.Make(canvas, roots);
+            LobbyTutorial.Make(canvas, roots);
             foreach (var root in roots) root.SetActive(true);
         }
     }

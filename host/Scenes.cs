@@ -16,6 +16,7 @@ namespace Host
             SceneManager.Register("Lobby", Lobby.Make);
             SceneManager.Register("Switch", Switch.Make);
             SceneManager.Register("Game", GameScene.Make);
+            SceneManager.Register("Tutorial", TutorialScene.Make);
         }
     }
 }

@@ -36,12 +36,13 @@ public static class Harness
         return port;
     }
 
-    /// <summary>A fresh world started as the host starts it (player mode unless batchMode), pointed at the back end.</summary>
-    public static void Start(bool batchMode = false)
+    /// <summary>A fresh world started as the host starts it (player mode unless batchMode), pointed at the back end;
+    /// keepData: a restart, with the saved data (PlayerPrefs) of the last start.</summary>
+    public static void Start(bool batchMode = false, bool keepData = false)
     {
         Backend();
         PlayerLoop.Reset();
-        Environment.SetEnvironmentVariable("GAME_DATA", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "castle-game-tests", Guid.NewGuid().ToString("N")));
+        if (!keepData) Environment.SetEnvironmentVariable("GAME_DATA", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "castle-game-tests", Guid.NewGuid().ToString("N")));
         PlayerPrefs.Reload();
         int gamePort = FreePort();
         PlayerLoop.Post(() => EnvironmentManager.Current.networkPort = (ushort)gamePort); // first in the first frame: the game server on a free port

@@ -245,6 +245,7 @@ public partial class Player : NetworkBehaviour
     [TargetRpc]
     public void TargetInitHand(string[] cards)
     {
+        if (!isLocalPlayer) return; // a Target RPC runs only on its owner's client
         GameCardUIManager.Instance.RemoveCardLocalAll(); // prevent duplicates
         GameCardUIManager.Instance.SpawnPlayerCardsInstant(cards.ToList());
 
@@ -564,6 +565,7 @@ public partial class Player : NetworkBehaviour
     [TargetRpc]
     public void TargetUpdateUIAfterSync()
     {
+        if (!isLocalPlayer) return;
         if (GameStatsUIManager.Instance != null)
         {
             GameStatsUIManager.Instance.InitializeStats();
@@ -701,6 +703,7 @@ public partial class Player : NetworkBehaviour
     [TargetRpc]
     public void TargetLoadGameScene()
     {
+        if (!isLocalPlayer) return;
         DialogManager.Instance?.HideAllPanels();
         DialogManager.Instance?.HideUtilityThirdWeb();
         if (MatchLoader.Instance != null)
@@ -713,6 +716,7 @@ public partial class Player : NetworkBehaviour
     [TargetRpc]
     public void TargetLoadingScene()
     {
+        if (!isLocalPlayer) return;
         DialogManager.Instance?.HideAllPanels();
         DialogManager.Instance?.HideUtilityThirdWeb();
         CreateMatchLogic.Instance?.SetupDisable();
@@ -783,6 +787,7 @@ public partial class Player : NetworkBehaviour
     [TargetRpc]
     public void TargetSetDiscardPanel(int cardValue)
     {
+        if (!isLocalPlayer) return;
         string message = LocalizationManager.Instance.GetLocalizedValue("game-discard-title") + ": " + cardValue;
         if (GameCardUIManager.Instance == null)
         {
@@ -797,6 +802,7 @@ public partial class Player : NetworkBehaviour
     [TargetRpc]
     public void TargetChangeCardDiscardValue(int cardValue)
     {
+        if (!isLocalPlayer) return;
         string message = LocalizationManager.Instance.GetLocalizedValue("game-discard-title") + ": " + cardValue;
         if (GameCardUIManager.Instance == null)
         {
@@ -813,6 +819,7 @@ public partial class Player : NetworkBehaviour
     [TargetRpc]
     private void TargetExitDiscardPanel()
     {
+        if (!isLocalPlayer) return;
         if (GameCardUIManager.Instance == null)
         {
             return;
@@ -881,7 +888,7 @@ public partial class Player : NetworkBehaviour
     }
 
     [TargetRpc]
-    public void TargetOpponentCastleOffline() => CastleBattleDisplayManager.Instance?.ShowOpponentCastle((int)CastleState.Offline);
+    public void TargetOpponentCastleOffline() { if (isLocalPlayer) CastleBattleDisplayManager.Instance?.ShowOpponentCastle((int)CastleState.Offline); }
 
     [TargetRpc]
     public void TargetSpectatorCastleOffline(string leftWallet)

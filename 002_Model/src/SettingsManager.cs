@@ -108,7 +108,7 @@ public class SettingsManager : MonoBehaviour
         }
         else
         {
-            if ((currentSceneName == "CryptoGame" || currentSceneName == "FreeGame" 
+            if ((currentSceneName == "Game" || currentSceneName == "CryptoGame" || currentSceneName == "FreeGame"
                                             || currentSceneName == "AgentGame" || currentSceneName == "WinterGame") 
                 && 
                 Player.LocalPlayer.currentMatch.inMatch && !Player.LocalPlayer.currentMatch.matchFinished)
@@ -226,8 +226,8 @@ public class SettingsManager : MonoBehaviour
         PlayerPrefs.SetInt("UseClickToZoom", generalSettings.cardPreviewClick.isOn ? 1 : 0);
         SetCardPreviewOnClick(generalSettings.cardPreviewClick.isOn);
         PlayerPrefs.SetInt("AmberGameNotifications", generalSettings.amberGamePushToggle.isOn ? 1 : 0);
-        PlayerPrefs.SetFloat("SoundVolume", audioSettings.sliderSound.value);
-        PlayerPrefs.SetFloat("FxVolume", audioSettings.sliderFx.value);
+        PlayerPrefs.SetFloat("VolumeSound", audioSettings.sliderSound.value);
+        PlayerPrefs.SetFloat("VolumeFX", audioSettings.sliderFx.value);
         PlayerPrefs.SetInt("ResolutionPreference", videoSettings.resolutionDropdown.value);
         
         PlayerPrefs.SetInt("QualityLevel", videoSettings.qualityDropdown.value);
@@ -243,8 +243,8 @@ public class SettingsManager : MonoBehaviour
         initialFullscreen = PlayerPrefs.GetInt("FullScreenPreference", 1);
         initialClickToZoom = PlayerPrefs.GetInt("UseClickToZoom", 0);
         initialAmberPush = PlayerPrefs.GetInt("AmberGameNotifications", 1);
-        initialSoundVolume = PlayerPrefs.GetFloat("SoundVolume", 1f);
-        initialFxVolume = PlayerPrefs.GetFloat("FxVolume", 1f);
+        initialSoundVolume = PlayerPrefs.GetFloat("VolumeSound", 1f);
+        initialFxVolume = PlayerPrefs.GetFloat("VolumeFX", 1f);
         initialResolution = PlayerPrefs.GetInt("ResolutionPreference", 0);
         initialLanguage = LocalizationManager.Instance.GetLanguageKey();
         initialQuality = PlayerPrefs.GetInt("QualityLevel", 3);

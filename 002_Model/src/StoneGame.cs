@@ -84,9 +84,9 @@ public class StoneGame : MonoBehaviour
 
         notificationAlert.text = LocalizationManager.Instance.GetLocalizedValue("player-stone-panel-opponent");
 
-        Player.LocalPlayer.CmdSendPlayerChoice(_playerChoose);
-        // The lock is set only after the command is sent, so exactly one pick goes out per turn.
+        // The lock is set before the command is sent, so exactly one pick goes out per turn and a draw's reload unlocks it.
         _playerChooseSetup = true;
+        Player.LocalPlayer.CmdSendPlayerChoice(_playerChoose);
     }
 
     public void ReloadChoose(int stoneTime)

@@ -139,13 +139,10 @@ namespace UnityEngine
             if (ReferenceEquals(obj, null) || obj.destroyed) return;
             if (obj is GameObject go)
             {
-                foreach (var child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
-                if (go.activeInHierarchy)
-                    foreach (var c in go.components.ToArray()) if (c is Behaviour b && !b.destroyed) b.SetLive(false);
-                foreach (var c in go.components.ToArray()) DestroyComponent(c);
-                go.destroyed = true;
+                // as Unity: the whole tree is disabled before any part of it is destroyed
+                if (go.activeInHierarchy) Disable(go);
+                DestroyTree(go);
                 go.transform.SetParent(null);
-                GameObject.all.Remove(go);
             }
             else if (obj is Transform t) DestroyNow(t.gameObject);
             else if (obj is Component c)
@@ -155,6 +152,20 @@ namespace UnityEngine
                 c.gameObject?.components.Remove(c);
             }
             else obj.destroyed = true;
+        }
+
+        static void Disable(GameObject go)
+        {
+            foreach (var c in go.components.ToArray()) if (c is Behaviour b && !b.destroyed) b.SetLive(false);
+            foreach (var child in go.transform.children.ToArray()) if (child.gameObject.activeSelf) Disable(child.gameObject);
+        }
+
+        static void DestroyTree(GameObject go)
+        {
+            foreach (var child in go.transform.children.ToArray()) DestroyTree(child.gameObject);
+            foreach (var c in go.components.ToArray()) DestroyComponent(c);
+            go.destroyed = true;
+            GameObject.all.Remove(go);
         }
 
         static void DestroyComponent(Component c)

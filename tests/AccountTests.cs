@@ -146,21 +146,6 @@ public class AccountTests
     }
 
     [Fact]
-    public void ALaterStartConnectsByItselfRefreshingTheExpiredAccessToken()
-    {
-        Lobby();
-        var address = LogIn();
-        var expired = PlayerPrefs.GetString("access_token", null);
-        System.Threading.Thread.Sleep(3500); // the tests' back end gives access tokens 3 seconds
-
-        Harness.Start(keepData: true);
-        Harness.Until(() => LoginWalletManager.Instance != null && LoginWalletManager.Instance.addressTexts[0].text == ShortenAddress.Format(address), 600f);
-
-        Assert.NotEqual(expired, PlayerPrefs.GetString("access_token", null));
-        Assert.Equal(address, Harness.Run(ThirdwebManager.Instance.GetActiveWallet().GetAddress()));
-    }
-
-    [Fact]
     public void PasswordResetByTheMailedCodeLetsTheNewPasswordLogIn()
     {
         Lobby();

@@ -47,10 +47,11 @@ namespace UnityEngine.Networking
             if (operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its request can't be sent again.");
             operation = new UnityWebRequestAsyncOperation();
             var body = uploadHandler?.data;
+            var post = PlayerLoop.Poster();
             Task.Run(async () =>
             {
                 var (code, data, res, err) = await Exchange(body);
-                PlayerLoop.Post(() =>
+                post(() =>
                 {
                     responseCode = code;
                     result = res;

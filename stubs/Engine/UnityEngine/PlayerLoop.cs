@@ -20,9 +20,11 @@ namespace UnityEngine
 
         sealed class MainContext : SynchronizationContext
         {
-            public override void Post(SendOrPostCallback d, object state) => posted.Enqueue(() => d(state));
+            // work of an ended world (its awaits and answers landing late) is dropped, as quitting the player drops it
+            public override void Post(SendOrPostCallback d, object state) { if (this == Context) posted.Enqueue(() => d(state)); }
             public override void Send(SendOrPostCallback d, object state)
             {
+                if (this != Context) return;
                 if (Thread.CurrentThread.ManagedThreadId == mainThread) d(state);
                 else { var done = new ManualResetEventSlim(); posted.Enqueue(() => { d(state); done.Set(); }); done.Wait(); }
             }
@@ -55,6 +57,7 @@ namespace UnityEngine
         /// the player does; the host's tests start each job in a fresh world.</summary>
         public static void Reset()
         {
+            Install();
             foreach (var go in GameObject.all.ToArray()) if (go.transform.parent == null) DestroyNow(go);
             timers.Clear();
             toDestroy.Clear();
@@ -76,6 +79,13 @@ namespace UnityEngine
 
         /// <summary>Runs an action on the main loop at the next frame (safe from any thread).</summary>
         public static void Post(Action action) => posted.Enqueue(action);
+
+        /// <summary>Post for work started now and ending on another thread: dropped if the world has ended by then.</summary>
+        public static Action<Action> Poster()
+        {
+            var context = Context;
+            return action => { if (context == null) Post(action); else context.Post(_ => action(), null); };
+        }
 
         internal static MethodInfo FindMessage(Type type, string name)
         {

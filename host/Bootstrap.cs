@@ -36,6 +36,7 @@ namespace Host
             Root("LocalizationManager", roots).AddComponent<LocalizationManager>();
             Root("SoundManager", roots).AddComponent<SoundManager>();
             LobbySettings.Start(roots);
+            LobbyMatches.Online(roots);
 
             foreach (var root in roots) root.SetActive(true);
         }
@@ -66,6 +67,7 @@ namespace Host
             go.AddComponent<NetworkIdentity>();
             var matchMaker = go.AddComponent<MatchMaker>();
             Prefabs.Wire(matchMaker, "matchManagerPrefab", MatchPrefabs.MatchManager());
+            AgentPrefabs.Wire(matchMaker);
             NetworkServer.Spawn(go);
         }
 

@@ -1,7 +1,7 @@
 // The typed commands of the host, the way a person acts on the screen:
 //   show                                 the active scene, its active objects with their texts, the last log lines
 //   type <Component>[#n].<field> <text>  types text into that input field (or text field) of the n-th such component
-//   press <Component>[#n].<method> [args] what a button wired to that method does
+//   press <Component>[#n].<method> [args] what a button wired to that method does (or <button field>: what its listeners do)
 //   drag <Component>[#n] <object>|<x> <y>  drags that object onto the named one (or by x, y) and lets go
 //   connect                              one more client (another player): its Player is Player#2, #3, ...
 //   disconnect [n]                       this client's link to the server drops (as a lost connection does); with n, Player#n's
@@ -123,6 +123,12 @@ namespace Host
             var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var (target, member) = Target(words[0]);
             var args = words.Skip(1).ToArray();
+            if (args.Length == 0 && target.GetType().GetField(member, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(target) is UnityEngine.UI.Button button)
+            {
+                button.onClick.Invoke(); // a button field: what its listeners do
+                Console.WriteLine($"> pressed {target.GetType().Name}.{member}");
+                return;
+            }
             var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .FirstOrDefault(m => m.Name == member && m.GetParameters().Length == args.Length)
                 ?? throw new ArgumentException($"{target.GetType().Name} has no {member} with {args.Length} arguments");

@@ -71,7 +71,9 @@ namespace Host
             opponent.AddComponent<UIOpponentHand>();
             cards.opponentCanvas = opponent.AddComponent<CanvasGroup>();
             cards.opponentTransform = opponent.transform;
-            cards.tableHandTransform = Bootstrap.Child(cards.gameObject, "Table").transform;
+            var table = Bootstrap.Child(cards.gameObject, "Table");
+            table.AddComponent<Collider2D>().tag = "DropZone"; // a card dragged onto the table enters its trigger
+            cards.tableHandTransform = table.transform;
             cards.deckTransform = Bootstrap.Child(cards.gameObject, "Deck").transform;
             Prefabs.Wire(cards, "deckCount", Prefabs.Text(cards.deckTransform, "DeckCount", ""));
             var discard = Bootstrap.Child(cards.gameObject, "DiscardPanel");
@@ -80,6 +82,7 @@ namespace Host
             Prefabs.Wire(cards, "discardPanel", discard);
             Prefabs.Wire(cards, "cardPrefab", Card());
             Prefabs.Wire(cards, "cardOpponentPrefab", CardBack());
+            Emotes.Make(canvas, cards);
 
             var drag = Bootstrap.Root("DragManager", roots).AddComponent<DragManager>();
             Prefabs.Wire(drag, "currentlyDragging", null); // no card is dragged or opened yet

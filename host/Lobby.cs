@@ -17,6 +17,10 @@ namespace Host
             LobbySettings.Make(canvas, roots);
             LobbyAccount.Make(canvas, roots);
             LobbyTutorial.Make(canvas, roots);
+            LobbyWallet.Make(canvas, roots);
+            LobbyProfile.Make(canvas, roots);
+            LobbyMenus.Make(canvas, roots);
+            LobbyCastles.Make(canvas, roots);
             foreach (var root in roots) root.SetActive(true);
         }
     }

@@ -15,7 +15,7 @@ namespace Host
 
         public static void Make(GameObject canvas, List<GameObject> roots)
         {
-            Bootstrap.Child(canvas, "MenuManager");
+            Bootstrap.Root("MenuManager", roots).AddComponent<MenuManager>(); // kept from the first Lobby on, with the notifications
 
             var notifications = Bootstrap.Root("NotificationManager", roots).AddComponent<NotificationManager>();
             Prefabs.Wire(notifications, "notificationPrefab", Notification());

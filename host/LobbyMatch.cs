@@ -10,8 +10,6 @@ namespace Host
 {
     public static class LobbyMatch
     {
-        static GameObject freeRow, row;
-
         public static void Make(GameObject canvas, List<GameObject> roots)
         {
             Addressables.RegisterFactory("ChangeMode", ChangeModePanel);
@@ -35,17 +33,8 @@ namespace Host
             // The list of open matches; its Start enables the create button again for a player who has a wallet.
             var table = Bootstrap.Child(canvas, "MatchTable").AddComponent<MatchTableManager>();
             Prefabs.Wire(table, "matchesContainer", Bootstrap.Child(table.gameObject, "Matches").transform);
-            if (freeRow == null) freeRow = Row<MatchFreeRow>("MatchFreeRow");
-            if (row == null) row = Row<MatchRow>("MatchRow");
-            Prefabs.Wire(table, "matchFreeRowPrefab", freeRow);
-            Prefabs.Wire(table, "matchRowPrefab", row);
-        }
-
-        static GameObject Row<T>(string name) where T : Component
-        {
-            var go = Prefabs.Template(name);
-            go.AddComponent<T>();
-            return go;
+            Prefabs.Wire(table, "matchFreeRowPrefab", LobbyMatches.FreeRow());
+            Prefabs.Wire(table, "matchRowPrefab", LobbyMatches.Row());
         }
 
         static GameObject View(GameObject parent, string name, string text, bool active)

@@ -87,6 +87,7 @@ namespace Host
             Prefabs.Wire(manager, "exitGameButtonObject", Button(panel, "ExitGameButton", "Exit game").gameObject);
             Prefabs.Wire(manager, "surrenderButtonObject", Hidden(Button(panel, "SurrenderButton", "Surrender")));
             Prefabs.Wire(manager, "version", Prefabs.Text(panel.transform, "Version", ""));
+            Button(panel, "PrivacyButton", "Privacy policy"); // SettingsManager.OpenPrivacyPolicy
             return panel;
         }
 
@@ -102,7 +103,7 @@ namespace Host
         {
             var go = new GameObject(field);
             go.transform.SetParent(tab.transform, false);
-            Prefabs.Text(go.transform, "Label", label);
+            LobbyMenus.SettingsLabel(go.transform, label);
             Prefabs.Wire(script, field, go.AddComponent<T>());
         }
 
@@ -111,7 +112,7 @@ namespace Host
             var go = new GameObject(name);
             go.transform.SetParent(parent.transform, false);
             go.AddComponent<Image>();
-            Prefabs.Text(go.transform, "Label", label);
+            LobbyMenus.SettingsLabel(go.transform, label);
             return go.AddComponent<Button>();
         }
 

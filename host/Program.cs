@@ -39,6 +39,7 @@ namespace Host
                 var rest = TimeSpan.FromSeconds(FrameTime) - (DateTime.UtcNow - began);
                 if (rest > TimeSpan.Zero) Thread.Sleep(rest);
             }
+            PlayerPrefs.Save(); // as the player writes them when it quits
             return 0;
         }
 

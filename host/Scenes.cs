@@ -17,6 +17,7 @@ namespace Host
             SceneManager.Register("Switch", Switch.Make);
             SceneManager.Register("Game", GameScene.Make);
             SceneManager.Register("Tutorial", TutorialScene.Make);
+            SceneManager.Register("GameSpectator", SpectatorScene.Make);
         }
     }
 }

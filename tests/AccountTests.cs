@@ -14,7 +14,7 @@ public class AccountTests
     static LoginWalletManager login;
     static int accounts;
 
-    static void Lobby()
+    internal static void Lobby()
     {
         Harness.Start();
         Harness.Until(() => SceneManager.GetActiveScene().name == "Lobby" && LoginWalletManager.Instance != null, 600f);
@@ -26,13 +26,13 @@ public class AccountTests
     static void Type(string field, string text) => Field<TMP_InputField>(field).text = text;
     static bool Shown(string panel) => Field<GameObject>(panel).activeInHierarchy;
 
-    static string Notification() =>
+    internal static string Notification() =>
         GameObject.Find("MenuManager").GetComponentsInChildren<TextMeshProUGUI>().FirstOrDefault(t => t.name == "Text_Description")?.text;
 
     static void Press(Action button, string expected)
     {
         button();
-        Harness.Until(() => Notification() == expected);
+        Harness.Until(() => Notification() == LocalizationManager.Instance.GetLocalizedValue(expected));
     }
 
     /// <summary>Runs the action and returns the code the back end mailed (printed on its console).</summary>
@@ -46,7 +46,7 @@ public class AccountTests
         return Regex.Match(mail.ToString(), @"code is (\d{6})").Groups[1].Value;
     }
 
-    static (string email, string password) Register()
+    internal static (string email, string password) Register()
     {
         var email = $"player{++accounts}-{Guid.NewGuid():N}@example.com";
         login.ActivateRegisterMode();
@@ -60,7 +60,7 @@ public class AccountTests
         return (email, "secret1");
     }
 
-    static string LogIn()
+    internal static string LogIn()
     {
         Register();
         login.ConnectWithCustomAuth();
@@ -84,7 +84,7 @@ public class AccountTests
 
         Assert.Matches(@"^\d{6}$", code);
         Assert.False(Shown("registerForm"));
-        Assert.Equal("player-notification-register-code-sent", Notification());
+        Assert.Equal(LocalizationManager.Instance.GetLocalizedValue("player-notification-register-code-sent"), Notification());
     }
 
     [Fact]
@@ -145,6 +145,46 @@ public class AccountTests
         Assert.Equal(ShortenAddress.Format(Player.LocalPlayer.walletName), login.addressTexts[0].text);
     }
 
+    /// <summary>Quits once the access token of the last login has expired and starts again with the saved data.</summary>
+    static void RestartWhenTheAccessTokenExpired()
+    {
+        System.Threading.Thread.Sleep(4000); // the tests' back end gives access tokens 3 seconds
+        Harness.Start(keepData: true);
+        Harness.Until(() => SceneManager.GetActiveScene().name == "Lobby" && LoginWalletManager.Instance != null, 600f);
+        login = LoginWalletManager.Instance;
+    }
+
+    [Fact]
+    public void ALaterStartConnectsByItselfRefreshingTheExpiredAccessToken()
+    {
+        Lobby();
+        var address = LogIn();
+        var expired = PlayerPrefs.GetString("access_token", null);
+
+        RestartWhenTheAccessTokenExpired();
+        Harness.Until(() => Player.LocalPlayer != null && Player.LocalPlayer.walletName == address, 120f);
+
+        Assert.NotEqual(expired, PlayerPrefs.GetString("access_token", null));
+        Assert.True(Player.LocalPlayer.hasSyncedCastle);
+        Assert.Equal(ShortenAddress.Format(address), login.addressTexts[0].text);
+        Assert.False(Shown("connectPanel"));
+    }
+
+    [Fact]
+    public void ALaterStartWhoseRefreshIsRefusedLogsOut()
+    {
+        Lobby();
+        LogIn();
+        Harness.Run(LoginService.LogoutAccountAsync(PlayerPrefs.GetString("refresh_token", null))); // the session ends elsewhere
+
+        RestartWhenTheAccessTokenExpired();
+        Harness.Until(() => ThirdwebManager.Instance.GetActiveWallet() == null && PlayerPrefs.GetString("refresh_token", null) == null, 120f);
+
+        Assert.Null(PlayerPrefs.GetString("access_token", null));
+        Assert.Equal(-2, (int)Player.LocalPlayer.myCastle);
+        Assert.True(Shown("connectPanel"));
+    }
+
     [Fact]
     public void PasswordResetByTheMailedCodeLetsTheNewPasswordLogIn()
     {
@@ -198,6 +238,34 @@ public class AccountTests
         Type("loginEmailInput", email);
         Type("loginPasswordInput", password);
         Press(login.ConnectWithCustomAuth, "player-notification-invalid-credentials");
+    }
+
+    [Fact]
+    public void TheScreensShowWhatTheServerRefuses()
+    {
+        Lobby();
+        var (email, _) = Register();
+
+        login.ActivateRegisterMode();
+        Type("registerEmailInput", email);
+        Type("registerPasswordInput", "other1");
+        Type("registerConfirmPasswordInput", "other1");
+        login.AgreePrivacy();
+        Press(login.ConnectWithCustomAuthRegister, "player-notification-email-taken");
+        Assert.True(Shown("registerForm"));
+        Assert.False(Shown("pinCodePanel"));
+
+        Type("resetEmailInputField", "nobody@example.com");
+        Press(login.RequestPasswordReset, "player-notification-account-not-found");
+        Assert.True(Shown("resetEmailPanel"));
+
+        Type("resetEmailInputField", email);
+        Mailed(login.RequestPasswordReset, () => Shown("resetCodePanel"));
+        Type("resetCodeInputField", "wrong");
+        Type("newPasswordInputField", "newpass9");
+        Type("confirmNewPasswordInputField", "newpass9");
+        Press(login.ResetPassword, "player-notification-code-invalid");
+        Assert.True(Shown("resetCodePanel"));
     }
 
     [Fact]

@@ -24,6 +24,7 @@ public static class Harness
         Environment.SetEnvironmentVariable("OPERATOR_URL", backendUrl);
         Environment.SetEnvironmentVariable("CHAIN_URL", backendUrl);
         Environment.SetEnvironmentVariable("GAS_STATION_URL", backendUrl + "/gasstation/v2");
+        Environment.SetEnvironmentVariable("DATABASE_URL", backendUrl + "/api");
         return backendUrl;
     }
 

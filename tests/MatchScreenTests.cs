@@ -31,8 +31,10 @@ public class MatchScreenTests
         Harness.Start();
         Until(() => Scene == "Lobby" && LoginWalletManager.Instance != null && Player.LocalPlayer != null);
         me = Player.LocalPlayer;
+        bool placed = false;
+        me.OnDomainWalletChanged += _ => placed = true; // the server has placed the wallet (else a late answer reloads the Game scene)
         LoginWalletManager.Instance.ConnectGuest();
-        Until(() => !string.IsNullOrEmpty(me.walletName));
+        Until(() => placed);
         Modes.SpawnPrefabAndSetupMode();
         Until(() => Object.FindObjectOfType<PrefabChangeModeHandler>() != null);
         Object.FindObjectOfType<PrefabChangeModeHandler>().SelectFree();
@@ -66,6 +68,25 @@ public class MatchScreenTests
         card.isOverDropZone = true;
         card.OnEndDrag(new PointerEventData(null) { pointerEnter = card.gameObject });
         Harness.Frames(0.5f);
+    }
+
+    /// <summary>Drags the card below the hand and lets go: the card is discarded.</summary>
+    static void DragDown(UICard card)
+    {
+        card.OnPointerDown(new PointerEventData(null) { position = Vector2.zero });
+        card.OnBeginDrag(new PointerEventData(null) { position = new Vector2(0, -100) });
+        card.OnDrag(new PointerEventData(null) { delta = new Vector2(0, -100) });
+        card.OnEndDrag(new PointerEventData(null));
+        Harness.Frames(0.5f);
+    }
+
+    static int Count(Transform hand) => hand.Cast<Transform>().Count(t => t.GetComponent<UICard>()?.card != null || t.GetComponent<CardBack>() != null);
+
+    /// <summary>Game time passes in quarter-second frames (the turn clock counts whole seconds).</summary>
+    static void Pass(float seconds)
+    {
+        float end = Time.time + seconds;
+        while (Time.time < end) PlayerLoop.RunFrame(0.25f);
     }
 
     UICard InHand(string id) => Hand.Cast<Transform>().Select(t => t.GetComponent<UICard>()).First(c => c.card.id == id);
@@ -143,6 +164,81 @@ public class MatchScreenTests
     }
 
     [Fact]
+    public void TheChoiceAndDiscardPanelsAskMeThenIDiscardAndEndMyTurn()
+    {
+        InAMatch(otherPick: 1);
+        Deal("essence", "thief", "bison"); // essence: red 2, one of three; thief: green 3, the opponent discards 1
+        var choice = me.transform.Find("ChoicePanel");
+        var blue = Host.MatchPrefabs.ServerDeck().cards.First(c => c.card.id == "essence").card.abilities[0].choices[2];
+
+        Drag(InHand("essence"));
+        Until(() => choice.gameObject.activeSelf);
+        Assert.Equal(blue.title + " " + Localized(blue.subtitle), choice.Find("Blue/Choice").GetComponent<TMPro.TextMeshProUGUI>().text);
+        choice.Find("Blue").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Until(() => me.playerBlueMana == 3 + blue.value && Count(Hand) == 3); // the "coin" option draws a card
+        Assert.False(choice.gameObject.activeSelf);
+
+        var discard = GameCardUIManager.Instance.transform.Find("DiscardPanel").gameObject;
+        Drag(InHand("thief"));
+        Until(() => discard.activeSelf);
+        Assert.Equal(Localized("game-discard-title") + ": 1", discard.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+        GameCardUIManager.Instance.opponentTransform.GetChild(0).GetComponent<CardBack>().OnPointerClick();
+        Until(() => !discard.activeSelf && other.HandCards.Count == 4 && Count(GameCardUIManager.Instance.opponentTransform) == 4);
+
+        DragDown(InHand("bison"));
+        Until(() => Count(Hand) == 1);
+        Assert.True(me.MyTurn);
+
+        GameStatsUIManager.Instance.SkipTurnPlayer();
+        Until(() => other.MyTurn && Count(Hand) == 5);
+    }
+
+    [Fact]
+    public void ASurrenderShowsTheDefeatThenBackInTheLobbyANewMatchStarts()
+    {
+        InAMatch(otherPick: 1);
+        var finished = me.currentMatch.matchID;
+
+        Object.FindObjectOfType<MenuButton>().OnToggleMenuHandler();
+        Until(() => Object.FindObjectOfType<SettingsManager>() != null);
+        Object.FindObjectOfType<SettingsManager>().Surrender();
+        Until(() => GameObject.Find("opponentWinnerPanelObject") != null); // the Defeat panel
+        Assert.NotNull(GameObject.Find("BackToLobby"));
+        Assert.False(MatchMaker.Instance.IsPlayerInMatch(me.walletName));
+
+        Object.FindObjectOfType<GameOutcomePanel>().ReturnToLobby();
+        Until(() => Scene == "Lobby" && CreateMatchLogic.Instance != null && CreateMatchLogic.Instance.normalMode.activeSelf);
+        Modes.OnCreateGameHandler();
+        Until(() => me.currentMatch != null);
+        SecondPlayerJoins();
+        Assert.NotEqual(finished, me.currentMatch.matchID);
+    }
+
+    [Fact]
+    public void AfterMyLinkDropsIComeBackIntoTheRunningMatchWithMyHandAndTheLoseTimer()
+    {
+        InAMatch(otherPick: 1);
+        MatchMaker.Instance.TryGetMatchManager(me.currentMatch.matchID, out var manager);
+        var mine = manager.GetPlayers()[me.walletName];
+        for (int idle = 1; idle < 3; idle++) // my turns run out; the other ends its own
+        {
+            Pass(61);
+            Assert.True(other.MyTurn);
+            other.SkipTurn();
+        }
+        Until(() => me.MyTurn && Object.FindObjectOfType<GameLosePlayerTimer>() != null); // my third turn without a card
+
+        NetworkClient.connection.Disconnect();
+        Until(() => me == null && Object.FindObjectOfType<GameLosePlayerTimer>() == null);
+        Until(() => Scene == "Game" && GameCardUIManager.Instance != null && Count(Hand) == 5 && Object.FindObjectOfType<GameLosePlayerTimer>() != null);
+
+        Assert.Equal(mine.HandCard, Hand.Cast<Transform>().Select(t => t.GetComponent<UICard>().card.id));
+        Assert.True(Player.LocalPlayer.MyTurn);
+        Assert.Equal((30, 10), (Player.LocalPlayer.playerHealth, Player.LocalPlayer.playerShield));
+        Assert.True(manager.gameInProgress);
+    }
+
+    [Fact]
     public void TheOpponentSeesTheCastleOfflineAndTheDroppedPlayerReconnectsIntoTheMatch()
     {
         InAMatch(otherPick: 1);
@@ -153,7 +249,8 @@ public class MatchScreenTests
         Until(() => castles.childCount == 1 && castles.GetChild(0).name == "Castle Offline");
 
         var again = NetworkClient.ConnectAnother().identity.GetComponent<Player>();
-        again.CmdSetWalletName(WalletB);
+        again.CmdSetCastleSkin(-1); // the login's path: the castle, then the wallet
+        Harness.Run(again.WaitForCastleSyncAndReconnect(WalletB));
         Until(() => again.currentMatch != null);
         Assert.Equal(matchId, again.currentMatch.matchID);
         again.CmdStartSyncAllData();

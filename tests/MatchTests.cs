@@ -3,6 +3,7 @@
 // the player prefab, a free match found and created through MatchMaker.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -262,9 +263,18 @@ public class MatchTests
         Mana(pa, card.coast);
         pb.Shield = 0;
         pb.Health = 1;
+        var console = Console.Out;
+        var backend = new System.IO.StringWriter();
+        Console.SetOut(TextWriter.Synchronized(backend));
 
-        a.PlaceLocalCardOnTable(card.id);
-        Pass(0.5f);
+        try
+        {
+            a.PlaceLocalCardOnTable(card.id);
+            Pass(0.5f);
+            // the winner's match metrics pushed to the back end
+            Harness.Until(() => backend.ToString().Split('\n').Any(l => l.StartsWith("[metrics] " + WalletA) && l.Contains("\"cleanMatchWin\":1")));
+        }
+        finally { Console.SetOut(console); }
 
         Assert.True(match.matchFinished);
         Assert.Equal(WalletA, match.winnerWallet);

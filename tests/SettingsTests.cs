@@ -1,6 +1,8 @@
 using System.Linq;
 using Thirdweb.Examples.Scripts.UI.Menu.Settings;
+using Thirdweb.Unity;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -29,6 +31,7 @@ public class SettingsTests
 
     static AudioSource Music => SoundManager.Instance.GetComponents<AudioSource>()[0];
     static AudioSource Effects => SoundManager.Instance.GetComponents<AudioSource>()[1];
+    static bool Played(string clip, float volume, int since = 0) => Effects.oneShots.Skip(since).Any(p => p.clip.name == clip && p.volume == volume);
 
     /// <summary>What a new process starts with, before the game applies what it saved.</summary>
     static void NewProcessDisplay()
@@ -90,6 +93,7 @@ public class SettingsTests
     {
         Harness.Start();
         var panel = Open();
+        Assert.Equal(60, Application.targetFrameRate); // the start's default, which opening the panel keeps
         var audio = Tab<AudioSettings>(panel, "Audio");
         audio.sliderSound.value = 0.5f;
         panel.SaveSettings();
@@ -107,6 +111,7 @@ public class SettingsTests
         Assert.Equal(0.5f, Music.volume);
         Assert.Equal(0.5f, PlayerPrefs.GetFloat("VolumeSound"));
         Assert.Equal(3, QualitySettings.GetQualityLevel());
+        Assert.Equal(60, Application.targetFrameRate);
         Assert.Equal(0, PlayerPrefs.GetInt("UseClickToZoom"));
     }
 
@@ -165,5 +170,45 @@ public class SettingsTests
         Harness.Until(() => match.matchFinished, 30);
 
         Assert.Null(Object.FindObjectOfType<SettingsManager>());
+    }
+
+    [Fact]
+    public void LoggedInThePanelOffersLogOutWhichDisconnectsTheWalletAndClosesThePanel()
+    {
+        Harness.Start();
+        Harness.Until(InLobby, Long);
+        LoginWalletManager.Instance.ConnectGuest();
+        Harness.Until(() => ThirdwebManager.Instance.GetActiveWallet() != null, 60);
+        var panel = Open();
+
+        Assert.True(panel.exitWalletButtonObject.activeSelf);
+        panel.OnExitFromAccountClick();
+        Harness.Until(() => ThirdwebManager.Instance.GetActiveWallet() == null, 30);
+        Harness.Frames(0.1f);
+
+        Assert.Null(Object.FindObjectOfType<SettingsManager>());
+        Assert.False(Open().exitWalletButtonObject.activeSelf);
+    }
+
+    [Fact]
+    public void TheTurnAndADiscardedCardPlayTheirSoundsAtTheEffectsVolume()
+    {
+        Harness.Start();
+        Harness.Until(InLobby, Long);
+        var me = Player.LocalPlayer;
+        var panel = Open();
+        Tab<AudioSettings>(panel, "Audio").sliderFx.value = 0.4f;
+        panel.SaveSettings();
+        me.NetworkwalletName = "0xaaaa000000000000000000000000000000000001";
+        me.CmdCreateAgentMatch();
+        Harness.Until(() => StoneGame.Instance != null, 60);
+        StoneGame.Instance.OnPaperPanelClick();
+        Harness.Until(() => Played("turnSound", 0.4f), 120);
+
+        Harness.Until(() => me.MyTurn && GameCardUIManager.Instance.handTransform.childCount == 5, 120);
+        int before = Effects.oneShots.Count;
+        var card = GameCardUIManager.Instance.handTransform.GetChild(0).GetComponent<UICard>();
+        card.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Right });
+        Harness.Until(() => Played("discardSound", 0.4f, before), 5);
     }
 }

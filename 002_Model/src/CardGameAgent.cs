@@ -60,6 +60,9 @@ public class CardGameAgent : Agent
         _agentOpponentData = opponentData;
         playerHand.Clear();
         playerHand = playerData.HandCard.ToList();
+        // a turn that ended on the server's timer leaves no choice pending: stop waiting for it
+        _isWaitingForManaChoice &= !string.IsNullOrEmpty(playerData.IncomeCard);
+        _isWaitingForDiscardChoice &= playerData.IncomeCardValue > 0;
     }
 
     public void StartDecisionDelay()

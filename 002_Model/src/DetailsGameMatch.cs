@@ -43,7 +43,7 @@ public class DetailsGameMatch : MonoBehaviour
     [SerializeField]
     private TextMeshProUGUI opponentLostText;
 
-    private void Start()
+    private void Awake()
     {
         castlesPanel.SetActive(false);
         loadingPanel.SetActive(true);

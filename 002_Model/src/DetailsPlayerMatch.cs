@@ -33,7 +33,7 @@ public class DetailsPlayerMatch : MonoBehaviour
     [SerializeField]
     private TextMeshProUGUI playerLostText;
 
-    private void Start()
+    private void Awake()
     {
         castlesPanel.SetActive(false);
         loadingPanel.SetActive(true);

@@ -914,6 +914,10 @@ public class MatchMaker : NetworkBehaviour
             }
             if (matchType == MatchType.Free)
                 FinishedFreeMatch(matchID);
+            if (matchType == MatchType.Agent)
+                CancelAgentMatch(matchID);
+            if (matchType == MatchType.Crypto && _pendingClosures.Add(matchID) && !endGameLoopRunning)
+                _ = EndGameLoop();
             UpdatePlayersUI();
         }
     }
@@ -1096,7 +1100,7 @@ public class MatchMaker : NetworkBehaviour
 
     /******
      
-            Not used in current implementation of games
+            Not used in current implementation of games, but EndGameLoop (settles finished bet matches)
      
              ******/
 

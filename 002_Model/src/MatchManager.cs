@@ -2024,6 +2024,13 @@ public class MatchManager : NetworkBehaviour
     [Server]
     public void PushMetricsAfterMatch()
     {
+        foreach (PlayerData playerData in _players.Values)
+        {
+            if (playerData.Stat.Snapshot().Count > 0)
+            {
+                OperatorService.SendMatchMetricsRequest(playerData.WalletName, playerData.Stat.Snapshot());
+            }
+        }
     }
 
     #endregion

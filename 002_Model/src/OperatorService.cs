@@ -1,7 +1,9 @@
 using UnityEngine;
 using UnityEngine.Networking;
+using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Model;
 
 public static class OperatorService
@@ -76,6 +78,23 @@ public static class OperatorService
         else
         {
             Debug.LogError("/push Error: " + request.error);
+        }
+    }
+
+    public static async void SendMatchMetricsRequest(string walletAddress, IReadOnlyDictionary<string, long> metrics)
+    {
+        string url = DatabaseUrl + "/metrics";
+        string json = JsonConvert.SerializeObject(new { walletAddress, metrics });
+        UnityWebRequest request = CreateProfileRequest(url, json);
+        await request.SendWebRequest();
+
+        if (request.result == UnityWebRequest.Result.Success)
+        {
+            Debug.Log("/metrics Success: " + request.downloadHandler.text);
+        }
+        else
+        {
+            Debug.LogError("/metrics Error: " + request.error);
         }
     }
 

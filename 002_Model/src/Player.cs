@@ -1014,9 +1014,10 @@ public partial class Player : NetworkBehaviour
         if (!isLocalPlayer) return;
         GameStatsUIManager.Instance?.UpdateHealthOpponent(_new, _old);
         SpectatorStatsUiManager.Instance?.UpdateHealthOpponent(_new, _old);
-        if (myCastle != CastleState.Offline && myCastle != CastleState.Dead)
+        var opponent = FindObjectsOfType<Player>().FirstOrDefault(p => p != this && currentMatch != null && p.currentMatch?.matchID == currentMatch.matchID);
+        if (opponent != null && opponent.myCastle != CastleState.Offline && opponent.myCastle != CastleState.Dead)
         {
-            CastleBattleDisplayManager.Instance?.ShowOpponentCastle((int)myCastle);
+            CastleBattleDisplayManager.Instance?.ShowOpponentCastle((int)opponent.myCastle);
         }
     }
     void OnOpponentShieldChanged(int _old, int _new)
@@ -1330,11 +1331,11 @@ public partial class Player : NetworkBehaviour
         _topWallet = null;
         NetworkspectatorCount = 0;
 
-        // Resets the network match
-        ResetNetworkMatch();
-
         // Handle the disconnect in server-side
         _localMatchManager?.HandleSpectatorDisconnected(connectionToClient);
+
+        // Resets the network match
+        ResetNetworkMatch();
 
         // Tell this client to return to main scene
         TargetReturnToMainScene();
@@ -1390,7 +1391,7 @@ public partial class Player : NetworkBehaviour
         }
 
         //also, if there is a spectator, sends his it as well
-        if (spectatorMatch != null && SpectatorCardUIManager.Instance) {
+        if (LocalPlayer?.spectatorMatch != null && SpectatorCardUIManager.Instance) {
             SpectatorCardUIManager.Instance.SpawnSmileReceiver(index, player);
         }
     }
@@ -1472,6 +1473,7 @@ public partial class Player : NetworkBehaviour
     [TargetRpc]
     public void TargetLoadingSpectatorScene(MatchType matchType)
     {
+        if (!isLocalPlayer) return;
         DialogManager.Instance?.HideAllPanels();
         DialogManager.Instance?.HideUtilityThirdWeb();
         if (MatchLoader.Instance)

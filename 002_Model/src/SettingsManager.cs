@@ -248,7 +248,7 @@ public class SettingsManager : MonoBehaviour
         initialResolution = PlayerPrefs.GetInt("ResolutionPreference", 0);
         initialLanguage = LocalizationManager.Instance.GetLanguageKey();
         initialQuality = PlayerPrefs.GetInt("QualityLevel", 3);
-        initialFPS = PlayerPrefs.GetInt("FPSPreference", 0);
+        initialFPS = PlayerPrefs.GetInt("FPSPreference", 1);
         initialAutoDetect = PlayerPrefs.GetInt("AutoDetectSettings", 0);
     }
 

@@ -90,8 +90,8 @@ public class TaskListManager : MonoBehaviour
             var taskItemObj = Instantiate(taskPrefab, taskListContainer);
             taskItemObj.SetActive(false);
 
-            var textComponent = taskItemObj.GetComponentInChildren<TextMeshProUGUI>();
-            var customLocalizedText = taskItemObj.GetComponentInChildren<CustomLocalizedText>();
+            var textComponent = taskItemObj.GetComponentInChildren<TextMeshProUGUI>(true);
+            var customLocalizedText = taskItemObj.GetComponentInChildren<CustomLocalizedText>(true);
 
             if (textComponent != null)
             {
@@ -101,7 +101,7 @@ public class TaskListManager : MonoBehaviour
                 textComponent.text = localizedText;
                 var isCompleted = CheckTaskCompletion(taskItem, profile);
                 textComponent.color = isCompleted ? new Color(0.5686275f, 0.5686275f, 0.5686275f) : Color.white;
-                var progressText = taskItemObj.transform.Find("Counter").GetComponentInChildren<TextMeshProUGUI>();
+                var progressText = taskItemObj.transform.Find("Counter").GetComponentInChildren<TextMeshProUGUI>(true);
                 if (progressText != null && !string.IsNullOrEmpty(progressStr))
                 {
                     progressText.text = progressStr;

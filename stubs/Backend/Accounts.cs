@@ -19,7 +19,8 @@
 //   -> {playerCastle,opponentCastle}; GET /user/achievements?type=standard|extra -> {"achievements":[..]}
 // The profile's walletAddress is the account's in-app wallet (ChainAddress.FromUserId), which the client checks.
 // Game history holds the battle games settled by the operator's /endGame or cancelled on the chain; the profile's
-// win/lose/draw counters and the achievements are counted from it.
+// win/lose/draw counters and the achievements are counted from it, but for cleanMatchWin, counted from the match
+// metrics the game server posts (Operator.cs, /api/metrics).
 // Settings: GAME_VERSION (default 1.0), ACCESS_TOKEN_SECONDS (900), REFRESH_TOKEN_SECONDS (2592000),
 // TOKEN_SECRET (default: random at each start).
 using System;
@@ -57,6 +58,7 @@ namespace StandIn.Backend
         public readonly List<Account> Accounts = new List<Account>();
         public readonly Dictionary<string, (int User, DateTime Expires)> RefreshTokens = new Dictionary<string, (int, DateTime)>();
         public readonly List<HistoryEntry> History = new List<HistoryEntry>();
+        public readonly Dictionary<string, Dictionary<string, long>> Metrics = new Dictionary<string, Dictionary<string, long>>(); // by wallet
         public readonly Chain Chain;
         public readonly string GameVersion;
         public readonly int AccessSeconds, RefreshSeconds;
@@ -195,7 +197,8 @@ namespace StandIn.Backend
             (2, "matchesWon", "standard", new[] { 1, 10, 50 }),
             (3, "cryptoMatchesWon", "standard", new[] { 1, 5, 25 }),
             (4, "playMatchDraw", "extra", new[] { 1, 5, 10 }),
-            (5, "maxBetAmberWin", "extra", new[] { 100, 1000, 10000 })
+            (5, "maxBetAmberWin", "extra", new[] { 100, 1000, 10000 }),
+            (6, "cleanMatchWin", "extra", new[] { 1, 10, 50 })
         };
 
         static long Progress(Store store, string wallet, string code)
@@ -208,6 +211,7 @@ namespace StandIn.Backend
                 case "matchesWon": return won.Count();
                 case "cryptoMatchesWon": return won.Count(h => h.Type == "crypto");
                 case "playMatchDraw": return games.Count(h => Store.Outcome(h, wallet) == "draw");
+                case "cleanMatchWin": return store.Metrics.TryGetValue(wallet, out var m) && m.TryGetValue(code, out long n) ? n : 0;
                 default: return won.Select(h => (long)decimal.Parse(h.Bet, CultureInfo.InvariantCulture)).DefaultIfEmpty(0).Max();
             }
         }

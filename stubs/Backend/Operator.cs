@@ -7,6 +7,8 @@
 //   game wins 2 x stakes less the fee, any other winner such as the zero address is a draw and refunds both, a game
 //   nobody joined is refunded); the result goes into the game history of Accounts.cs. 200 plain text (again 200
 //   for a game already finished), 404 {"error"} for an unknown game, 400 {"error"} for a malformed call.
+// POST /api/metrics {walletAddress,metrics:{code:n}} (the game server's DATABASE_URL is this server's /api): a
+//   player's metrics of one match, added to the account's totals; 200 plain text.
 // POST /getDomain {walletAddress}: plain text, the domain the account of that wallet chose (the domainAddress it
 //   sent with /user/profile), else the address itself.
 // POST /getWalletAddress {walletAddress:"<domain>"}: plain text, the wallet of the account with that domain, else
@@ -18,6 +20,7 @@
 //   "."); domains "" when none. MatchData.state is a BigInteger, which JsonUtility can't carry, so it is left
 //   out: MatchMaker never reads it, and a finished game is simply no longer listed.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
@@ -67,6 +70,20 @@ namespace StandIn.Backend
                         return Results.Json(new { error = e.Message }, statusCode: e.Status);
                     }
                 }
+            });
+
+            app.MapPost("/api/metrics", async (HttpRequest req) =>
+            {
+                JsonElement b = await Body.Read(req);
+                string wallet = Body.Str(b, "walletAddress")?.ToLowerInvariant() ?? "";
+                lock (store)
+                {
+                    if (!store.Metrics.TryGetValue(wallet, out var totals)) store.Metrics[wallet] = totals = new Dictionary<string, long>();
+                    foreach (JsonProperty metric in b.GetProperty("metrics").EnumerateObject())
+                        totals[metric.Name] = totals.GetValueOrDefault(metric.Name) + metric.Value.GetInt64();
+                }
+                Console.WriteLine("[metrics] " + wallet + " " + b.GetProperty("metrics"));
+                return Results.Text("saved");
             });
 
             app.MapPost("/getDomain", async (HttpRequest req) =>

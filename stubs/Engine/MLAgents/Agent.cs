@@ -20,7 +20,6 @@ namespace Unity.MLAgents
     {
         static Academy instance;
         readonly List<Agent> requested = new List<Agent>();
-        bool scheduled;
 
         public static Academy Instance => instance ??= new Academy();
 
@@ -29,25 +28,20 @@ namespace Unity.MLAgents
 
         internal void Request(Agent agent)
         {
-            if (!requested.Contains(agent)) requested.Add(agent);
-            if (scheduled) return;
-            scheduled = true;
+            requested.RemoveAll(a => a == null); // agents of an ended world, whose step was dropped with it
+            if (requested.Contains(agent)) return;
+            requested.Add(agent);
             int frame = Time.frameCount;
-            PlayerLoop.Post(() => Step(frame));
+            PlayerLoop.Post(() => Step(agent, frame));
         }
 
-        void Step(int frame)
+        void Step(Agent agent, int frame)
         {
-            if (Time.frameCount == frame) { PlayerLoop.Post(() => Step(frame)); return; }
-            scheduled = false;
-            var agents = requested.ToArray();
-            requested.Clear();
-            foreach (var agent in agents)
-            {
-                if (agent == null || !agent.isActiveAndEnabled) continue;
-                try { agent.Decide(); }
-                catch (Exception e) { Debug.LogException(e); }
-            }
+            if (Time.frameCount == frame) { PlayerLoop.Post(() => Step(agent, frame)); return; }
+            requested.Remove(agent);
+            if (agent == null || !agent.isActiveAndEnabled) return;
+            try { agent.Decide(); }
+            catch (Exception e) { Debug.LogException(e); }
         }
     }
 

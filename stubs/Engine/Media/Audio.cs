@@ -1,5 +1,8 @@
 // Stand-in for Unity's audio (AudioSource, AudioClip): no sound is made; a source keeps its clip and volume, and
-// plays a clip for the clip's length of game time, as the game's music loop reads isPlaying.
+// plays a clip for the clip's length of game time, as the game's music loop reads isPlaying; what it plays one-shot
+// is kept in a list (with the volume it had then), so what was played can be read back.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     /// <summary>A blank named clip: silence of a given length.</summary>
@@ -31,10 +34,14 @@ namespace UnityEngine
 
         public void Stop() => playing = false;
 
-        /// <summary>Plays a clip over whatever this source plays; nothing to hear here, so it leaves the source as it is.</summary>
+        /// <summary>The clips played one-shot, each with the source's volume when it played.</summary>
+        public List<(AudioClip clip, float volume)> oneShots { get; } = new List<(AudioClip clip, float volume)>();
+
+        /// <summary>Plays a clip over whatever this source plays, at the source's volume; the source's own clip plays on.</summary>
         public void PlayOneShot(AudioClip clip)
         {
-            if (clip == null) Debug.LogWarning("PlayOneShot was called with a null AudioClip.");
+            if (clip == null) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; }
+            oneShots.Add((clip, volume));
         }
     }
 

@@ -37,7 +37,9 @@ namespace UnityEngine
             JObject o;
             try
             {
-                o = JObject.Parse(json);
+                // dates stay the strings they are (Unity reads a string field as written)
+                using (var reader = new JsonTextReader(new System.IO.StringReader(json)) { DateParseHandling = DateParseHandling.None })
+                    o = JObject.Load(reader);
             }
             catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
             Fill(objectToOverwrite, o);

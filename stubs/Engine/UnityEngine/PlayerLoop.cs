@@ -54,9 +54,10 @@ namespace UnityEngine
         }
 
         /// <summary>Ends the running world (every object, DontDestroyOnLoad's too, timers and posted work), as quitting
-        /// the player does; the host's tests start each job in a fresh world.</summary>
+        /// the player does (PlayerPrefs written too); the host's tests start each job in a fresh world.</summary>
         public static void Reset()
         {
+            PlayerPrefs.Save();
             Install();
             foreach (var go in GameObject.all.ToArray()) if (go.transform.parent == null) DestroyNow(go);
             timers.Clear();

@@ -110,6 +110,7 @@ namespace UnityEngine
 
         public static void Save()
         {
+            if (values == null) return; // nothing read or set since the last load
             Directory.CreateDirectory(Application.persistentDataPath);
             System.IO.File.WriteAllText(File, JsonConvert.SerializeObject(Values));
         }

@@ -69,7 +69,7 @@ namespace Thirdweb.Examples.Scripts.UI.Menu.Settings
             fpsDropdown.AddOptions(new List<string> { "30 FPS", "60 FPS", "120 FPS" });
             fpsDropdown.onValueChanged.AddListener(OnFPSChange);
 
-            int savedFps = PlayerPrefs.GetInt("FPSPreference", 0);
+            int savedFps = PlayerPrefs.GetInt("FPSPreference", 1);
             fpsDropdown.value = savedFps;
             ApplyFPS(savedFps);
         }

@@ -312,7 +312,8 @@ public class ServiceTests : IDisposable
 
     // The game server with its MatchMaker and this process's player, as the start makes them in player mode
     // (host/Bootstrap.cs: the server and its MatchMaker first, then MyNetworkManager's client path).
-    static void ServerAndPlayer() => Harness.Until(() => MatchMaker.Instance != null && Player.LocalPlayer != null);
+    // (the version check waits in real time, so game time runs long)
+    static void ServerAndPlayer() => Harness.Until(() => MatchMaker.Instance != null && Player.LocalPlayer != null, 600f);
 
     // The console as the user's mailbox: what the back end prints goes on to the console and is kept to be read.
     sealed class Mailbox : TextWriter

@@ -47,18 +47,7 @@ namespace Host
                 Prefabs.Wire(stats, field, Prefabs.Text(stats.transform, field, ""));
             Bootstrap.Child(stats.gameObject, "VFXActionEffect").AddComponent<SkipTurnManager>();
             Bootstrap.Child(stats.gameObject, "VFXActionAfterCard").AddComponent<SkipTurnManager>();
-            foreach (var side in new[] { "Player", "Opponent" })
-            {
-                foreach (var colour in new[] { "Red", "Green", "Blue" })
-                {
-                    Bootstrap.Child(stats.gameObject, side + colour + "Mana").AddComponent<ManaEffect>();
-                    Bootstrap.Child(stats.gameObject, side + colour + "Income").AddComponent<IncomeEffect>();
-                }
-                Bootstrap.Child(stats.gameObject, side + "Health").AddComponent<DamageHealthEffect>();
-                Bootstrap.Child(stats.gameObject, side + "Shield").AddComponent<DamageShieldEffect>();
-                Bootstrap.Child(canvas, "vfxExplosion" + side).AddComponent<ExplosionEffectManager>();
-                Bootstrap.Child(canvas, "vfxHeal" + side).AddComponent<HealEffectManager>();
-            }
+            Effects(stats.gameObject, canvas);
 
             // Cards: the hands, the table, the deck, the discard panel.
             var cards = Bootstrap.Child(canvas, "GameCardUIManager").AddComponent<GameCardUIManager>();
@@ -106,6 +95,23 @@ namespace Host
         }
 
         /// <summary>A card of the hand and the table: its texts, its canvas and the play effect found by name.</summary>
+        /// <summary>Both sides' effect objects, found by name: mana and income, health and shield, explosion and heal.</summary>
+        public static void Effects(GameObject stats, GameObject canvas)
+        {
+            foreach (var side in new[] { "Player", "Opponent" })
+            {
+                foreach (var colour in new[] { "Red", "Green", "Blue" })
+                {
+                    Bootstrap.Child(stats, side + colour + "Mana").AddComponent<ManaEffect>();
+                    Bootstrap.Child(stats, side + colour + "Income").AddComponent<IncomeEffect>();
+                }
+                Bootstrap.Child(stats, side + "Health").AddComponent<DamageHealthEffect>();
+                Bootstrap.Child(stats, side + "Shield").AddComponent<DamageShieldEffect>();
+                Bootstrap.Child(canvas, "vfxExplosion" + side).AddComponent<ExplosionEffectManager>();
+                Bootstrap.Child(canvas, "vfxHeal" + side).AddComponent<HealEffectManager>();
+            }
+        }
+
         static GameObject Card()
         {
             if (card != null) return card;

@@ -38,18 +38,7 @@ namespace Host
                 Prefabs.Wire(stats, side + "OutcomeEffectPanel", Panel(stats.gameObject, side + "OutcomeEffectPanel", null));
                 Prefabs.Wire(stats, side + "WinnerPanelObject", Panel(stats.gameObject, side + "WinnerPanelObject", side == "player" ? "The first player wins" : "The second player wins"));
             }
-            foreach (var side in new[] { "Player", "Opponent" })
-            {
-                foreach (var colour in new[] { "Red", "Green", "Blue" })
-                {
-                    Bootstrap.Child(stats.gameObject, side + colour + "Mana").AddComponent<ManaEffect>();
-                    Bootstrap.Child(stats.gameObject, side + colour + "Income").AddComponent<IncomeEffect>();
-                }
-                Bootstrap.Child(stats.gameObject, side + "Health").AddComponent<DamageHealthEffect>();
-                Bootstrap.Child(stats.gameObject, side + "Shield").AddComponent<DamageShieldEffect>();
-                Bootstrap.Child(canvas, "vfxExplosion" + side).AddComponent<ExplosionEffectManager>();
-                Bootstrap.Child(canvas, "vfxHeal" + side).AddComponent<HealEffectManager>();
-            }
+            GameScene.Effects(stats.gameObject, canvas);
 
             // Cards: both hands as card backs, the table, the deck, the stake, the spectator count, the emotes, the leave button.
             var cards = Bootstrap.Child(canvas, "SpectatorCardUIManager").AddComponent<SpectatorCardUIManager>();

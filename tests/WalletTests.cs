@@ -202,7 +202,7 @@ public class WalletTests
 
         Send(to, "", m => m == Localized("player-notification-transfer-empty-fields"));
         Send("0x12345", "1", m => m == "[Fetch ERC20] Transfer Error: not an address: 0x12345");
-        Send(to, "1.2,3", m => m.StartsWith("[Fetch ERC20] Transfer Error:") && m.Contains("1.2.3"));
+        Send(to, "1.2,3", m => m.StartsWith("[Fetch ERC20] Transfer Error:") && m.Contains("1.2,3"));
         Send(to, "1000,5", m => m == "[Fetch ERC20] Transfer Error: transfer reverted: Amber balance too low");
 
         Assert.Equal(1000 * Amber, Balance(me.walletName, amber: true));

@@ -102,7 +102,7 @@ namespace Thirdweb.Examples.Scripts.Smartcontract
                 _amount = amountText.text;
 
                 IThirdwebWallet wallet = ThirdwebManager.Instance.GetActiveWallet();
-                BigInteger amountInWei = Web3.Convert.ToWei(decimal.Parse(_amount.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture), UnitConversion.EthUnit.Ether);
+                BigInteger amountInWei = Web3.Convert.ToWei(decimal.Parse(_amount.Contains('.') ? _amount : _amount.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture), UnitConversion.EthUnit.Ether);
 
                 // Проведение транзакции с токенами
                 var transactionResult = await wallet.Transfer(

@@ -13,7 +13,7 @@ namespace Host
 {
     public static class GameScene
     {
-        static GameObject card, cardBack;
+        static GameObject card, cardBack, popup;
 
         public static void Make(Scene scene)
         {
@@ -72,6 +72,8 @@ namespace Host
             Prefabs.Wire(cards, "cardPrefab", Card());
             Prefabs.Wire(cards, "cardOpponentPrefab", CardBack());
             Emotes.Make(canvas, cards);
+            Prefabs.Wire(cards, "achievementPopupPrefab", AchievementPopup());
+            Prefabs.Wire(cards, "achievementPopupParent", cards.transform);
 
             var drag = Bootstrap.Root("DragManager", roots).AddComponent<DragManager>();
             Prefabs.Wire(drag, "currentlyDragging", null); // no card is dragged or opened yet
@@ -94,7 +96,6 @@ namespace Host
             foreach (var root in roots) root.SetActive(true);
         }
 
-        /// <summary>A card of the hand and the table: its texts, its canvas and the play effect found by name.</summary>
         /// <summary>Both sides' effect objects, found by name: mana and income, health and shield, explosion and heal.</summary>
         public static void Effects(GameObject stats, GameObject canvas)
         {
@@ -112,6 +113,18 @@ namespace Host
             }
         }
 
+        /// <summary>The achievement level-up popup: its message and its fading canvas.</summary>
+        static GameObject AchievementPopup()
+        {
+            if (popup != null) return popup;
+            popup = Prefabs.Template("AchievementPopup");
+            var ui = popup.AddComponent<AchievementPopupUI>();
+            Prefabs.Wire(ui, "achievementNameTxt", Prefabs.Text(popup.transform, "Message", ""));
+            Prefabs.Wire(ui, "canvasGroup", popup.AddComponent<CanvasGroup>());
+            return popup;
+        }
+
+        /// <summary>A card of the hand and the table: its texts, its canvas and the play effect found by name.</summary>
         static GameObject Card()
         {
             if (card != null) return card;

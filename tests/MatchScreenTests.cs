@@ -194,6 +194,24 @@ public class MatchScreenTests
     }
 
     [Fact]
+    public void AWinReachingAnAchievementsThresholdShowsItsLevelUp()
+    {
+        InAMatch(otherPick: 1);
+        MatchMaker.Instance.TryGetMatchManager(me.currentMatch.matchID, out var manager);
+        var opponent = manager.GetPlayers()[WalletB];
+        opponent.Shield = 0;
+        opponent.Health = 1;
+        Deal("bison"); // green, costs 3, damage 6 to the opponent
+
+        Drag(InHand("bison"));
+        Until(() => Object.FindObjectOfType<AchievementPopupUI>() != null); // a clean win: "Fair play" from level 0 to 1
+
+        string message = Object.FindObjectOfType<AchievementPopupUI>().GetComponentInChildren<TMPro.TMP_Text>().text;
+        Assert.Contains(Localized("achievement-cleanMatchWin-name") + "</color>", message);
+        Assert.Contains(">1</color>", message);
+    }
+
+    [Fact]
     public void ASurrenderShowsTheDefeatThenBackInTheLobbyANewMatchStarts()
     {
         InAMatch(otherPick: 1);

@@ -68,6 +68,8 @@ public class MatchManager : NetworkBehaviour
         var player = GetPlayerFromConn(conn); // Ваш метод получения Player контроллера
         if (player)
             SetupSyncPlayerStats(player);
+
+        playerData.PlayerAchievements = await OperatorService.GetPlayerAchievementsAsync(walletName);
     }
 
     [Server]

@@ -98,6 +98,19 @@ public static class OperatorService
         }
     }
 
+    public static async Task<List<PlayerAchievementInfo>> GetPlayerAchievementsAsync(string walletAddress)
+    {
+        UnityWebRequest request = UnityWebRequest.Get(DatabaseUrl + "/achievements?walletAddress=" + walletAddress);
+        await request.SendWebRequest();
+
+        if (request.result != UnityWebRequest.Result.Success)
+        {
+            Debug.LogError("/achievements Error: " + request.error);
+            return new List<PlayerAchievementInfo>();
+        }
+        return JsonUtility.FromJson<AchievementListWrapper>(request.downloadHandler.text).achievements;
+    }
+
     public static async void SendPushNotificationGameAlertRequest(string message)
     {
         string url = OperatorUrl + "/push/topic";

@@ -443,21 +443,24 @@ namespace StandIn.Backend
                     Account a = Auth(store, req, out IResult fail);
                     if (a == null)
                         return fail;
-                    return Results.Json(new
-                    {
-                        achievements = Catalog.Where(c => type == null || c.Type == type).Select(c =>
-                        {
-                            long progress = Progress(store, a.Wallet, c.Code);
-                            int level = c.Thresholds.Count(t => progress >= t);
-                            return new
-                            {
-                                id = c.Id, code = c.Code, name = "achievement-" + c.Code + "-name", description = "achievement-" + c.Code + "-description",
-                                type = c.Type, thresholds = c.Thresholds, current = progress, progress, level, completed = level == c.Thresholds.Length
-                            };
-                        }).ToList()
-                    });
+                    return Achievements(store, a.Wallet, type);
                 }
             });
         }
+
+        // The achievements of a wallet with their level and progress; the game server reads them too (Operator.cs).
+        public static IResult Achievements(Store store, string wallet, string type) => Results.Json(new
+        {
+            achievements = Catalog.Where(c => type == null || c.Type == type).Select(c =>
+            {
+                long progress = Progress(store, wallet, c.Code);
+                int level = c.Thresholds.Count(t => progress >= t);
+                return new
+                {
+                    id = c.Id, code = c.Code, metricCode = c.Code, name = "achievement-" + c.Code + "-name", description = "achievement-" + c.Code + "-description",
+                    type = c.Type, thresholds = c.Thresholds, current = progress, progress, level, completed = level == c.Thresholds.Length
+                };
+            }).ToList()
+        });
     }
 }

@@ -8,7 +8,8 @@
 //   nobody joined is refunded); the result goes into the game history of Accounts.cs. 200 plain text (again 200
 //   for a game already finished), 404 {"error"} for an unknown game, 400 {"error"} for a malformed call.
 // POST /api/metrics {walletAddress,metrics:{code:n}} (the game server's DATABASE_URL is this server's /api): a
-//   player's metrics of one match, added to the account's totals; 200 plain text.
+//   player's metrics of one match, added to the account's totals; 200 plain text. GET /api/achievements?walletAddress=
+//   a wallet's achievements, as /user/achievements gives them (the game server checks a match's level-ups with them).
 // POST /getDomain {walletAddress}: plain text, the domain the account of that wallet chose (the domainAddress it
 //   sent with /user/profile), else the address itself.
 // POST /getWalletAddress {walletAddress:"<domain>"}: plain text, the wallet of the account with that domain, else
@@ -84,6 +85,12 @@ namespace StandIn.Backend
                 }
                 Console.WriteLine("[metrics] " + wallet + " " + b.GetProperty("metrics"));
                 return Results.Text("saved");
+            });
+
+            app.MapGet("/api/achievements", (string walletAddress) =>
+            {
+                lock (store)
+                    return Accounts.Achievements(store, walletAddress?.ToLowerInvariant() ?? "", null);
             });
 
             app.MapPost("/getDomain", async (HttpRequest req) =>

@@ -140,8 +140,8 @@ namespace Host
             return card;
         }
 
-        /// <summary>The back of an opponent's card.</summary>
-        static GameObject CardBack()
+        /// <summary>The back of a card in a hand (an opponent's, or either for a spectator).</summary>
+        internal static GameObject CardBack()
         {
             if (cardBack != null) return cardBack;
             cardBack = Prefabs.Template("CardBack");

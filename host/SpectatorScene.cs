@@ -11,7 +11,7 @@ namespace Host
 {
     public static class SpectatorScene
     {
-        static GameObject card, cardBack, details;
+        static GameObject card, details;
 
         public static void Make(Scene scene)
         {
@@ -60,8 +60,8 @@ namespace Host
             Prefabs.Wire(cards, "betText", Prefabs.Text(bet.transform, "BetValue", ""));
             Prefabs.Wire(cards, "betObject", bet);
             Prefabs.Wire(cards, "cardPrefab", Card());
-            Prefabs.Wire(cards, "cardPlayerPrefab", CardBack());
-            Prefabs.Wire(cards, "cardOpponentPrefab", CardBack());
+            Prefabs.Wire(cards, "cardPlayerPrefab", GameScene.CardBack());
+            Prefabs.Wire(cards, "cardOpponentPrefab", GameScene.CardBack());
             Prefabs.Wire(cards, "smileReceiverPrefab", Emotes.Receiver());
             Prefabs.Wire(cards, "playerSpawnAnchor", Emotes.Anchor(cards.gameObject, "PlayerSmile"));
             Prefabs.Wire(cards, "opponentSpawnAnchor", Emotes.Anchor(cards.gameObject, "OpponentSmile"));
@@ -127,17 +127,6 @@ namespace Host
             Prefabs.Wire(view, "coast", Prefabs.Text(card.transform, "Coast", ""));
             Bootstrap.Child(card, "vfxPlayCard").AddComponent<PlayCardManager>();
             return card;
-        }
-
-        /// <summary>The back of a card in either hand.</summary>
-        static GameObject CardBack()
-        {
-            if (cardBack != null) return cardBack;
-            cardBack = Prefabs.Template("SpectatorCardBack");
-            cardBack.AddComponent<RectTransform>();
-            cardBack.AddComponent<CanvasGroup>();
-            cardBack.AddComponent<global::CardBack>();
-            return cardBack;
         }
     }
 }

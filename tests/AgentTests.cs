@@ -3,8 +3,6 @@
 // own Heuristic and action handling; and the bot's rules, through MatchMaker, MatchManager and PlayerData as the
 // server drives them (the server of the start in batch mode, one player connected).
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Mirror;
 using Model;
 using UnityEngine;
@@ -79,7 +77,6 @@ public class AgentTests
     void TheBotStartsWith(int red, int green, int blue, params string[] hand)
     {
         Harness.Start(batchMode: true);
-        EnvironmentManager.Current.networkPort = FreePort();
         Harness.Until(() => MatchMaker.Instance != null);
         if (LocalizationManager.Instance == null) new GameObject("LocalizationManager").AddComponent<LocalizationManager>();
         me = NetworkClient.ConnectAnother().identity.GetComponent<Player>();
@@ -101,15 +98,6 @@ public class AgentTests
         bot.BlueMana = blue;
         bot.HandCard.Clear();
         bot.HandCard.AddRange(hand);
-    }
-
-    static ushort FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return (ushort)port;
     }
 
     [Fact]

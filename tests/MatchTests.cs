@@ -5,8 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using Mirror;
 using Model;
@@ -26,7 +24,6 @@ public class MatchTests
     void TwoPlayersInAFreeMatch()
     {
         Harness.Start(batchMode: true);
-        EnvironmentManager.Current.networkPort = FreePort();
         Harness.Until(() => MatchMaker.Instance != null);
         if (LocalizationManager.Instance == null) new GameObject("LocalizationManager").AddComponent<LocalizationManager>();
         a = Connect(WalletA);
@@ -53,16 +50,6 @@ public class MatchTests
         var player = conn.identity.GetComponent<Player>();
         player.NetworkwalletName = wallet;
         return player;
-    }
-
-    /// <summary>A free port for this world's game server (another game may run on the profile's port).</summary>
-    static ushort FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return (ushort)port;
     }
 
     /// <summary>Gives the player exactly these cards (server's hand and the player's synced hand).</summary>

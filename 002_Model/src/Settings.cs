@@ -139,7 +139,7 @@ public class Settings : MonoBehaviour
         languageDropdown.value = savedIndex;
     }
 
-    string GetLanguageName(string languageKey)
+    internal static string GetLanguageName(string languageKey)
     {
         switch (languageKey)
         {
@@ -151,7 +151,7 @@ public class Settings : MonoBehaviour
         }
     }
 
-    string GetLanguageKey(string languageName)
+    internal static string GetLanguageKey(string languageName)
     {
         switch (languageName)
         {

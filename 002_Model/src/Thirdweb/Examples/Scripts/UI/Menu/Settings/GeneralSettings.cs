@@ -41,7 +41,7 @@ namespace Thirdweb.Examples.Scripts.UI.Menu.Settings
             languageDropdown.AddOptions(_languageOptions);
 
             string savedLanguage = LocalizationManager.Instance.GetLanguageKey();
-            languageDropdown.value = _languageOptions.IndexOf(GetLanguageName(savedLanguage));
+            languageDropdown.value = _languageOptions.IndexOf(global::Settings.GetLanguageName(savedLanguage));
             languageDropdown.onValueChanged.AddListener(OnLanguageChanged);
         }
 
@@ -58,31 +58,7 @@ namespace Thirdweb.Examples.Scripts.UI.Menu.Settings
             PlayerPrefs.SetInt("localChangeLanguageCompleted", 1);
             PlayerPrefs.Save();
 
-            LocalizationManager.Instance.SetLanguage(GetLanguageKey(_languageOptions[index]));
-        }
-
-        private string GetLanguageName(string languageKey)
-        {
-            switch (languageKey)
-            {
-                case "ru": return "Русский";
-                case "de": return "Deutsch";
-                case "ua": return "Українська";
-                case "es": return "Español";
-                default: return "English";
-            }
-        }
-
-        private string GetLanguageKey(string languageName)
-        {
-            switch (languageName)
-            {
-                case "Русский": return "ru";
-                case "Deutsch": return "de";
-                case "Українська": return "ua";
-                case "Español": return "es";
-                default: return "en";
-            }
+            LocalizationManager.Instance.SetLanguage(global::Settings.GetLanguageKey(_languageOptions[index]));
         }
     }
 }

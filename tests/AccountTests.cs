@@ -164,6 +164,8 @@ public class AccountTests
         RestartWhenTheAccessTokenExpired();
         Harness.Until(() => Player.LocalPlayer != null && Player.LocalPlayer.walletName == address, 120f);
 
+        Harness.Until(() => Thirdweb.Examples.AmberManager.Instance.GetAmberBalance() > 0 && CreateMatchLogic.Instance.normalMode.activeSelf); // Amber and "Play"
+
         Assert.NotEqual(expired, PlayerPrefs.GetString("access_token", null));
         Assert.True(Player.LocalPlayer.hasSyncedCastle);
         Assert.Equal(ShortenAddress.Format(address), login.addressTexts[0].text);

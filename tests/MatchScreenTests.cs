@@ -204,11 +204,11 @@ public class MatchScreenTests
         Deal("bison"); // green, costs 3, damage 6 to the opponent
 
         Drag(InHand("bison"));
-        Until(() => Object.FindObjectOfType<AchievementPopupUI>() != null); // a clean win: "Fair play" from level 0 to 1
+        Until(() => Object.FindObjectOfType<AchievementPopupUI>() != null); // a clean win: "Fair play" from level 1 to 2
 
         string message = Object.FindObjectOfType<AchievementPopupUI>().GetComponentInChildren<TMPro.TMP_Text>().text;
         Assert.Contains(Localized("achievement-cleanMatchWin-name") + "</color>", message);
-        Assert.Contains(">1</color>", message);
+        Assert.Contains(">2</color>", message);
     }
 
     [Fact]

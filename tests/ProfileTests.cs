@@ -293,7 +293,8 @@ public class ProfileTests
         Harness.Until(() => (manager = Object.FindObjectOfType<AchievementsManager>()) != null && Content().childCount > 0);
 
         Assert.Equal(new[] { "matchesPlayed", "matchesWon", "cryptoMatchesWon" }.Select(c => L("achievement-" + c + "-name")), Texts(Content(), "Name"));
-        Assert.Equal(new[] { "1/3", "1/3", "1/3" }, Texts(Content(), "Level"));
+        Assert.Equal(new[] { "2/3", "2/3", "2/3" }, Texts(Content(), "Level")); // a win and a draw: each past its first threshold
+        Assert.Equal(("2/10", "4%"), (Texts(Content(), "Progress")[0], Texts(Content(), "AllTime")[0]));
         Assert.Equal("standardButtonColored", Get<Image>(manager, "standardButtonImage").sprite.name);
 
         manager.OnExtraButtonClicked();
@@ -301,7 +302,7 @@ public class ProfileTests
         Harness.Frames(1.2f);
 
         var rows = Content().Cast<Transform>().Select(r => r.GetComponent<AchievementRow>()).ToArray();
-        Assert.Equal(new[] { "1/3", "0/3", "0/3" }, Texts(Content(), "Level")); // one draw; no win of 100 Amber yet; no match metrics
+        Assert.Equal(new[] { "2/3", "1/3", "1/3" }, Texts(Content(), "Level")); // one draw; no win of 100 Amber yet; no match metrics
         Assert.Equal(("40/100", "0.4%"), (Texts(Content(), "Progress")[1], Texts(Content(), "AllTime")[1]));
         Assert.Equal(0.4f, Get<Image>(rows[1], "progressCurrentLevelBar").fillAmount, 3);
         Assert.All(rows, r => Assert.Equal(new Color32(255, 91, 91, 255), (Color32)Get<Image>(r, "panelBackground").color));

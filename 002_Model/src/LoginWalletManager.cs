@@ -675,6 +675,9 @@ public class LoginWalletManager : MonoBehaviour
                     }
                 };
 
+                await AmberManager.Instance.FetchAmberAsync(_address);
+                CreateMatchLogic.Instance?.SetupEnable();
+
                 await Player.LocalPlayer.WaitForCastleSyncAndReconnect(_address);            
             }
             else

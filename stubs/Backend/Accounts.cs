@@ -448,17 +448,19 @@ namespace StandIn.Backend
             });
         }
 
-        // The achievements of a wallet with their level and progress; the game server reads them too (Operator.cs).
+        // The achievements of a wallet with their level and progress; the game server reads them too (Operator.cs). The level is
+        // the threshold being worked on, from 1 (the game's AchievementRow and StatTracker read it so); completed past the last.
         public static IResult Achievements(Store store, string wallet, string type) => Results.Json(new
         {
             achievements = Catalog.Where(c => type == null || c.Type == type).Select(c =>
             {
                 long progress = Progress(store, wallet, c.Code);
-                int level = c.Thresholds.Count(t => progress >= t);
+                int passed = c.Thresholds.Count(t => progress >= t);
                 return new
                 {
                     id = c.Id, code = c.Code, metricCode = c.Code, name = "achievement-" + c.Code + "-name", description = "achievement-" + c.Code + "-description",
-                    type = c.Type, thresholds = c.Thresholds, current = progress, progress, level, completed = level == c.Thresholds.Length
+                    type = c.Type, thresholds = c.Thresholds, current = progress, progress,
+                    level = Math.Min(passed + 1, c.Thresholds.Length), completed = passed == c.Thresholds.Length
                 };
             }).ToList()
         });

@@ -1,7 +1,10 @@
 // The typed commands of the host, the way a person acts on the screen:
 //   show                                 the active scene, its active objects with their texts, the last log lines
-//   type <Component>[#n].<field> <text>  types text into that input field (or text field) of the n-th such component
+//   type <Component>[#n].<field> <text>  types text into that input field (or text field) of the n-th such component;
+//                                        into a dropdown: picks the option with that text; into a slider: sets its value
 //   press <Component>[#n].<method> [args] what a button wired to that method does (or <button field>: what its listeners do)
+//   press <object>                       clicks the Button on the active object of that name; a hidden button is refused
+//   key <control path>                   presses that key, e.g. key <Keyboard>/escape
 //   drag <Component>[#n] <object>|<x> <y>  drags that object onto the named one (or by x, y) and lets go
 //   connect                              one more client (another player): its Player is Player#2, #3, ...
 //   disconnect [n]                       this client's link to the server drops (as a lost connection does); with n, Player#n's
@@ -53,11 +56,12 @@ namespace Host
                     case "type": Type(rest); break;
                     case "press": Press(rest); break;
                     case "drag": Drag(rest); break;
+                    case "key": Console.WriteLine(UnityEngine.InputSystem.InputAction.Press(rest) > 0 ? $"> pressed {rest}" : $"> nothing listens to {rest}"); break;
                     case "connect": Connect(); break;
                     case "disconnect": (rest == "" ? Mirror.NetworkClient.connection : ((Mirror.NetworkBehaviour)Find("Player#" + rest)).connectionToClient)?.Disconnect(); break;
                     case "wait": waitUntil = Time.time + float.Parse(rest, CultureInfo.InvariantCulture); break;
                     case "quit": Quit = true; break;
-                    default: Console.WriteLine($"> unknown command '{verb}' (show, type, press, connect, disconnect, wait, quit)"); break;
+                    default: Console.WriteLine($"> unknown command '{verb}' (show, type, press, drag, key, connect, disconnect, wait, quit)"); break;
                 }
             }
             catch (Exception e) { Console.WriteLine($"> {verb} failed: {(e is TargetInvocationException t ? t.InnerException : e).Message}"); }
@@ -112,6 +116,22 @@ namespace Host
             var field = target.GetType().GetField(member, all);
             object value = field != null ? field.GetValue(target) : target.GetType().GetProperty(member, all)?.GetValue(target);
             if (value == null && field?.FieldType != typeof(string)) throw new ArgumentException($"{target.GetType().Name} has no {member}");
+            if (value is TMPro.TMP_Dropdown dropdown)
+            {
+                if (!dropdown.gameObject.activeInHierarchy) throw new ArgumentException($"{member} is hidden");
+                int pick = dropdown.options.FindIndex(o => o.text == text);
+                if (pick < 0) throw new ArgumentException($"{member} has no option '{text}' ({string.Join(", ", dropdown.options.Select(o => o.text))})");
+                dropdown.value = pick; // as a user's pick: onValueChanged runs on a change
+                Console.WriteLine($"> picked {text} in {target.GetType().Name}.{member}");
+                return;
+            }
+            if (value is UnityEngine.UI.Slider slider)
+            {
+                if (!slider.gameObject.activeInHierarchy) throw new ArgumentException($"{member} is hidden");
+                slider.value = float.Parse(text, CultureInfo.InvariantCulture); // as a user's drag: onValueChanged runs on a change
+                Console.WriteLine($"> set {target.GetType().Name}.{member} to {slider.value.ToString(CultureInfo.InvariantCulture)}");
+                return;
+            }
             var textProperty = value?.GetType().GetProperty("text", typeof(string));
             if (textProperty != null) textProperty.SetValue(value, text);
             else field.SetValue(target, text);
@@ -121,12 +141,17 @@ namespace Host
         void Press(string rest)
         {
             var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 1 && !words[0].Contains('.'))
+            {
+                Click(GameObject.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.gameObject.name == words[0])
+                    ?? throw new ArgumentException($"no active button {words[0]}"), words[0]);
+                return;
+            }
             var (target, member) = Target(words[0]);
             var args = words.Skip(1).ToArray();
             if (args.Length == 0 && target.GetType().GetField(member, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(target) is UnityEngine.UI.Button button)
             {
-                button.onClick.Invoke(); // a button field: what its listeners do
-                Console.WriteLine($"> pressed {target.GetType().Name}.{member}");
+                Click(button, $"{target.GetType().Name}.{member}"); // a button field: what its listeners do
                 return;
             }
             var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
@@ -135,6 +160,13 @@ namespace Host
             var values = method.GetParameters().Select((p, i) => Convert(args[i], p.ParameterType)).ToArray();
             method.Invoke(target, values);
             Console.WriteLine($"> pressed {target.GetType().Name}.{member}");
+        }
+
+        static void Click(UnityEngine.UI.Button button, string name)
+        {
+            if (!button.gameObject.activeInHierarchy) throw new ArgumentException($"{name} is hidden");
+            button.onClick.Invoke();
+            Console.WriteLine($"> pressed {name}");
         }
 
         /// <summary>drag <Component>[#n] <object> | <x> <y>: the pointer drags that component's object onto the named object

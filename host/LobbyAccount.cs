@@ -1,6 +1,7 @@
-// The Lobby's account part: the login window (LoginWalletManager with its tabs, forms, PIN and reset panels, the wallet's
-// balance and address texts), the NotificationManager with its "MenuManager" parent and notification prefab, and the
-// AmberManager whose balance a login fetches. The scene's onStart event starts the auto-connect, as the scene wires it.
+// The Lobby's account part: the login window (LoginWalletManager with its tabs, forms, PIN and reset panels, the buttons
+// that open and leave the reset panel, the wallet's balance and address texts, shown while connected), the
+// NotificationManager with its "MenuManager" parent and notification prefab, and the AmberManager whose balance a login
+// fetches. The scene's onStart event starts the auto-connect, as the scene wires it.
 using System.Collections.Generic;
 using Thirdweb.Examples;
 using TMPro;
@@ -31,20 +32,21 @@ namespace Host
             manager.onStart.AddListener(manager.AutoConnectWallet);
 
             var wallet = Bootstrap.Child(login, "Wallet");
-            manager.balanceTexts = new List<TMP_Text> { Prefabs.Text(wallet.transform, "Balance", "") };
+            wallet.SetActive(false);
+            manager.balanceTexts = new List<TMP_Text> { Prefabs.Text(wallet.transform, "Balance", "") }; // MaticManager's too
             manager.addressTexts = new List<TMP_Text> { Prefabs.Text(wallet.transform, "Address", "") };
 
             var connect = Panel(login, manager, "connectPanel", "ConnectPanel", true);
-            manager.onConnected.AddListener(_ => connect.SetActive(false));
-            manager.onDisconnected.AddListener(() => connect.SetActive(true));
+            manager.onConnected.AddListener(_ => { connect.SetActive(false); wallet.SetActive(true); });
+            manager.onDisconnected.AddListener(() => { connect.SetActive(true); wallet.SetActive(false); });
             var loginTab = Panel(connect, manager, "loginTab", "LoginTab", true);
             loginTab.AddComponent<Image>();
             Prefabs.Wire(manager, "loginLabel", Prefabs.Text(loginTab.transform, "Label", "Login"));
             var registerTab = Panel(connect, manager, "registerTab", "RegisterTab", true);
             registerTab.AddComponent<Image>();
             Prefabs.Wire(manager, "registerLabel", Prefabs.Text(registerTab.transform, "Label", "Register"));
-            Panel(connect, manager, "authTitleForm", "AuthTitle", true);
-            Panel(connect, manager, "resetTitleForm", "ResetTitle", false);
+            var authTitle = Panel(connect, manager, "authTitleForm", "AuthTitle", true);
+            var resetTitle = Panel(connect, manager, "resetTitleForm", "ResetTitle", false);
 
             var loginForm = Panel(connect, manager, "loginForm", "LoginForm", true);
             Input(loginForm, manager, "loginEmailInput", "Email");
@@ -67,6 +69,10 @@ namespace Host
             Input(resetCode, manager, "newPasswordInputField", "NewPassword");
             Input(resetCode, manager, "confirmNewPasswordInputField", "ConfirmNewPassword");
 
+            // "Forgot password" swaps the login form and title for the reset e-mail panel and title; "Back" swaps them back
+            Switch(loginForm, "ForgotPasswordButton", "Forgot password", new[] { resetEmail, resetTitle }, new[] { loginForm, authTitle });
+            Switch(resetEmail, "BackToLoginButton", "Back", new[] { loginForm, authTitle }, new[] { resetEmail, resetTitle });
+
             Panel(login, manager, "privacyPanel", "PrivacyPanel", false);
             Panel(login, manager, "loadingIndicator", "LoadingIndicator", false);
         }
@@ -77,6 +83,17 @@ namespace Host
             go.SetActive(active);
             Prefabs.Wire(manager, field, go);
             return go;
+        }
+
+        static void Switch(GameObject parent, string name, string label, GameObject[] show, GameObject[] hide)
+        {
+            var go = Bootstrap.Child(parent, name);
+            Prefabs.Text(go.transform, "Label", label);
+            go.AddComponent<Button>().onClick.AddListener(() =>
+            {
+                foreach (var o in show) o.SetActive(true);
+                foreach (var o in hide) o.SetActive(false);
+            });
         }
 
         static void Input(GameObject parent, LoginWalletManager manager, string field, string name)

@@ -1,7 +1,8 @@
 // The castle skins: the CastleSkinDatabase (Assets/Addressables/CastleSkinDatabase.json, a blank object per castle prefab
 // "Castles/<name>") and DialogManager's "ChangeCastle" panel where the player picks a skin (CastleSelectionController: a
-// button per skin, the NFT castle's button shown only to its holder, and close). The choice shows in the profile's castle
-// preview (CastleDisplayManager) and, through the player's castle, in a match.
+// button per skin, the NFT castle's button shown only to its holder, and close), and the scene's CastleNftManager that holds
+// whether the wallet has the castle NFT. The choice shows in the profile's castle preview (CastleDisplayManager) and, through
+// the player's castle, in a match.
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
@@ -16,6 +17,7 @@ namespace Host
 
         public static void Make(GameObject canvas, List<GameObject> roots)
         {
+            Bootstrap.Root("CastleNftManager", roots).AddComponent<CastleNftManager>(); // the profile checks, the selection reads
             Addressables.RegisterFactory("ChangeCastle", ChangeCastlePanel);
         }
 

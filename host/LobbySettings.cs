@@ -42,8 +42,9 @@ namespace Host
             Prefabs.Wire(Bootstrap.Root("MusicSceneManager", roots).AddComponent<MusicSceneManager>(), "sceneMusicSet", music);
         }
 
-        /// <summary>The settings panel prefab: a button per tab, SAVE and Cancel, the account and match buttons; the tab
-        /// scripts sit on the panel itself (awake with it, so SAVE writes every tab's values), their controls on the tabs.</summary>
+        /// <summary>The settings panel prefab: a button per tab, SAVE, Cancel and X (a close without saving: Cancel's), the
+        /// account and match buttons, each wired to its SettingsManager method; the tab scripts sit on the panel itself
+        /// (awake with it, so SAVE writes every tab's values), their controls on the tabs.</summary>
         public static GameObject Panel()
         {
             if (panel != null) return panel;
@@ -75,19 +76,20 @@ namespace Host
             Prefabs.Wire(manager, "videoSettings", video);
 
             var additional = Tab(manager, "Additional", "additionalPanel");
-            Prefabs.Wire(manager, "additionalButtonObject", Button(panel, "AdditionalButton", "Additional").gameObject);
+            Prefabs.Wire(manager, "additionalButtonObject", Button(panel, "AdditionalButton", "Additional", m => m.ShowPanel("Additional")).gameObject);
             Prefabs.Text(additional.transform, "Title", "Additional");
 
             manager.tabButtons = new List<Button>();
-            foreach (var name in new[] { "General", "Audio", "Video" }) manager.tabButtons.Add(Button(panel, name + "Button", name));
+            foreach (var name in new[] { "General", "Audio", "Video" }) manager.tabButtons.Add(Button(panel, name + "Button", name, m => m.ShowPanel(name)));
             manager.tabButtons.Add(manager.additionalButtonObject.GetComponent<Button>());
-            manager.actionButtons = new List<Button> { Button(panel, "SaveButton", "SAVE"), Button(panel, "CancelButton", "Cancel"), Button(panel, "CloseButton", "X") };
-            Prefabs.Wire(manager, "exitWalletButtonObject", Hidden(Button(panel, "ExitWalletButton", "Log out")));
-            Prefabs.Wire(manager, "deleteAccountButtonObject", Hidden(Button(panel, "DeleteAccountButton", "Delete account")));
-            Prefabs.Wire(manager, "exitGameButtonObject", Button(panel, "ExitGameButton", "Exit game").gameObject);
-            Prefabs.Wire(manager, "surrenderButtonObject", Hidden(Button(panel, "SurrenderButton", "Surrender")));
+            manager.actionButtons = new List<Button> { Button(panel, "SaveButton", "SAVE", m => m.SaveSettings()),
+                Button(panel, "CancelButton", "Cancel", m => m.CancelSettings()), Button(panel, "CloseButton", "X", m => m.CancelSettings()) };
+            Prefabs.Wire(manager, "exitWalletButtonObject", Hidden(Button(panel, "ExitWalletButton", "Log out", m => m.OnExitFromAccountClick())));
+            Prefabs.Wire(manager, "deleteAccountButtonObject", Hidden(Button(panel, "DeleteAccountButton", "Delete account", m => m.OnDeleteAccountClick())));
+            Prefabs.Wire(manager, "exitGameButtonObject", Button(panel, "ExitGameButton", "Exit game", m => m.OnExitFromGameClick()).gameObject);
+            Prefabs.Wire(manager, "surrenderButtonObject", Hidden(Button(panel, "SurrenderButton", "Surrender", m => m.Surrender())));
             Prefabs.Wire(manager, "version", Prefabs.Text(panel.transform, "Version", ""));
-            Button(panel, "PrivacyButton", "Privacy policy"); // SettingsManager.OpenPrivacyPolicy
+            Button(panel, "PrivacyButton", "Privacy policy", m => m.OpenPrivacyPolicy());
             return panel;
         }
 
@@ -107,13 +109,15 @@ namespace Host
             Prefabs.Wire(script, field, go.AddComponent<T>());
         }
 
-        static Button Button(GameObject parent, string name, string label)
+        static Button Button(GameObject panel, string name, string label, System.Action<SettingsManager> onClick)
         {
             var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
+            go.transform.SetParent(panel.transform, false);
             go.AddComponent<Image>();
             LobbyMenus.SettingsLabel(go.transform, label);
-            return go.AddComponent<Button>();
+            var button = go.AddComponent<Button>();
+            Prefabs.Click(panel, name, onClick);
+            return button;
         }
 
         static GameObject Hidden(Component button)

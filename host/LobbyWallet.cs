@@ -27,7 +27,8 @@ namespace Host
 
             var wallet = Bootstrap.Root("MaticManager", roots);
             var matic = wallet.AddComponent<MaticManager>();
-            Prefabs.Wire(matic, "balanceTexts", new List<TMP_Text> { Prefabs.Text(wallet.transform, "POL", "") });
+            var login = canvas.transform.Find("LoginWallet").GetComponent<LoginWalletManager>(); // LobbyAccount's
+            Prefabs.Wire(matic, "balanceTexts", new List<TMP_Text>(login.balanceTexts)); // the wallet's one balance label
             Bootstrap.Root("CancelGame", roots).AddComponent<CancelGame>();
 
             var gas = Bootstrap.Child(canvas, "GasPrice").AddComponent<GasPriceUpdater>();

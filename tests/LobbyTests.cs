@@ -288,6 +288,35 @@ public class LobbyTests
         Until(() => CastleAt(castles.Find("PlayerCastle")) == "Castle Forest" && CastleAt(castles.Find("OpponentCastle")) == "Castle Royal");
     }
 
+    [Fact]
+    public void TheCastleNftsHolderIsOfferedTheNftCastleAndCanPickIt()
+    {
+        // a back end of its own, whose chain file gives castle NFT 0 to its first account's wallet (user 1's)
+        var chain = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "chain.json")));
+        chain["accounts"]["0xabc3a47b8ad18b855c687d9ca2c6091ee7312db5"] = JObject.Parse("{'native':'10','amber':'1000','nft':{'0':'1'}}");
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, chain.ToString());
+        var backend = StandIn.Backend.BackendHost.Build(new[] { "--urls", "http://127.0.0.1:0", "--CHAIN_FILE=" + file });
+        backend.StartAsync().Wait();
+        AccountTests.Lobby();
+        EnvironmentManager.Current.apiUrl = backend.Urls.Single();
+        Environment.SetEnvironmentVariable("CHAIN_URL", backend.Urls.Single());
+        try
+        {
+            var wallet = AccountTests.LogIn();
+            Menu.OpenProfilePrefab();
+            Until(() => CastleNftManager.Instance.HasNftCastle);
+            UnityEngine.Object.FindObjectOfType<ProfileTable>().SpawnPrefabCastle();
+            Until(() => GameObject.Find("CastleRoyal") != null);
+            GameObject.Find("CastleRoyal").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Until(() => UnityEngine.Object.FindObjectOfType<CastleSelectionController>() == null);
+
+            Assert.Equal(2, (int)Player.LocalPlayer.myCastle);
+            Assert.Equal(2, Harness.Run(ProfileService.GetSelectedCastlesAsync(wallet, Zero)).playerCastle);
+        }
+        finally { Environment.SetEnvironmentVariable("CHAIN_URL", Harness.Backend()); }
+    }
+
     // J19
 
     static Transform Rows => ((Transform)typeof(MatchTableManager).GetField("matchesContainer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(MatchTableManager.Instance));

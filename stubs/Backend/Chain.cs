@@ -1,14 +1,16 @@
 // Stand-in for the chain the game reaches through the Thirdweb SDK (chain id 137 in the code; one chain here):
-// native POL balances, the Amber ERC-20 and the battle contract, state in memory, plus the gas station that
-// PolygonGasStationService reads. The Thirdweb stand-in is its client.
+// native POL balances, the Amber ERC-20, the battle contract and the castle NFT (ERC-1155), state in memory, plus
+// the gas station that PolygonGasStationService reads. The Thirdweb stand-in is its client.
 //
 // Settings: AMBER_CONTRACT (default 0x00000000000000000000000000000000000a4be7) and BATTLE_CONTRACT (default
 // 0x0000000000000000000000000000000000ba771e) are the addresses the game's profile (ActiveEnvironment.json) names;
 // CHAIN_FILE (default chain.json beside the program, copied from stubs/Backend/chain.json) holds the opening
 // balances: "default" {native, amber} in whole tokens for any address first seen, "accounts" {address: {native,
-// amber}} for given ones (the contracts and the zero address open empty), "refundAddress" (the winner a draw is
-// recorded with; ProfileTable reads that winner as a refund), "feePercent" (the battle contract keeps it from a
-// win: ProfileTable shows a win as 2 x stakes x 0.9) and "gas" (the gas station's numbers in gwei).
+// amber, nft}} for given ones (lowercase addresses; the contracts and the zero address open empty; nft {"token id":
+// "count"}: the castle NFTs it holds, fixed), "nftContract" (the castle NFT's address, the profile's
+// nftCastleContract), "refundAddress" (the winner a draw is recorded with; ProfileTable reads that winner as a
+// refund), "feePercent" (the battle contract keeps it from a win: ProfileTable shows a win as 2 x stakes x 0.9) and
+// "gas" (the gas station's numbers in gwei).
 //
 // HTTP API (JSON). Addresses are "0x" + 40 hex, taken in any case, answered in lowercase. Every integer (wei
 // amounts, game ids, counts) is a JSON string of decimal digits, "-" first only in getPnL; requests may also send
@@ -21,6 +23,7 @@
 //            unit = creation time, unix seconds. Cancelled: player2 = winner = player1. Draw: winner = refundAddress.
 //          getTotalWonOf(a), getTotalLostOf(a), getTotalDrawnOf(a) -> "n"; getPnL(a) -> signed "wei" (winnings
 //            less stakes); getAllPlayedOf(a) -> ["id", ..] oldest first (created or joined)
+//   NFT    balanceOf(owner, tokenId) -> "n" (as the owner's nft opening gives it)
 // POST /chain/write {"from":"0x..","contract":"0x..","method":"..","value":"wei","args":[..]}
 //   -> 200 {"transactionHash":"0x<64 hex>"}. value (native wei, default "0") only on the payable createGame and
 //   joinGame; it goes to the battle contract.
@@ -73,7 +76,12 @@ namespace StandIn.Backend
         const string NativeToken = "0xeeeeeeeeeeeeeeeeeeeeeeeeeeeeeeeeeeeeeeee";
         static readonly BigInteger OneToken = BigInteger.Pow(10, 18);
 
-        public class Opening { public string Native { get; set; } public string Amber { get; set; } }
+        public class Opening
+        {
+            public string Native { get; set; }
+            public string Amber { get; set; }
+            public Dictionary<string, string> Nft { get; set; }
+        }
         public class GasSettings
         {
             public decimal BaseFeeGwei { get; set; }
@@ -86,13 +94,14 @@ namespace StandIn.Backend
         {
             public Opening Default { get; set; }
             public Dictionary<string, Opening> Accounts { get; set; }
+            public string NftContract { get; set; }
             public string RefundAddress { get; set; }
             public int FeePercent { get; set; }
             public GasSettings Gas { get; set; }
         }
         class Record { public BigInteger Won, Lost, Drawn, PnL; public List<int> Played = new List<int>(); }
 
-        public readonly string Amber, Battle;
+        public readonly string Amber, Battle, Nft;
         public readonly List<Game> Games = new List<Game>();
         public event Action<Game> GameFinished;
         readonly Settings settings;
@@ -110,6 +119,7 @@ namespace StandIn.Backend
             Amber = Addr(amberAddress);
             Battle = Addr(battleAddress);
             refund = Addr(settings.RefundAddress);
+            Nft = string.IsNullOrEmpty(settings.NftContract) ? null : Addr(settings.NftContract);
         }
 
         public static string Addr(string s)
@@ -141,18 +151,25 @@ namespace StandIn.Backend
             return whole + (frac.Length > 0 ? "." + frac : "");
         }
 
+        Opening OpeningOf(string a) => a == Amber || a == Battle || a == Nft || a == Zero ? null
+            : settings.Accounts != null && settings.Accounts.TryGetValue(a, out Opening given) ? given : settings.Default;
+
         void Open(string a)
         {
             if (native.ContainsKey(a))
                 return;
-            Opening o = a == Amber || a == Battle || a == Zero ? null
-                : settings.Accounts != null && settings.Accounts.TryGetValue(a, out Opening given) ? given : settings.Default;
+            Opening o = OpeningOf(a);
             native[a] = Wei(o?.Native);
             amber[a] = Wei(o?.Amber);
         }
 
         BigInteger Native(string a) { Open(a); return native[a]; }
         BigInteger AmberOf(string a) { Open(a); return amber[a]; }
+        BigInteger NftOf(string a, BigInteger id)
+        {
+            Dictionary<string, string> held = OpeningOf(a)?.Nft;
+            return held != null && held.TryGetValue(id.ToString(), out string n) ? Uint(n) : 0;
+        }
         Record RecordOf(string a) { return records.TryGetValue(a, out Record r) ? r : records[a] = new Record(); }
         static string Key(string owner, string spender) => owner + "|" + spender;
         BigInteger Allowance(string owner, string spender) => allowance.TryGetValue(Key(owner, spender), out BigInteger v) ? v : 0;
@@ -215,6 +232,8 @@ namespace StandIn.Backend
                 return AmberOf(Addr(Arg(args, 0))).ToString();
             if (contract == Amber && method == "allowance")
                 return Allowance(Addr(Arg(args, 0)), Addr(Arg(args, 1))).ToString();
+            if (contract == Nft && method == "balanceOf")
+                return NftOf(Addr(Arg(args, 0)), Uint(Arg(args, 1))).ToString();
             if (contract == Battle)
             {
                 switch (method)

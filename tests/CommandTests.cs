@@ -6,15 +6,10 @@ using Xunit;
 
 public class CommandTests
 {
-    const float Long = 600f; // game seconds: the version check, the probe and the intro wait in real time
-
-    static bool InLobby() => SceneManager.GetActiveScene().name == "Lobby" && Player.LocalPlayer != null;
-
     static Host.Commands Lobby()
     {
-        Harness.Start();
-        Harness.Until(InLobby, Long);
-        Harness.Frames(2f); // the Lobby fades in
+        AccountTests.Lobby();
+        Harness.Frames(1.5f); // the Lobby fades in
         return new Host.Commands();
     }
 

@@ -3,8 +3,10 @@
 // own Heuristic and action handling; and the bot's rules, through MatchMaker, MatchManager and PlayerData as the
 // server drives them (the server of the start in batch mode, one player connected).
 using System.Linq;
+using System.Reflection;
 using Mirror;
 using Model;
+using Unity.MLAgents.Actuators;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -76,11 +78,7 @@ public class AgentTests
     /// scissors lose to the bot's rock and the bot starts; its hand and mana are set before its first decision.</summary>
     void TheBotStartsWith(int red, int green, int blue, params string[] hand)
     {
-        Harness.Start(batchMode: true);
-        Harness.Until(() => MatchMaker.Instance != null);
-        if (LocalizationManager.Instance == null) new GameObject("LocalizationManager").AddComponent<LocalizationManager>();
-        me = NetworkClient.ConnectAnother().identity.GetComponent<Player>();
-        me.NetworkwalletName = Wallet;
+        OnTheServer();
         me.CmdCreateAgentMatch();
         Assert.True(MatchMaker.Instance.TryGetMatchManager(me.currentMatch.matchID, out manager));
         mine = manager.GetPlayers()[Wallet];
@@ -90,6 +88,21 @@ public class AgentTests
         Assert.True(bot.Turn);
         BotHas(red, green, blue, hand);
     }
+
+    /// <summary>The server of the start (batch mode), one player connected.</summary>
+    void OnTheServer()
+    {
+        Harness.Start(batchMode: true);
+        Harness.Until(() => MatchMaker.Instance != null);
+        if (LocalizationManager.Instance == null) new GameObject("LocalizationManager").AddComponent<LocalizationManager>();
+        me = NetworkClient.ConnectAnother().identity.GetComponent<Player>();
+        me.NetworkwalletName = Wallet;
+    }
+
+    /// <summary>A decision of the bot's policy: the action and the hand index it picks.</summary>
+    static ActionBuffers Decision(int action, int handIndex) =>
+        (ActionBuffers)typeof(ActionBuffers).GetConstructors(BindingFlags.Instance | BindingFlags.NonPublic)[0]
+            .Invoke(new object[] { new[] { action, handIndex, 0, 0 } });
 
     void BotHas(int red, int green, int blue, params string[] hand)
     {
@@ -115,6 +128,33 @@ public class AgentTests
         Harness.Until(() => mine.Turn);
         Assert.Equal(4, mine.Shield);
         Assert.Equal(5, bot.HandCard.Count); // dealt again as its turn ends
+    }
+
+    [Fact]
+    public void TheBotPlaysAndDiscardsTheCardAtTheHandIndexItsPolicyPicks()
+    {
+        TheBotStartsWith(0, 5, 0, "forest_arrow", "bison", "spell_book"); // green 2, green 3, red 5
+        var agent = Object.FindObjectOfType<CardGameAgent>();
+
+        agent.OnActionReceived(Decision(0, 1));
+        Assert.Equal(new[] { "forest_arrow", "spell_book" }, bot.HandCard);
+
+        agent.OnActionReceived(Decision(1, 1));
+        Assert.Equal(new[] { "forest_arrow" }, bot.HandCard);
+    }
+
+    [Fact]
+    public void ABotMatchAskedForWhileInAFreeMatchStartsOnceThatMatchIsLeft()
+    {
+        OnTheServer();
+        me.CmdFindOrCreateFreeMatch();
+        me.CmdCreateAgentMatch();
+        Assert.Equal(MatchType.Free, me.currentMatch.matchType);
+
+        me.CmdCancelFreeMatch();
+        me.CmdCreateAgentMatch();
+
+        Assert.Equal(MatchType.Agent, me.currentMatch.matchType);
     }
 
     [Fact]

@@ -331,6 +331,33 @@ public class MatchTests
     }
 
     [Fact]
+    public void AStonePickMadeAfterTheClockStartedTheMatchChangesNoTurn()
+    {
+        TwoPlayersInAFreeMatch();
+        b.CmdSendPlayerChoice(1);
+        Pass(61);
+
+        a.CmdSendPlayerChoice(0); // rock would have beaten b's scissors
+
+        Assert.True(pb.Turn);
+        Assert.False(pa.Turn);
+    }
+
+    [Fact]
+    public void WhenNobodyPicksAStoneAfterATieTheMatchEndsInADraw()
+    {
+        TwoPlayersInAFreeMatch();
+        var match = TheMatch;
+        a.CmdSendPlayerChoice(0);
+        b.CmdSendPlayerChoice(0);
+
+        Pass(181);
+
+        Assert.True(match.matchFinished);
+        Assert.Equal("0x0000000000000000000000000000000000000000", match.winnerWallet);
+    }
+
+    [Fact]
     public void WhenNobodyPicksAStoneTheMatchEndsInADraw()
     {
         TwoPlayersInAFreeMatch();

@@ -419,7 +419,7 @@ public class CardGameAgent : Agent
 
                 if (validCards.Any())
                 {
-                    var card = validCards.First();
+                    var card = validCards.FirstOrDefault(c => c.id == _agentPlayerData.HandCard[cardIndex]) ?? validCards.First();
 
                     int prevIncome = _agentPlayerData.RedIncome + _agentPlayerData.GreenIncome + _agentPlayerData.BlueIncome;
                     int prevHp = _agentPlayerData.Health;
@@ -529,7 +529,7 @@ public class CardGameAgent : Agent
 
             if (discardableCards.Any())
             {
-                var card = ChooseCardToDiscard(discardableCards);
+                var card = discardableCards.FirstOrDefault(c => c.id == _agentPlayerData.HandCard.ElementAtOrDefault(cardIndex)) ?? ChooseCardToDiscard(discardableCards);
 
                 if (card != null)
                 {

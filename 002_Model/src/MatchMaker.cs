@@ -156,6 +156,8 @@ public class MatchMaker : NetworkBehaviour
 
         if (!int.TryParse(betStr, out int betInt))
         {
+            matches.Remove(newMatch);
+            NetworkServer.Destroy(matchManagerGo);
             return;
         }
 
@@ -491,11 +493,16 @@ public class MatchMaker : NetworkBehaviour
         {
             if (IsPlayerInMatch(playerWallet))
             {
+                creatingMatchForPlayer.TryRemove(playerWallet, out _);
                 return;
             }
 
 
-            if (!TryCreateAgentMatchAtomic(playerWallet, playerDomain, out var newMatch, out var matchManager)) return;
+            if (!TryCreateAgentMatchAtomic(playerWallet, playerDomain, out var newMatch, out var matchManager))
+            {
+                creatingMatchForPlayer.TryRemove(playerWallet, out _);
+                return;
+            }
 
             RegisterPlayerInMatch(matchManager, playerWallet, playerDomain, newMatch);
             RegisterAgentInMatch(matchManager, "Agent");

@@ -367,7 +367,7 @@ public class MatchManager : NetworkBehaviour
     {
         if (_players.TryGetValue(playerId, out var playerData))
         {
-            if (playerData.ChoiceState != -1) return;
+            if (!stoneInProgress || playerData.ChoiceState != -1) return;
             playerData.ChoiceState = choice;
             anyPlayerMadeChoice = true;
 
@@ -422,6 +422,7 @@ public class MatchManager : NetworkBehaviour
                     }
 
                     _trackStoneCoroutine = StartCoroutine(TrackStoneGame());
+                    anyPlayerMadeChoice = false;
                     
                     foreach (var pd in _players.Values)
                     {

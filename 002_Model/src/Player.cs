@@ -62,7 +62,6 @@ public partial class Player : NetworkBehaviour
     public string domainWallet;
     [SyncVar]
     public bool guestAccount;
-    [SyncVar]
     public string firebaseToken;
     [SyncVar]
     public Match currentMatch;
@@ -424,7 +423,7 @@ public partial class Player : NetworkBehaviour
     [Command]
     private void CmdSetToken(string token)
     {
-        NetworkfirebaseToken = token;
+        firebaseToken = token;
         RpcSetToken(token);
     }
 
@@ -932,12 +931,12 @@ public partial class Player : NetworkBehaviour
         }
     }
 
-    [ClientRpc]
+    [TargetRpc]
     void RpcSetToken(string token)
     {
         if (base.isLocalPlayer)
         {
-            NetworkfirebaseToken = token;
+            firebaseToken = token;
         }
     }
 
@@ -1645,7 +1644,6 @@ public partial class Player : NetworkBehaviour
     public string NetworkwalletName { get => walletName; set => SetSyncVar(ref walletName, value); }
     public string NetworkdomainWallet { get => domainWallet; set => SetSyncVar(ref domainWallet, value, OnDomainWalletSync); }
     public bool NetworkguestAccount { get => guestAccount; set => SetSyncVar(ref guestAccount, value); }
-    public string NetworkfirebaseToken { get => firebaseToken; set => SetSyncVar(ref firebaseToken, value); }
     public Match NetworkcurrentMatch { get => currentMatch; set => SetSyncVar(ref currentMatch, value); }
     public string NetworkspectatorMatchId { get => spectatorMatchId; set => SetSyncVar(ref spectatorMatchId, value, OnSpectatorMatchIdChanged); }
     public int NetworkplayerCount { get => playerCount; set => SetSyncVar(ref playerCount, value, OnPlayerCountChanged); }

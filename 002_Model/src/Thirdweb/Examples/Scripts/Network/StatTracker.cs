@@ -45,7 +45,7 @@ namespace Thirdweb.Examples.Scripts.Network
 
                 if (stars == null || stars.Length == 0) 
                 {
-                    return;
+                    continue;
                 }
 
                 int starLevel = 

@@ -1,10 +1,13 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Mirror;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.SceneManagement;
+using UnityEngine.Video;
 using Xunit;
 
 public class ConnectionTests
@@ -82,6 +85,40 @@ public class ConnectionTests
         Harness.Until(() => PanelsShown().Length > 0, Long);
 
         Assert.Equal(new[] { "MaintenanceWork(Clone)" }, PanelsShown());
+        Assert.False(NetworkClient.active);
+    }
+
+    /// <summary>Runs the job while the asset at the key fails to load, as a download that broke off; then serves it again.</summary>
+    static void Failing<T>(string key, Action job)
+    {
+        var asset = Harness.Run(Addressables.LoadAssetAsync<T>(key).Task);
+        Addressables.RegisterFactory(key, () => throw new KeyNotFoundException($"'{key}' could not be downloaded"));
+        try { job(); }
+        finally { Addressables.RegisterFactory(key, () => asset); }
+    }
+
+    [Fact]
+    public void WithoutItsVideosTheClientStillConnectsAndABotMatchStillStarts()
+    {
+        Harness.Start();
+        Failing<VideoClip>("Intro", () => Failing<VideoClip>("IntroLobby", () =>
+        {
+            Harness.Until(InLobby, Long);
+            new GameObject("VPMoving").AddComponent<VideoPlayer>();
+            Player.LocalPlayer.NetworkwalletName = "0xaaaa000000000000000000000000000000000001";
+            Player.LocalPlayer.CmdCreateAgentMatch();
+
+            Harness.Until(() => SceneManager.GetActiveScene().name == "Game", 60);
+        }));
+    }
+
+    [Fact]
+    public void AContentPreloadThatFailsShowsTheNoInternetPanel()
+    {
+        Harness.Start();
+        Failing<UnityEngine.U2D.SpriteAtlas>("Cards", () => Harness.Until(() => PanelsShown().Length > 0, Long));
+
+        Assert.Equal(new[] { "NoInternet(Clone)" }, PanelsShown());
         Assert.False(NetworkClient.active);
     }
 

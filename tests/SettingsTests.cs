@@ -2,6 +2,7 @@ using System.Linq;
 using Thirdweb.Examples.Scripts.UI.Menu.Settings;
 using Thirdweb.Unity;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -188,6 +189,41 @@ public class SettingsTests
 
         Assert.Null(Object.FindObjectOfType<SettingsManager>());
         Assert.False(Open().exitWalletButtonObject.activeSelf);
+    }
+
+    [Fact]
+    public void MutedMusicPlaysSilentAndStoppedMusicStaysStopped()
+    {
+        Harness.Start();
+        PlayerPrefs.SetInt("IsVolumeSoundMute", 1);
+        Harness.Until(InLobby, Long);
+        Harness.Frames(1.2f);
+
+        Assert.True(Music.isPlaying);
+        Assert.Equal(0f, Music.volume);
+        SoundManager.Instance.StopMusic();
+        Harness.Frames(0.5f);
+        Assert.False(Music.isPlaying);
+    }
+
+    [Fact]
+    public void ASoundManagerWhoseObjectHasItsAudioSourcePlaysEffects()
+    {
+        Harness.Start();
+        Harness.Frames(0.1f);
+        Object.Destroy(SoundManager.Instance.gameObject);
+        Harness.Frames(0.1f);
+        var go = new GameObject("SoundManager");
+        go.SetActive(false);
+        go.AddComponent<AudioSource>();
+        go.AddComponent<SoundManager>();
+        go.SetActive(true);
+        Harness.Frames(0.1f);
+        var click = Harness.Run(Addressables.LoadAssetAsync<AudioClip>("click").Task);
+
+        SoundManager.Instance.SetFXSound(click);
+
+        Assert.True(Played("click", 1f));
     }
 
     [Fact]

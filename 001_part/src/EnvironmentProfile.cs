@@ -14,6 +14,7 @@ public class EnvironmentProfile : ScriptableObject
 
     [Header("Thirdweb")]
     public string thirdwebClientId;
+    public string walletEncryptionKey;
 
     [Header("API Url")]
     public string apiUrl;

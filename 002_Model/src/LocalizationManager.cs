@@ -34,7 +34,7 @@ public class LocalizationManager : MonoBehaviour
 		string dataAsJson = "";
 
 		#if UNITY_2021_3_OR_NEWER
-		if (Application.platform == RuntimePlatform.WebGLPlayer)
+		if (Application.platform == RuntimePlatform.WebGLPlayer || Application.platform == RuntimePlatform.Android)
 		#else
 		if (Application.platform == RuntimePlatform.WebGLPlayer || Application.platform == RuntimePlatform.Android)
 		#endif

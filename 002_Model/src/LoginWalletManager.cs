@@ -281,7 +281,7 @@ public class LoginWalletManager : MonoBehaviour
 
     private void ConnectWithPayload(string payload)
     {
-        var inAppWalletOptions = new InAppWalletOptions(null, null, Thirdweb.AuthProvider.AuthEndpoint, payload, null, null, "YOUR_ENCRYPTION_KEY");
+        var inAppWalletOptions = new InAppWalletOptions(null, null, Thirdweb.AuthProvider.AuthEndpoint, payload, null, null, EnvironmentManager.Current.walletEncryptionKey);
         var walletOptions = new Thirdweb.Unity.WalletOptions(provider: Thirdweb.Unity.WalletProvider.InAppWallet, chainId: 137, inAppWalletOptions: inAppWalletOptions);
         ConnectWallet(walletOptions);
     }

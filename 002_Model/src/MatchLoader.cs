@@ -35,6 +35,7 @@ public class MatchLoader : MonoBehaviour
     [SerializeField] private bool hapticOnLoad = true;
 
     public static MatchLoader Instance { get; private set; }
+    private AsyncOperationHandle<VideoClip>? lobbyVideoHandle;
     private static bool HasGameSceneHandle => IsValid(GameSceneHandle);
     private static bool HasSpectatorSceneHandle => IsValid(SpectatorSceneHandle);
     private static bool HasTutorialSceneHandle => IsValid(TutorialSceneHandle);
@@ -64,6 +65,12 @@ public class MatchLoader : MonoBehaviour
         {
             SceneManager.UnloadSceneAsync(scene);
         }
+    }
+
+    void OnDestroy()
+    {
+        if (Instance == this)
+            ReleaseLobbyVideo();
     }
 
     public IEnumerator LoadViaLoadingThenGame()
@@ -333,6 +340,9 @@ public class MatchLoader : MonoBehaviour
                 vp.waitForFirstFrame = true;
 
                 var videoClip = Addressables.LoadAssetAsync<VideoClip>("IntroLobby");
+                // Held while it plays; an earlier transition's clip is let go now that this load holds it
+                ReleaseLobbyVideo();
+                lobbyVideoHandle = videoClip;
                 while (!videoClip.IsDone)
                     yield return null;
 
@@ -340,14 +350,13 @@ public class MatchLoader : MonoBehaviour
                     vp.clip = videoClip.Result;
 
                 vp.Prepare();
-                while (!vp.isPrepared)
+                while (vp.clip != null && !vp.isPrepared)
                     yield return null;
 
                 // Start exactly at frame 15
                 vp.frame = 15;
 
                 vp.Play();
-                Addressables.Release(videoClip);
             }
         }
 
@@ -510,6 +519,7 @@ public class MatchLoader : MonoBehaviour
         if (h.Status != AsyncOperationStatus.Succeeded)
         {
             LogInit.Error($"[MatchLoader] Failed to load addressable scene '{address}'");
+            Addressables.Release(h);
             setHandle(null);
             yield break;
         }
@@ -533,6 +543,13 @@ public class MatchLoader : MonoBehaviour
     private static bool IsValid(AsyncOperationHandle<SceneInstance>? handle)
     {
         return handle.HasValue && handle.Value.IsValid();
+    }
+
+    private void ReleaseLobbyVideo()
+    {
+        if (lobbyVideoHandle.HasValue && lobbyVideoHandle.Value.IsValid())
+            Addressables.Release(lobbyVideoHandle.Value);
+        lobbyVideoHandle = null;
     }
 
 }

@@ -139,6 +139,7 @@ public class MyNetworkManager : NetworkManager
         catch (Exception e)
         {
             LogInit.Error($"[NetworkManager] Addressables preload failed: {e}");
+            ShowNoInternetMessage();
         }
     }
 
@@ -353,16 +354,24 @@ public class MyNetworkManager : NetworkManager
         if (handle.Status != AsyncOperationStatus.Succeeded)
         {
             Addressables.Release(handle);
+            base.StartClient();
             return;
         }
 
+        currentVideoHandle = handle;
         introVideoPlayer.clip = handle.Result;
         introVideoPlayer.started += OnIntroVideoStarted;
         introVideoPlayer.Play();
 
         await Task.Delay(1000);
-        Addressables.Release(handle);
         base.StartClient();
+    }
+
+    public override void OnDestroy()
+    {
+        base.OnDestroy();
+        if (currentVideoHandle.HasValue && currentVideoHandle.Value.IsValid())
+            Addressables.Release(currentVideoHandle.Value);
     }
 
     private async void OnIntroVideoStarted(VideoPlayer source)

@@ -31,12 +31,11 @@ public class SoundManager : MonoBehaviour
 
         _musicSource = GetComponent<AudioSource>();
 
-        if (_musicSource != null)
+        if (_musicSource == null)
         {
-            return;
+            _musicSource = gameObject.AddComponent<AudioSource>();
+            _musicSource.volume = Mathf.Clamp01(GetCurrentVolumeSound());
         }
-        _musicSource = gameObject.AddComponent<AudioSource>();
-        _musicSource.volume = Mathf.Clamp01(GetCurrentVolumeSound());
         
         _fxSource = gameObject.AddComponent<AudioSource>();
         _fxSource.volume = Mathf.Clamp01(GetCurrentVolumeFX());
@@ -63,6 +62,7 @@ public class SoundManager : MonoBehaviour
         {
             _musicSource.Stop();
         }
+        _randomAudioList = null; // Update не запускает новый трек до SetAudioClips
     }
 
     public void SetAudioClips(List<AudioClip> clips)
@@ -102,11 +102,11 @@ public class SoundManager : MonoBehaviour
         while (currentTime < fadeInDuration)
         {
             currentTime += Time.deltaTime;
-            _musicSource.volume = Mathf.Lerp(0f, GetCurrentVolumeSound(), currentTime / fadeInDuration);
+            _musicSource.volume = IsSoundMuted() ? 0f : Mathf.Lerp(0f, GetCurrentVolumeSound(), currentTime / fadeInDuration);
             yield return null;
         }
 
-        _musicSource.volume = GetCurrentVolumeSound();
+        _musicSource.volume = IsSoundMuted() ? 0f : GetCurrentVolumeSound();
     }
 
     public void SetSliderVolumeSound(float volume)
@@ -129,6 +129,8 @@ public class SoundManager : MonoBehaviour
         return _currentVolumeSound;
     }
     
+    private bool IsSoundMuted() => PlayerPrefs.GetInt("IsVolumeSoundMute", 0) == 1;
+
     private bool GetCurrentSoundMuteState()
     {
         var isMute = PlayerPrefs.GetInt("IsVolumeSoundMute", 0);

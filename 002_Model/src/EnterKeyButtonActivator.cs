@@ -13,7 +13,8 @@ public class EnterKeyButtonActivator : MonoBehaviour
 
     private void OnEnable()
     {
-        // A new action is created on every enable, and it binds only the main Enter key.
+        // A new action is created on every enable (the last one disposed), and it binds only the main Enter key.
+        _enterKeyAction?.Dispose();
         _enterKeyAction = new InputAction("EnterKey", binding: "<Keyboard>/enter");
         _enterKeyAction.performed += OnEnterKey;
         _enterKeyAction.Enable();

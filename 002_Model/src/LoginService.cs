@@ -12,7 +12,7 @@ public static class LoginService
     {
         string url = $"{EnvironmentManager.Current.apiUrl}/register";
         string jsonData = JsonUtility.ToJson(new RegisterRequest { email = email, password = password, referrerId = referrerId });
-        UnityWebRequest request = CreatePostRequest(url, jsonData);
+        using UnityWebRequest request = CreatePostRequest(url, jsonData);
         await request.SendWebRequest();
 
         // Manually parse the response based on HTTP status code
@@ -44,7 +44,7 @@ public static class LoginService
     {
         string url = $"{EnvironmentManager.Current.apiUrl}/verify-code";
         string jsonData = JsonUtility.ToJson(new VerifyCodeRequest { email = email, password = password, code = code });
-        UnityWebRequest request = CreatePostRequest(url, jsonData);
+        using UnityWebRequest request = CreatePostRequest(url, jsonData);
         await request.SendWebRequest();
 
         // Manually parse the response based on HTTP status code
@@ -76,7 +76,7 @@ public static class LoginService
     {
         string url = $"{EnvironmentManager.Current.apiUrl}/request-password-reset";
         string jsonData = JsonUtility.ToJson(new EmailRequest { email = email });
-        UnityWebRequest request = CreatePostRequest(url, jsonData);
+        using UnityWebRequest request = CreatePostRequest(url, jsonData);
         await request.SendWebRequest();
 
         // Manually parse the response based on HTTP status code
@@ -108,7 +108,7 @@ public static class LoginService
     {
         string url = $"{EnvironmentManager.Current.apiUrl}/reset-password";
         string jsonData = JsonUtility.ToJson(new PasswordResetRequest { email = email, password = password, code = code });
-        UnityWebRequest request = CreatePostRequest(url, jsonData);
+        using UnityWebRequest request = CreatePostRequest(url, jsonData);
         await request.SendWebRequest();
 
         // Manually parse the response based on HTTP status code
@@ -139,7 +139,7 @@ public static class LoginService
     public static async Task<ApiResponse<StatusResponse>> DeleteAccountAsync(string accessToken)
     {
         string url = $"{EnvironmentManager.Current.apiUrl}/delete-account";
-        UnityWebRequest request = CreateDeleteRequest(url, accessToken);
+        using UnityWebRequest request = CreateDeleteRequest(url, accessToken);
         await request.SendWebRequest();
 
         // Manually parse the response based on HTTP status code
@@ -171,7 +171,7 @@ public static class LoginService
     {
         string url = $"{EnvironmentManager.Current.apiUrl}/logout";
         string jsonData = JsonUtility.ToJson(new RefreshTokenRequest { refreshToken = refreshToken });
-        UnityWebRequest request = CreatePostRequest(url, jsonData);
+        using UnityWebRequest request = CreatePostRequest(url, jsonData);
         await request.SendWebRequest();
 
         // Manually parse the response based on HTTP status code

@@ -80,6 +80,7 @@ public class LoginWalletManager : MonoBehaviour
 
     private string _address;
     private string _localKey;
+    private static Action<string> _onDomainWalletChanged;
 
     private AuthMode _currentMode;
 
@@ -665,7 +666,8 @@ public class LoginWalletManager : MonoBehaviour
 
                 addressTexts.ForEach(t => { t.text = !string.IsNullOrEmpty(Player.LocalPlayer.domainWallet) ? Player.LocalPlayer.domainWallet : ShortenAddress.Format(_address); });
 
-                Player.LocalPlayer.OnDomainWalletChanged += (domain) =>
+                Player.LocalPlayer.OnDomainWalletChanged -= _onDomainWalletChanged;
+                Player.LocalPlayer.OnDomainWalletChanged += _onDomainWalletChanged = (domain) =>
                 {
                     string value = !string.IsNullOrEmpty(domain) ? domain.Split('.')[0] : ShortenAddress.Format(_address);
 
@@ -733,7 +735,8 @@ public class LoginWalletManager : MonoBehaviour
 
         CreateMatchLogic.Instance?.SetupEnable();
 
-        Player.LocalPlayer.OnDomainWalletChanged += (domain) =>
+        Player.LocalPlayer.OnDomainWalletChanged -= _onDomainWalletChanged;
+        Player.LocalPlayer.OnDomainWalletChanged += _onDomainWalletChanged = (domain) =>
         {
             string value = !string.IsNullOrEmpty(domain) ? domain.Split('.')[0] : ShortenAddress.Format(_address);
 

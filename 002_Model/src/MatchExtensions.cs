@@ -7,7 +7,7 @@ public static class MatchExtensions
 {
     public static Guid ToGuid(this string id)
     {
-        var provider = new MD5CryptoServiceProvider();
+        using var provider = new MD5CryptoServiceProvider();
         var inputBytes = Encoding.Default.GetBytes(id);
         return new Guid(provider.ComputeHash(inputBytes));
     }

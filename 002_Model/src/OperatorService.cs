@@ -45,7 +45,7 @@ public static class OperatorService
             gameId = gameId,
             winner = winnerAddress,
         });
-        UnityWebRequest request = CreateProfileRequest(url, jsonData);
+        using UnityWebRequest request = CreateProfileRequest(url, jsonData);
         await request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)
@@ -68,7 +68,7 @@ public static class OperatorService
             token = token,
             message = message,
         });
-        UnityWebRequest request = CreateProfileRequest(url, json);
+        using UnityWebRequest request = CreateProfileRequest(url, json);
         await request.SendWebRequest();
 
         if (request.result == UnityWebRequest.Result.Success)

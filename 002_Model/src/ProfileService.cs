@@ -37,7 +37,7 @@ public static class ProfileService
         var requestData = new ProfileRequest { walletAddress = _address.ToLower() };
         string jsonData = JsonUtility.ToJson(requestData);
 
-        var request = CreateProfileRequest(url, jsonData, accessToken);
+        using var request = CreateProfileRequest(url, jsonData, accessToken);
         await request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)
@@ -58,7 +58,7 @@ public static class ProfileService
                     return null;
                 }
 
-                var retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
+                using var retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
                 await retryRequest.SendWebRequest();
 
                 if (retryRequest.result != UnityWebRequest.Result.Success)
@@ -103,7 +103,7 @@ public static class ProfileService
         var updateTokenRequest = new UpdateTokenRequest { step = step };
         string jsonData = JsonUtility.ToJson(updateTokenRequest);
 
-        UnityWebRequest request = CreateProfileRequest(url, jsonData, accessToken);
+        using UnityWebRequest request = CreateProfileRequest(url, jsonData, accessToken);
         await request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)
@@ -125,7 +125,7 @@ public static class ProfileService
                     return null;
                 }
 
-                UnityWebRequest retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
+                using UnityWebRequest retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
                 await retryRequest.SendWebRequest();
 
                 if (retryRequest.result != UnityWebRequest.Result.Success)
@@ -163,7 +163,7 @@ public static class ProfileService
         var castleSkinRequest = new CastleSkinRequest { selectedCastle = selectedCastle };
         string jsonData = JsonUtility.ToJson(castleSkinRequest);
 
-        UnityWebRequest request = CreateProfileRequest(url, jsonData, accessToken);
+        using UnityWebRequest request = CreateProfileRequest(url, jsonData, accessToken);
         await request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)
@@ -184,7 +184,7 @@ public static class ProfileService
                     return null;
                 }
 
-                UnityWebRequest retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
+                using UnityWebRequest retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
                 await retryRequest.SendWebRequest();
 
                 if (retryRequest.result != UnityWebRequest.Result.Success)
@@ -222,7 +222,7 @@ public static class ProfileService
         var requestData = new ReferralStatsRequest();
         string jsonData = JsonUtility.ToJson(requestData);
 
-        UnityWebRequest request = CreateProfileRequest(url, jsonData, accessToken);
+        using UnityWebRequest request = CreateProfileRequest(url, jsonData, accessToken);
         await request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)
@@ -245,7 +245,7 @@ public static class ProfileService
                 }
 
                 // Retry with new token
-                UnityWebRequest retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
+                using UnityWebRequest retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
                 await retryRequest.SendWebRequest();
 
                 if (retryRequest.result != UnityWebRequest.Result.Success)
@@ -278,7 +278,7 @@ public static class ProfileService
         var requestData = new ReferralStatsRequest();
         string jsonData = JsonUtility.ToJson(requestData);
 
-        UnityWebRequest request = CreateProfileRequest(url, jsonData, accessToken);
+        using UnityWebRequest request = CreateProfileRequest(url, jsonData, accessToken);
         await request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)
@@ -301,7 +301,7 @@ public static class ProfileService
                 }
 
                 // Retry with new token
-                UnityWebRequest retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
+                using UnityWebRequest retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
                 await retryRequest.SendWebRequest();
 
                 if (retryRequest.result != UnityWebRequest.Result.Success)
@@ -334,7 +334,7 @@ public static class ProfileService
         var requestData = new GamesHistoryRequest { walletName = walletName, pageSize = pageSize, matchType = matchType };
         string jsonData = JsonUtility.ToJson(requestData);
 
-        UnityWebRequest request = CreateProfileRequest(url, jsonData, accessToken);
+        using UnityWebRequest request = CreateProfileRequest(url, jsonData, accessToken);
         await request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)
@@ -357,7 +357,7 @@ public static class ProfileService
                 }
 
                 // Retry with new token
-                UnityWebRequest retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
+                using UnityWebRequest retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
                 await retryRequest.SendWebRequest();
 
                 if (retryRequest.result != UnityWebRequest.Result.Success)
@@ -390,7 +390,7 @@ public static class ProfileService
         var requestData = new SelectedCastlesRequest { playerWallet = playerWallet.ToLower(), opponentWallet = opponentWallet.ToLower() };
         string jsonData = JsonUtility.ToJson(requestData);
 
-        UnityWebRequest request = CreateProfileRequest(url, jsonData, accessToken);
+        using UnityWebRequest request = CreateProfileRequest(url, jsonData, accessToken);
         await request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)
@@ -413,7 +413,7 @@ public static class ProfileService
                 }
 
                 // Retry with new token
-                UnityWebRequest retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
+                using UnityWebRequest retryRequest = CreateProfileRequest(url, jsonData, refreshResponse.payload.accessToken);
                 await retryRequest.SendWebRequest();
 
                 if (retryRequest.result != UnityWebRequest.Result.Success)
@@ -444,7 +444,7 @@ public static class ProfileService
         string url = EnvironmentManager.Current.apiUrl + "/user/achievements?type=" + type;
 
         // Create GET request
-        UnityWebRequest request = CreateGetRequest(url, accessToken);
+        using UnityWebRequest request = CreateGetRequest(url, accessToken);
         await request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)
@@ -467,7 +467,7 @@ public static class ProfileService
                 }
 
                 // Retry with new token
-                UnityWebRequest retryRequest = CreateGetRequest(url, refreshResponse.payload.accessToken);
+                using UnityWebRequest retryRequest = CreateGetRequest(url, refreshResponse.payload.accessToken);
                 await retryRequest.SendWebRequest();
 
                 if (retryRequest.result != UnityWebRequest.Result.Success)
@@ -504,7 +504,9 @@ public static class ProfileService
         // Try to parse the error from the JSON body
         if (!string.IsNullOrEmpty(errorText))
         {
-            var errorResponse = JsonUtility.FromJson<ErrorResponse>(errorText);
+            ErrorResponse errorResponse = null;
+            try { errorResponse = JsonUtility.FromJson<ErrorResponse>(errorText); }
+            catch (ArgumentException) { } // not JSON, e.g. a gateway's HTML page
             if (errorResponse != null && !string.IsNullOrEmpty(errorResponse.error))
             {
                 NotificationManager.ShowNotification("Server error: " + errorResponse.error);

@@ -132,11 +132,11 @@ public class Settings : MonoBehaviour
         languageDropdown.ClearOptions();
         languageDropdown.AddOptions(languageOptions);
 
-        languageDropdown.onValueChanged.AddListener(OnLanguageChanged);
-
         string savedLanguage = LocalizationManager.Instance.GetLanguageKey();
         int savedIndex = languageOptions.IndexOf(GetLanguageName(savedLanguage));
         languageDropdown.value = savedIndex;
+
+        languageDropdown.onValueChanged.AddListener(OnLanguageChanged);
     }
 
     internal static string GetLanguageName(string languageKey)

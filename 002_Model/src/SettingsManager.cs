@@ -270,6 +270,7 @@ public class SettingsManager : MonoBehaviour
         
         var btnImage = btn.image;
         if (btnImage == null) return;
+        btnImage.DOKill(true); // a flash still running ends first, so its colour is not taken as the original
         
         Transform glowTf = btn.transform.Find("GloverEffect");
         if (glowTf != null) glowTf.gameObject.SetActive(true);
@@ -277,9 +278,8 @@ public class SettingsManager : MonoBehaviour
         Color oldColor = btnImage.color;
         Color yellow = new Color32(255, 255, 0, 255);
 
-        btnImage.DOKill();
-
         Sequence seq = DOTween.Sequence()
+            .SetTarget(btnImage)
             .Append(btnImage.DOColor(yellow, 0f))
             .AppendInterval(0.1f)
             .Append(btnImage.DOColor(oldColor, 0f));

@@ -11,6 +11,7 @@ public class TextFader : MonoBehaviour
 
     private void OnEnable()
     {
+        StopAllCoroutines();
         StartCoroutine(FadeText());
     }
 

@@ -20,7 +20,7 @@ public static class TokenService
             password = password
         });
 
-        UnityWebRequest request = CreateProfileRequest(url, jsonData);
+        using UnityWebRequest request = CreateProfileRequest(url, jsonData);
 
         await request.SendWebRequest();
 
@@ -61,7 +61,7 @@ public static class TokenService
             accessToken = accessToken
         });
 
-        UnityWebRequest request = CreateProfileRequest(url, jsonData);
+        using UnityWebRequest request = CreateProfileRequest(url, jsonData);
 
         await request.SendWebRequest();
 

@@ -27,7 +27,7 @@ public static class UDService
             walletAddress = walletAddress
         });
 
-        UnityWebRequest request = CreateProfileRequest(url, jsonData);
+        using UnityWebRequest request = CreateProfileRequest(url, jsonData);
 
         await request.SendWebRequest();
 
@@ -51,7 +51,7 @@ public static class UDService
             walletAddress = walletAddress
         });
 
-        UnityWebRequest request = CreateProfileRequest(url, jsonData);
+        using UnityWebRequest request = CreateProfileRequest(url, jsonData);
 
         await request.SendWebRequest();
 

@@ -1,6 +1,6 @@
 // Stand-in for DOTween (DG.Tweening): tweens and sequences that advance with the frame loop (a hidden driver
 // component updated by PlayerLoop), ease their value, loop (Yoyo), wait their delay, set their end value and call
-// OnStart/OnComplete; Kill (optionally completing), DOTween.Kill(target), SetLink. No rendering: values only.
+// OnStart/OnComplete; Kill (optionally completing), DOTween.Kill(target), SetLink, SetTarget. No rendering: values only.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -258,6 +258,7 @@ namespace DG.Tweening
         public static T SetEase<T>(this T t, Ease ease) where T : Tween { t.ease = ease; return t; }
         public static T SetDelay<T>(this T t, float delay) where T : Tween { t.delay = delay; return t; }
         public static T SetLink<T>(this T t, GameObject gameObject) where T : Tween { t.link = gameObject; return t; }
+        public static T SetTarget<T>(this T t, object target) where T : Tween { t.target = target; return t; }
         public static T OnStart<T>(this T t, TweenCallback action) where T : Tween { t.onStart = action; return t; }
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween { t.onComplete = action; return t; }
 

@@ -80,6 +80,7 @@ public class LoginWalletManager : MonoBehaviour
 
     private string _address;
     private string _localKey;
+    private static Action<string> _onDomainWalletChanged;
 
     private AuthMode _currentMode;
 
@@ -281,7 +282,7 @@ public class LoginWalletManager : MonoBehaviour
 
     private void ConnectWithPayload(string payload)
     {
-        var inAppWalletOptions = new InAppWalletOptions(null, null, Thirdweb.AuthProvider.AuthEndpoint, payload, null, null, "YOUR_ENCRYPTION_KEY");
+        var inAppWalletOptions = new InAppWalletOptions(null, null, Thirdweb.AuthProvider.AuthEndpoint, payload, null, null, EnvironmentManager.Current.walletEncryptionKey);
         var walletOptions = new Thirdweb.Unity.WalletOptions(provider: Thirdweb.Unity.WalletProvider.InAppWallet, chainId: 137, inAppWalletOptions: inAppWalletOptions);
         ConnectWallet(walletOptions);
     }
@@ -665,7 +666,8 @@ public class LoginWalletManager : MonoBehaviour
 
                 addressTexts.ForEach(t => { t.text = !string.IsNullOrEmpty(Player.LocalPlayer.domainWallet) ? Player.LocalPlayer.domainWallet : ShortenAddress.Format(_address); });
 
-                Player.LocalPlayer.OnDomainWalletChanged += (domain) =>
+                Player.LocalPlayer.OnDomainWalletChanged -= _onDomainWalletChanged;
+                Player.LocalPlayer.OnDomainWalletChanged += _onDomainWalletChanged = (domain) =>
                 {
                     string value = !string.IsNullOrEmpty(domain) ? domain.Split('.')[0] : ShortenAddress.Format(_address);
 
@@ -733,7 +735,8 @@ public class LoginWalletManager : MonoBehaviour
 
         CreateMatchLogic.Instance?.SetupEnable();
 
-        Player.LocalPlayer.OnDomainWalletChanged += (domain) =>
+        Player.LocalPlayer.OnDomainWalletChanged -= _onDomainWalletChanged;
+        Player.LocalPlayer.OnDomainWalletChanged += _onDomainWalletChanged = (domain) =>
         {
             string value = !string.IsNullOrEmpty(domain) ? domain.Split('.')[0] : ShortenAddress.Format(_address);
 

@@ -272,6 +272,8 @@ public class LobbyTests
         Assert.Equal(1, Harness.Run(ProfileService.GetSelectedCastlesAsync(wallet, Zero)).playerCastle);
         var preview = (Transform)typeof(CastleDisplayManager).GetField("spawnPoint", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(CastleDisplayManager.Instance);
         Assert.Equal("Castle Forest", CastleAt(preview));
+        CastleDisplayManager.Instance.ShowCastle(0); // shown again over the castle on show: it takes its place
+        Until(() => CastleAt(preview) == "Castle Stone");
 
         Menu.OpenCryptoMode();
         Modes.SpawnPrefabAndSetupMode();
@@ -325,7 +327,7 @@ public class LobbyTests
     static string Online => OnlineUpdater.Instance.GetComponentInChildren<TextMeshProUGUI>().text;
 
     [Fact]
-    public void TheListShowsAnotherAccountsFreeMatchWithItsCreatorsCastleAndTheOnlineCount()
+    public void TheListShowsAnotherAccountsFreeMatchWithItsCreatorsCastleAndTheOnlineCountAndItIsJoinedFromThere()
     {
         AccountTests.Lobby();
         var creator = AccountTests.LogIn();
@@ -349,11 +351,20 @@ public class LobbyTests
         Assert.Equal(PanelUI, details.transform.parent);
         Until(() => !details.transform.Find("Loading").gameObject.activeSelf && CastleAt(details.transform.Find("Castles/PlayerCastle")) == "Castle Forest");
         Assert.Equal((ShortenAddress.Format(creator), "0", "0", "0"), (Text(details, "Player"), Text(details, "Wins"), Text(details, "Draws"), Text(details, "Losses")));
-        Assert.False(details.joinMatchButton.gameObject.activeSelf); // a free match is found with the create button
+        Assert.True(details.joinMatchButton.gameObject.activeSelf && details.joinMatchButton.interactable);
         details.ClosePrefab();
 
         other.CmdCancelFreeMatch();
         Until(() => Rows.childCount == 0);
+
+        // opened again, it is joined from its details
+        other.CmdFindOrCreateFreeMatch();
+        Until(() => Rows.childCount == 1);
+        Rows.GetChild(0).Find("DetailsButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Until(() => UnityEngine.Object.FindObjectOfType<DetailsPlayerMatch>()?.joinMatchButton.interactable == true);
+        Harness.Frames(0.2f);
+        UnityEngine.Object.FindObjectOfType<DetailsPlayerMatch>().joinMatchButton.onClick.Invoke();
+        Until(() => Scene == "Game");
     }
 
     static Match NewMatch(MatchType type, string bet, params string[] wallets)

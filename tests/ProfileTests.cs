@@ -177,6 +177,21 @@ public class ProfileTests
     }
 
     [Fact]
+    public void WithTheChainOutOfReachTheProfileStillOpens()
+    {
+        Lobby();
+        LogIn(Register());
+        Environment.SetEnvironmentVariable("CHAIN_URL", "http://127.0.0.1:1");
+        try
+        {
+            var table = Profile();
+            Assert.False(Get<GameObject>(table, "loaderPanel").activeSelf);
+            Assert.Equal("hideSprite", table.toggleButtonImage.sprite.name); // the hidden-data setup ran
+        }
+        finally { Environment.SetEnvironmentVariable("CHAIN_URL", Harness.Backend()); }
+    }
+
+    [Fact]
     public void TheReferredPlayerClaimsAStepAndTheReferrerSeesItInTheSearchableListWithTheLink()
     {
         var (a, b) = Data();
@@ -250,7 +265,7 @@ public class ProfileTests
     }
 
     [Fact]
-    public void TheReferralListSortsByRegisterAndCompletedDateWithTheUncompletedLast()
+    public void TheReferralListSortsByRegisterAndCompletedDateWithTheUncompletedLastAndByMilestones()
     {
         Lobby();
         var a = LogIn(Register());
@@ -281,6 +296,11 @@ public class ProfileTests
         Assert.Equal(DateTime.Parse(Harness.Run(ProfileService.GetReferralsStatisticsAsync()).referrals[1].completedAt).ToString("yyyy-MM-dd"),
             list.GetChild(0).GetComponent<MoreReferralItem>().completedDateText.text);
         Assert.Equal("", list.GetChild(1).GetComponent<MoreReferralItem>().completedDateText.text);
+        table.OnMilestoneHeaderClick(); // C has done the five steps, B none
+        Assert.Equal(new[] { C, B }, Order());
+        table.OnMilestoneHeaderClick();
+        Assert.Equal(new[] { B, C }, Order());
+        Assert.Equal(("iconGrey", "iconWhite", "iconGrey"), (table.milestoneDescIcon.sprite.name, table.milestoneAscIcon.sprite.name, table.completedAscIcon.sprite.name));
     }
 
     [Fact]
@@ -310,7 +330,7 @@ public class ProfileTests
     }
 
     [Fact]
-    public void GameHistoryListsAModesGamesByDateEitherWay()
+    public void GameHistoryListsAModesGamesByDateEitherWayTheLastModeClickedAndAfterAFailedLoad()
     {
         var (a, b) = Data(spaced: true);
         Profile().ShowMoreLastGamesPanelForCurrentProfile();
@@ -333,5 +353,25 @@ public class ProfileTests
         Harness.Until(() => list.childCount == 3 && Status()[0] == "winnerIcon");
         Assert.Equal(new[] { "winnerIcon", "drawIcon", "cancelIcon" }, Status());
         Assert.Equal(("iconGrey", "iconWhite"), (Get<Image>(form, "descIcon").sprite.name, Get<Image>(form, "ascIcon").sprite.name));
+
+        // a mode clicked while the last one still loads lists its own games
+        Get<Button[]>(form, "optionButtons")[0].onClick.Invoke();
+        Get<Button[]>(form, "optionButtons")[2].onClick.Invoke();
+        Harness.Until(() => list.childCount == 3 && Status()[0] == "cancelIcon");
+
+        // after a load that failed (the back end out of reach) the modes still load
+        form.Close();
+        Harness.Frames(0.1f);
+        string api = EnvironmentManager.Current.apiUrl;
+        EnvironmentManager.Current.apiUrl = "http://127.0.0.1:1";
+        try
+        {
+            Object.FindObjectOfType<ProfileTable>().ShowMoreLastGamesPanelForCurrentProfile();
+            Harness.Until(() => (form = Object.FindObjectOfType<MoreLastGamesForm>()) != null && !Get<GameObject>(form, "loaderPanel").activeSelf);
+        }
+        finally { EnvironmentManager.Current.apiUrl = api; }
+        list = Get<Transform>(form, "container");
+        Get<Button[]>(form, "optionButtons")[2].onClick.Invoke();
+        Harness.Until(() => list.childCount == 3);
     }
 }

@@ -210,14 +210,16 @@ public class WalletTests
     }
 
     [Fact]
-    public void ABetGameIsCreatedFromTheLobbyListedByTheServerAndCancelledFromItsRow()
+    public void ABetGameIsCreatedFromTheLobbyInOnePanelListedByTheServerAndCancelledFromItsRow()
     {
         InTheLobbyAsAGuest();
         var modes = Object.FindObjectOfType<ModeSwitchAnimation>();
         modes.SpawnPrefabAndSetupMode();
         Until(() => Object.FindObjectOfType<PrefabChangeModeHandler>() != null);
         Object.FindObjectOfType<PrefabChangeModeHandler>().SelectCrypto();
-        var create = OpenPanel<NewGame>(modes.OnCreateGameHandler);
+        var create = OpenPanel<NewGame>(() => { modes.OnCreateGameHandler(); modes.OnCreateGameHandler(); }); // a double click
+        Harness.Frames(0.2f);
+        Assert.Single(Object.FindObjectsOfType<NewGame>());
 
         Type(create, "amountAmber", "25");
         create.ApproveGame();

@@ -46,7 +46,7 @@ public class AchievementRow : MonoBehaviour, ILocalizable
         progressCurrentLevelBar.DOFillAmount(fillLevel, 1f).SetEase(Ease.OutCubic);
 
         int maxThreshold = a.thresholds?.Length > 0 ? a.thresholds[a.thresholds.Length - 1] : 1;
-        float percentComplete = maxThreshold > 0 ? (float)progressValue / maxThreshold : 0f;
+        float percentComplete = maxThreshold > 0 ? (float)Mathf.Clamp((int)a.progress, 0, maxThreshold) / maxThreshold : 0f;
         progressAllTimeTxt.text = $"{percentComplete * 100f:0.##}%";
         progressAllTimeCircle.fillAmount = 0f;
         progressAllTimeCircle.DOFillAmount(percentComplete, 1f).SetEase(Ease.OutCubic);

@@ -57,6 +57,9 @@ public class CastleDisplayManager : MonoBehaviour
         // ⭐️ ОТМЕТЬ новый запрос
         int myVersion = ++_requestVersion;
 
+        // Убираем уже показанный замок, чтобы новый не встал рядом с ним
+        ReleaseCurrentCastle();
+
         var h = data.castlePrefabRef.InstantiateAsync(spawnPoint, instantiateInWorldSpace: false);
         currentHandle = h;
 

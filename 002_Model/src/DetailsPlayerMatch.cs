@@ -44,6 +44,7 @@ public class DetailsPlayerMatch : MonoBehaviour
         if (string.IsNullOrEmpty(matchID))
             return;
 
+        var loaded = false;
         try
         {
             loadingPanel.SetActive(true);
@@ -73,6 +74,7 @@ public class DetailsPlayerMatch : MonoBehaviour
 
                 SpectatorCastleBattleManager.Instance.ShowPlayerCastle(castlesData.playerCastle);
                 SpectatorCastleBattleManager.Instance.ShowOpponentCastle(-2);
+                loaded = true;
             }
             else
             {
@@ -87,8 +89,11 @@ public class DetailsPlayerMatch : MonoBehaviour
         {
             if(loadingPanel)
                 loadingPanel.SetActive(false);
-            castlesPanel.SetActive(true);
-            joinMatchButton.interactable = true;
+            // the panel may have been closed while loading; a failed load offers no join
+            if(castlesPanel)
+                castlesPanel.SetActive(loaded);
+            if(joinMatchButton)
+                joinMatchButton.interactable = loaded;
         }
     }
 

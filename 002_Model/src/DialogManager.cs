@@ -108,6 +108,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate panel '{createGamePanelAddress}'");
                 return;
             }
+            if (currentCreateGameInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentCreateGameInstance = op.Result;
             _openAddressablePanels.Add(currentCreateGameInstance);
         };
@@ -135,6 +136,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate panel '{cancelGamePanelAddress}'");
                 return;
             }
+            if (currentCancelGameInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentCancelGameInstance = op.Result;
             _openAddressablePanels.Add(currentCancelGameInstance);
         };
@@ -162,6 +164,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate panel '{joinGamePanelAddress}'");
                 return;
             }
+            if (currentJoinGameInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentJoinGameInstance = op.Result;
             _openAddressablePanels.Add(currentJoinGameInstance);
             JoinGame.Instance.Approve(matchId, betAmount);
@@ -253,6 +256,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate panel '{waitingGamePanelAddress}'");
                 return;
             }
+            if (currentWaitingGameInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentWaitingGameInstance = op.Result;
             _openAddressablePanels.Add(currentWaitingGameInstance);
             currentWaitingGameInstance.SetActive(true); // ensure visible
@@ -281,6 +285,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate panel '{loseTimeGamePanelAddress}'");
                 return;
             }
+            if (currentLoseTimeGameInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentLoseTimeGameInstance = op.Result;
             _openAddressablePanels.Add(currentLoseTimeGameInstance);
         };
@@ -338,6 +343,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate panel '{stoneGamePanelAddress}'");
                 return;
             }
+            if (currentStoneGameInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentStoneGameInstance = op.Result;
             _openAddressablePanels.Add(currentStoneGameInstance);
             StoneGame.Instance?.SyncStone(stoneTime, choiceState);
@@ -366,6 +372,8 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate panel '{transferAmberPanelAddress}'");
                 return;
             }
+            if (currentTransferAmberInstance) { Addressables.ReleaseInstance(op.Result); return; }
+            HideTransferMaticPanel(); // it may have finished loading after this panel was asked for
             currentTransferAmberInstance = op.Result;
             _openAddressablePanels.Add(currentTransferAmberInstance);
         };
@@ -394,6 +402,8 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate panel '{transferMaticPanelAddress}'");
                 return;
             }
+            if (currentTransferMaticInstance) { Addressables.ReleaseInstance(op.Result); return; }
+            HideTransferAmberPanel(); // it may have finished loading after this panel was asked for
             currentTransferMaticInstance = op.Result;
             _openAddressablePanels.Add(currentTransferMaticInstance);
         };
@@ -422,6 +432,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate panel '{socialNetworkPanelAddress}'");
                 return;
             }
+            if (currentSocialNetworkInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentSocialNetworkInstance = op.Result;
             _openAddressablePanels.Add(currentSocialNetworkInstance);
         };
@@ -446,6 +457,7 @@ public class DialogManager : MonoBehaviour
         Addressables.InstantiateAsync(moreGamesPanelAddress, parent).Completed += op =>
         {
             if (op.Status != AsyncOperationStatus.Succeeded) { Debug.LogError($"[DialogManager] Failed to instantiate panel '{moreGamesPanelAddress}'"); return; }
+            if (currentMoreGamesInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentMoreGamesInstance = op.Result;
             _openAddressablePanels.Add(currentMoreGamesInstance);
             var form = currentMoreGamesInstance.GetComponentInChildren<MoreLastGamesForm>(true);
@@ -468,6 +480,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate panel '{tutorialPanelAddress}'");
                 return;
             }
+            if (currentTutorialInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentTutorialInstance = op.Result;
             _openAddressablePanels.Add(currentTutorialInstance);
             var canvasComponent = currentTutorialInstance.GetComponent<Canvas>();
@@ -501,6 +514,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate panel '{howToPlayPanelAddress}'");
                 return;
             }
+            if (currentHowToPlayInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentHowToPlayInstance = op.Result;
             _openAddressablePanels.Add(currentHowToPlayInstance);
             var canvasComponent = currentHowToPlayInstance.GetComponent<Canvas>();
@@ -526,6 +540,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate panel '{wikiPanelAddress}'");
                 return;
             }
+            if (currentWikiInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentWikiInstance = op.Result;
             _openAddressablePanels.Add(currentWikiInstance);
             var canvasComponent = currentWikiInstance.GetComponent<Canvas>();
@@ -550,6 +565,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate {profilePanelAddress} prefab");
                 return;
             }
+            if (currentProfileInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentProfileInstance = op.Result;
             _openAddressablePanels.Add(currentProfileInstance);
             var canvasComponent = currentProfileInstance.GetComponent<Canvas>();
@@ -582,6 +598,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate {referrerPanelAddress} prefab");
                 return;
             }
+            if (currentReferrerInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentReferrerInstance = op.Result;
             _openAddressablePanels.Add(currentReferrerInstance);
             var canvasComponent = currentReferrerInstance.GetComponent<Canvas>();
@@ -616,6 +633,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate {achievementPanelAddress} prefab");
                 return;
             }
+            if (currentAchievementInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentAchievementInstance = op.Result;
             _openAddressablePanels.Add(currentAchievementInstance);
             var canvasComponent = currentAchievementInstance.GetComponent<Canvas>();
@@ -648,6 +666,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate {changeModePanelAddress} prefab");
                 return;
             }
+            if (currentChangeModeInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentChangeModeInstance = op.Result;
             _openAddressablePanels.Add(currentChangeModeInstance);
             var handler = currentChangeModeInstance.GetComponent<PrefabChangeModeHandler>();
@@ -681,6 +700,7 @@ public class DialogManager : MonoBehaviour
                 Debug.LogError($"[DialogManager] Failed to instantiate {changeCastlePanelAddress} prefab");
                 return;
             }
+            if (currentChangeCastleInstance) { Addressables.ReleaseInstance(op.Result); return; }
             currentChangeCastleInstance = op.Result;
             _openAddressablePanels.Add(currentChangeCastleInstance);
         };

@@ -75,7 +75,7 @@ public class MatchFreeRow : MonoBehaviour
 
             await panel.LoadPlayerData(match.matchID, match.wallets);
 
-            if (match.matchType == MatchType.Free)
+            if (match.matchType != MatchType.Free)
             {
                 panel.joinMatchButton.interactable = false;
                 panel.joinMatchButton.onClick.RemoveAllListeners();

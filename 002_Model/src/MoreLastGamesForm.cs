@@ -34,7 +34,6 @@ public class MoreLastGamesForm : MonoBehaviour
     private string _walletName;
     private string _gameType;
     private SortOrder _dateSort = SortOrder.Desc;
-    private bool _isLoading;
     private CancellationTokenSource _cts;
 
     void Awake()
@@ -113,17 +112,26 @@ public class MoreLastGamesForm : MonoBehaviour
 
     private async Task LoadAndDisplayGames()
     {
-        if (_isLoading) return;
-        _isLoading = true;
-
+        // a newer load (another category or sort) replaces a running one
         _cts?.Cancel();
         _cts = new CancellationTokenSource();
+        var token = _cts.Token;
 
         foreach (Transform child in container)
             Destroy(child.gameObject);
 
-        GamesHistoryResponse response = await ProfileService.GetGamesHistoryAsync(_walletName, 10, _gameType);
+        GamesHistoryResponse response = null;
+        try
+        {
+            response = await ProfileService.GetGamesHistoryAsync(_walletName, 10, _gameType);
+        }
+        catch (Exception e)
+        {
+            Debug.LogError($"[MoreLastGamesForm] Error loading games history: {e.Message}");
+        }
+        if (token.IsCancellationRequested) return;
         loaderPanel.SetActive(false);
+        if (response == null) return;
         var games = new List<GameData>(response.games);
         games.Sort((a, b) => {
             var da = DateTime.Parse(a.createdAt);
@@ -140,15 +148,13 @@ public class MoreLastGamesForm : MonoBehaviour
             item.SetupOther(data, _walletName, i + 1);
         }
 
-        _isLoading = false;
         var rt = container.GetComponent<RectTransform>();
         if (rt) LayoutRebuilder.ForceRebuildLayoutImmediate(rt);
     }
 
     private void Refresh()
     {
-        if (!_isLoading)
-            LoadAndDisplayGames();
+        LoadAndDisplayGames();
     }
 
     public void Close()

@@ -205,7 +205,14 @@ public class ProfileTable : MonoBehaviour
         if (mainPanel)
             mainPanel.SetActive(false);
 
-        await UpdatePlayerDataAsync();
+        try
+        {
+            await UpdatePlayerDataAsync();
+        }
+        catch (Exception ex)
+        {
+            Debug.LogError($"Error loading profile data: {ex.Message}");
+        }
 
         dataLoaded = true;
 
@@ -644,7 +651,7 @@ public class ProfileTable : MonoBehaviour
         UpdateList();
     }
 
-    private void OnMilestoneHeaderClick()
+    public void OnMilestoneHeaderClick()
     {
         _registerSort = SortOrder.None;
         SetRegisterIcons(SortOrder.None);

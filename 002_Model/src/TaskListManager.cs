@@ -79,7 +79,7 @@ public class TaskListManager : MonoBehaviour
             return;
         }
 
-        StartCoroutine(SpawnTasksWithDelay(group.tasks, stepType));
+        _activeCoroutines.Add(StartCoroutine(SpawnTasksWithDelay(group.tasks, stepType)));
     }
 
     private IEnumerator SpawnTasksWithDelay(TaskItem[] tasks, StepType currentStep)
@@ -323,7 +323,7 @@ public class TaskListManager : MonoBehaviour
                 return null;
         }
 
-        currentValue = Mathf.Min(currentValue, 5);
+        currentValue = Mathf.Min(currentValue, requiredValue);
         return $"({currentValue}/{requiredValue})";
     }
 

@@ -33,6 +33,11 @@ namespace Thirdweb.Examples.Scripts.Smartcontract
             {
                 amountAmber.text = value > 250000 ? "250000" : newText;
             }
+            else
+            {
+                // no digits, or more than an int holds
+                amountAmber.text = newText.Length > 0 ? "250000" : newText;
+            }
         }
 
         void OnEnable()

@@ -76,7 +76,7 @@ namespace Thirdweb.Examples.Scripts.Smartcontract
                 var result = await ThirdwebManager.Instance.GetActiveWallet().GetBalance(137, null);
                 var matic = Thirdweb.Utils.ToEth(result.ToString(), 4, true);
 
-                _currentMatic = matic;
+                _currentMatic = Thirdweb.Utils.ToEth(result.ToString(), 18, false); // the whole balance, not the shortened text shown
                 maticCountText.text = $"POL: {matic}";
             }
             catch (Exception e)

@@ -257,6 +257,15 @@ public class MatchScreenTests
     }
 
     [Fact]
+    public void ATableCardTheDeckDoesNotKnowIsNotLaidOnTheTable()
+    {
+        InAMatch(otherPick: 1);
+        GameCardUIManager.Instance.SpawnTableCard("no-such-card");
+        Harness.Frames(0.5f);
+        Assert.Equal(0, Table.childCount);
+    }
+
+    [Fact]
     public void TheOpponentSeesTheCastleOfflineAndTheDroppedPlayerReconnectsIntoTheMatch()
     {
         InAMatch(otherPick: 1);

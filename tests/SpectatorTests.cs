@@ -144,6 +144,42 @@ public class SpectatorTests
         Assert.True(string.IsNullOrEmpty(me.spectatorMatchId));
     }
 
+    /// <summary>The local player watches a free match two other connections play (the details panel's watch button).</summary>
+    static SpectatorCardUIManager Watching()
+    {
+        var me = InTheLobbyAsAGuest();
+        var first = Another(WalletB);
+        var second = Another(WalletC);
+        first.CmdSendPlayerChoice(0);
+        second.CmdSendPlayerChoice(1);
+        Until(() => first.MyTurn);
+        me.CmdRegisterSpectatorToMatch(first.currentMatch.matchID);
+        Until(() => Scene == "GameSpectator" && SpectatorCardUIManager.Instance != null && SpectatorCastleBattleManager.Instance != null);
+        return SpectatorCardUIManager.Instance;
+    }
+
+    [Fact]
+    public void ACastleStillLoadingWhenTheSpectatorViewFillsEmptySidesIsTheOneShown()
+    {
+        Watching();
+        var castles = SpectatorCastleBattleManager.Instance;
+        System.Threading.Thread.Sleep(300); // the view's 200 ms wait is over, its check runs on the next frame
+        castles.ShowPlayerCastle(0); // asked for first, still loading at that check
+        Harness.Frames(0.2f);
+        var shown = castles.transform.Find("PlayerCastle");
+        Assert.Equal(new[] { "Castle Stone" }, shown.Cast<Transform>().Select(t => t.name));
+        Assert.Equal(new[] { "Castle Offline" }, castles.transform.Find("OpponentCastle").Cast<Transform>().Select(t => t.name));
+    }
+
+    [Fact]
+    public void ATableCardTheDeckDoesNotKnowIsNotLaidOnTheSpectatorsTable()
+    {
+        var cards = Watching();
+        cards.SpawnTableCard("no-such-card");
+        Harness.Frames(0.5f);
+        Assert.Equal(0, cards.tableHandTransform.childCount);
+    }
+
     [Fact]
     public void ThePlayersSeeHowManyWatchTheirMatch()
     {

@@ -34,6 +34,12 @@ public class CardBack : MonoBehaviour
         image.material = instanceMaterial;
     }
 
+    private void OnDestroy()
+    {
+        // Уничтожаем экземпляр материала вместе с картой
+        if (instanceMaterial != null) Destroy(instanceMaterial);
+    }
+
     public void Highlight(bool isHighlighted)
     {
         whiteGlowObject.SetActive(isHighlighted);

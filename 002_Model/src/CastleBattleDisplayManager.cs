@@ -38,6 +38,8 @@ public class CastleBattleDisplayManager : MonoBehaviour
 
     private void OnDestroy()
     {
+        _playerReqVersion++;
+        _opponentReqVersion++;
         ReleasePlayerCastle();
         ReleaseOpponentCastle();
     }
@@ -169,7 +171,7 @@ public class CastleBattleDisplayManager : MonoBehaviour
     private async Task EnsureOpponentCastleAsync()
     {
         await Task.Delay(200);
-        if (_opponentCastle != null)
+        if (!this || _opponentCastle != null || _opponentHandle != null)
         {
             return;
         }

@@ -32,6 +32,8 @@ public class GameAlertManager : MonoBehaviour
 
         if (alertCoroutine != null)
             StopCoroutine(alertCoroutine);
+        // a hide tween still running would deactivate the panel of the new alert on completing
+        alertPanel.transform.DOKill();
             
         alertCoroutine = StartCoroutine(ShowAlertCoroutine(message));
     }

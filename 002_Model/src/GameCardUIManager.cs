@@ -137,7 +137,8 @@ public class GameCardUIManager : MonoBehaviour
             if (rt != null)
                 rt.anchoredPosition = Vector2.zero;
             card.transform.localScale = Vector3.zero;
-            var cg = card.GetComponent<CanvasGroup>() ?? card.AddComponent<CanvasGroup>();
+            var cg = card.GetComponent<CanvasGroup>();
+            if (cg == null) cg = card.AddComponent<CanvasGroup>();
             cg.alpha = 0f;
 
             // Animasi
@@ -165,6 +166,7 @@ public class GameCardUIManager : MonoBehaviour
     {
         yield return new WaitForSeconds(delay);
         var cardData = GetCardById(cardId);
+        if (cardData == null) yield break;
         var newCard = Instantiate(cardPrefab, tableHandTransform);
         var uiCard = newCard.GetComponent<UICard>();
         uiCard.SetCard(cardData);

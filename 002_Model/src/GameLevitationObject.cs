@@ -19,6 +19,7 @@ public class GameLevitationObject : MonoBehaviour
         if (Screen.width != _lastScreenSize.x || Screen.height != _lastScreenSize.y)
         {
             _startPosition = transform.position;
+            _startPosition.y -= Mathf.Sin((Time.time - Time.deltaTime) * frequency) * amplitude; // last frame's offset
             _lastScreenSize = new Vector2(Screen.width, Screen.height);
         }
 

@@ -482,10 +482,6 @@ public class GameStatsUIManager : MonoBehaviour
 
         currentTurn.text = serverTurn.ToString();
 
-        // StartCoroutine runs the routine up to its first yield before returning, so the first
-        // number is already written when this line finishes.
-        _trackLocalTimeCoroutine = StartCoroutine(LocalTurnTimerRoutine(serverTime));
-
         // serverWallet must not be null. "0x" names are shortened, and others are shown whole.
         walletTurn.text = serverWallet.StartsWith("0x")
             ? ShortenAddress.Format(serverWallet)
@@ -496,6 +492,10 @@ public class GameStatsUIManager : MonoBehaviour
         currentTime.transform.DOKill();
         currentTime.transform.localScale = Vector3.one;
         currentTime.color = new Color32(211, 202, 165, 255);
+
+        // StartCoroutine runs the routine up to its first yield before returning, so the first
+        // number (red and pulsing from 10 down) is already shown when this line finishes.
+        _trackLocalTimeCoroutine = StartCoroutine(LocalTurnTimerRoutine(serverTime));
     }
 
     public void ShowGameOutcome(string outcome)

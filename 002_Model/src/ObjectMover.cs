@@ -30,5 +30,13 @@ public class ObjectMover : MonoBehaviour
             elapsedTime += Time.deltaTime;
             yield return null;
         }
+
+        for (int i = 0; i < objects.Length; i++)
+        {
+            if (objects[i] != null && startPositions[i] != null && endPositions[i] != null)
+            {
+                objects[i].position = endPositions[i].position;
+            }
+        }
     }
 }

@@ -94,8 +94,9 @@ public class SpectatorCardUIManager : MonoBehaviour
     private IEnumerator SpawnTableCardWithDelay(string cardId, float delay)
     {
         yield return new WaitForSeconds(delay);
-        // Returns null when DeckService is not ready or no deck entry matches the id.
+        // Returns null when DeckService is not ready or no deck entry matches the id: no table card then.
         var card = GetCardById(cardId);
+        if (card == null) yield break;
         var newCard = Instantiate(cardPrefab, tableHandTransform);
         var view = newCard.GetComponent<SpectatorCard>();
         view.SetCard(card);

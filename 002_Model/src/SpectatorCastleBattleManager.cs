@@ -34,6 +34,8 @@ public class SpectatorCastleBattleManager : MonoBehaviour
 
     private void OnDestroy()
     {
+        // a castle still loading is superseded: it is released when it arrives
+        _playerReqVersion++; _opponentReqVersion++;
         ReleasePlayerCastle();
         ReleaseOpponentCastle();
     }
@@ -107,11 +109,12 @@ public class SpectatorCastleBattleManager : MonoBehaviour
 
     private async Task EnsureCastlesAsync()
     {
-        // short delay before filling in any side that is still empty
+        // short delay before filling in any side that is still empty (nothing shown, none loading)
         await Task.Delay(200);
+        if (!this) return;
 
-        if (_playerCastle == null)   await SpawnAsync(-2, true);
-        if (_opponentCastle == null) await SpawnAsync(-2, false);
+        if (_playerCastle == null && _playerHandle == null)     await SpawnAsync(-2, true);
+        if (_opponentCastle == null && _opponentHandle == null) await SpawnAsync(-2, false);
     }
 
     private void ReleaseOne(ref GameObject instance, ref AsyncOperationHandle<GameObject>? handle)

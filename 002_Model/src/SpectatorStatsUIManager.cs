@@ -463,13 +463,14 @@ public class SpectatorStatsUiManager : MonoBehaviour
         turnZone.SetActive(true);
         PlayGameSound.Instance.GameEffect(SoundType.Turn);
         currentTurn.text = serverTurn.ToString();
-        _trackLocalTimeCoroutine = StartCoroutine(LocalTurnTimerRoutine(serverTime));
         // StopCoroutine does not stop DOTween, so the endless pulse started in the countdown keeps
         // running after the old timer is stopped. Killing it and restoring scale 1 and the default
-        // colour makes each new turn start from a neutral look.
+        // colour makes each new turn start from a neutral look, before the new countdown's first
+        // tick (red and pulsing at 10 or less).
         DOTween.Kill(currentTime.transform);  
         currentTime.transform.localScale    = Vector3.one;
         currentTime.color = new Color32(211, 202, 165, 255);
+        _trackLocalTimeCoroutine = StartCoroutine(LocalTurnTimerRoutine(serverTime));
     }
 
     public void UpdateUIPlayerTurn(int playerTurn)

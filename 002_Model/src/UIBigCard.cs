@@ -11,8 +11,8 @@ public class UIBigCard : MonoBehaviour
     [SerializeField] private TextMeshProUGUI descText;
     public void SetCard(Card card, Sprite sprite)
     {
-        CustomLocalizedText titleLocalized = titleText.GetComponent<CustomLocalizedText>();
-        CustomLocalizedText descLocalized = descText.GetComponent<CustomLocalizedText>();
+        CustomLocalizedText titleLocalized = titleText != null ? titleText.GetComponent<CustomLocalizedText>() : null;
+        CustomLocalizedText descLocalized = descText != null ? descText.GetComponent<CustomLocalizedText>() : null;
 
         if (titleText != null && titleLocalized != null)
         {

@@ -187,10 +187,10 @@ public class UICard : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHa
     private IEnumerator ShowPointerEnter()
     {
         if (DragManager.Instance.IsDragging()) yield break;
+        originalPosition = rectTransform.anchoredPosition;
         cardHandCanvas.transform.DOScale(originalScale * 2f, Duration);
         cardHandCanvas.transform.DOLocalMoveY(originalPosition.y + 250f, Duration);
 
-        originalPosition = rectTransform.anchoredPosition;
         canvas.overrideSorting = true;
         canvas.sortingOrder = 100;
         StartCoroutine(RotateCardTo(Quaternion.identity, 0f));

@@ -167,10 +167,10 @@ public class UICardTutorial : MonoBehaviour, IBeginDragHandler, IDragHandler, IE
     {
         if (TutorialDragManager.Instance.IsDragging()) yield break;
 
+        originalPosition = rectTransform.anchoredPosition;
         cardHandCanvas.transform.DOScale(originalScale * 1.75f, Duration);
         cardHandCanvas.transform.DOLocalMoveY(originalPosition.y + 250f,
             Duration);
-        originalPosition = rectTransform.anchoredPosition;
         canvas.overrideSorting = true;
         canvas.sortingOrder = 100;
         StartCoroutine(RotateCardTo(Quaternion.identity, 0f));
@@ -461,6 +461,7 @@ public class UICardTutorial : MonoBehaviour, IBeginDragHandler, IDragHandler, IE
         else
         {
             StopAllCoroutines();
+            UpdateAllCardsBrightness();
             StartCoroutine(PauseForDragHand(0.2f));
             StartCoroutine(MoveCardTo(originalPosition, 0.15f));
             StartCoroutine(RotateCardTo(originalRotation, 0.15f));

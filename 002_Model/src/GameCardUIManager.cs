@@ -508,7 +508,8 @@ public class GameCardUIManager : MonoBehaviour
             var rt = newCard.GetComponent<RectTransform>();
             rt.anchoredPosition = Vector3.zero;
             newCard.transform.localScale = Vector3.zero;
-            var cg = newCard.GetComponent<CanvasGroup>() ?? newCard.AddComponent<CanvasGroup>();
+            var cg = newCard.GetComponent<CanvasGroup>();
+            if (cg == null) cg = newCard.AddComponent<CanvasGroup>();
             cg.alpha = 0f;
 
             var seq = DOTween.Sequence();

@@ -296,6 +296,7 @@ public class MatchLoader : MonoBehaviour
         if (loadSwitch.Status != AsyncOperationStatus.Succeeded)
         {
             LogInit.Error("[MatchLoader] Failed to load addressable scene 'Switch'");
+            Addressables.Release(loadSwitch);
             yield break;
         }
 

@@ -85,7 +85,7 @@ public static class OperatorService
     {
         string url = DatabaseUrl + "/metrics";
         string json = JsonConvert.SerializeObject(new { walletAddress, metrics });
-        UnityWebRequest request = CreateProfileRequest(url, json);
+        using UnityWebRequest request = CreateProfileRequest(url, json);
         await request.SendWebRequest();
 
         if (request.result == UnityWebRequest.Result.Success)
@@ -100,7 +100,7 @@ public static class OperatorService
 
     public static async Task<List<PlayerAchievementInfo>> GetPlayerAchievementsAsync(string walletAddress)
     {
-        UnityWebRequest request = UnityWebRequest.Get(DatabaseUrl + "/achievements?walletAddress=" + walletAddress);
+        using UnityWebRequest request = UnityWebRequest.Get(DatabaseUrl + "/achievements?walletAddress=" + walletAddress);
         await request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)
@@ -118,7 +118,7 @@ public static class OperatorService
         {
             message = message,
         });
-        UnityWebRequest request = CreateProfileRequest(url, json);
+        using UnityWebRequest request = CreateProfileRequest(url, json);
         await request.SendWebRequest();
 
         if (request.result == UnityWebRequest.Result.Success)
@@ -133,7 +133,7 @@ public static class OperatorService
 
     public static async Task<string> GetGamesAsync()
     {
-        UnityWebRequest request = UnityWebRequest.Get(OperatorUrl + "/games");
+        using UnityWebRequest request = UnityWebRequest.Get(OperatorUrl + "/games");
         await request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)

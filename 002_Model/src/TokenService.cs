@@ -102,7 +102,7 @@ public static class TokenService
             refreshToken = refreshToken
         });
 
-        UnityWebRequest request = CreateProfileRequest(url, jsonData);
+        using UnityWebRequest request = CreateProfileRequest(url, jsonData);
 
         await request.SendWebRequest();
 

@@ -267,8 +267,8 @@ public class UICard : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHa
     public void OpenCard()
     {
         DragManager.Instance.CallBlockCard(gameObject);
-        AnimateCardZoomIn(2f, 400f);
         originalPosition = rectTransform.anchoredPosition;
+        AnimateCardZoomIn(2f, 400f);
         StartCoroutine(RotateCardTo(Quaternion.identity, 0f));
     }
 

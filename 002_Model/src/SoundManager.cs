@@ -102,11 +102,11 @@ public class SoundManager : MonoBehaviour
         while (currentTime < fadeInDuration)
         {
             currentTime += Time.deltaTime;
-            _musicSource.volume = IsSoundMuted() ? 0f : Mathf.Lerp(0f, GetCurrentVolumeSound(), currentTime / fadeInDuration);
+            if (!GetCurrentSoundMuteState()) _musicSource.volume = Mathf.Lerp(0f, GetCurrentVolumeSound(), currentTime / fadeInDuration);
             yield return null;
         }
 
-        _musicSource.volume = IsSoundMuted() ? 0f : GetCurrentVolumeSound();
+        GetCurrentSoundMuteState();
     }
 
     public void SetSliderVolumeSound(float volume)
@@ -129,8 +129,6 @@ public class SoundManager : MonoBehaviour
         return _currentVolumeSound;
     }
     
-    private bool IsSoundMuted() => PlayerPrefs.GetInt("IsVolumeSoundMute", 0) == 1;
-
     private bool GetCurrentSoundMuteState()
     {
         var isMute = PlayerPrefs.GetInt("IsVolumeSoundMute", 0);

@@ -199,6 +199,7 @@ public class MatchScreenTests
         InAMatch(otherPick: 1);
         MatchMaker.Instance.TryGetMatchManager(me.currentMatch.matchID, out var manager);
         var opponent = manager.GetPlayers()[WalletB];
+        Until(() => manager.GetPlayers()[me.walletName].PlayerAchievements.Count > 0); // the server has my achievements from the back end
         opponent.Shield = 0;
         opponent.Health = 1;
         Deal("bison"); // green, costs 3, damage 6 to the opponent

@@ -259,7 +259,7 @@ public class LobbyTests
         AccountTests.Lobby();
         var wallet = AccountTests.LogIn();
         Menu.OpenProfilePrefab();
-        Until(() => UnityEngine.Object.FindObjectOfType<ProfileTable>() != null);
+        Until(() => UnityEngine.Object.FindObjectOfType<ProfileTable>() is { } table && ProfileTests.Get<bool>(table, "dataLoaded")); // its loader gone, as a user waits
         UnityEngine.Object.FindObjectOfType<ProfileTable>().SpawnPrefabCastle();
         Until(() => UnityEngine.Object.FindObjectOfType<CastleSelectionController>() != null);
         Assert.NotNull(GameObject.Find("CastleStone"));

@@ -227,6 +227,7 @@ public class MatchScreenTests
 
         Object.FindObjectOfType<GameOutcomePanel>().ReturnToLobby();
         Until(() => Scene == "Lobby" && CreateMatchLogic.Instance != null && CreateMatchLogic.Instance.normalMode.activeSelf);
+        Harness.Frames(0.25f); // the lobby's Start has run: it restores the picked mode, as before a user's first click
         Modes.OnCreateGameHandler();
         Until(() => me.currentMatch != null);
         SecondPlayerJoins();

@@ -33,7 +33,7 @@ public class ProfileTests
         public ProfileResponse Profile;
     }
 
-    static T Get<T>(object target, string field) =>
+    internal static T Get<T>(object target, string field) =>
         (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
 
     static string Text(object target, string field) => Get<TMP_Text>(target, field).text;

@@ -14,9 +14,7 @@ public static class BattleContractService
             address: EnvironmentManager.Current.battleContract,
             chainId: 137,
             abi: EnvironmentManager.Current.battleContractAbi);
-        var totalDrawnOf = await contract.Read<BigInteger>("getTotalDrawnOf", address);
-
-        return totalDrawnOf;
+        return await contract.Read<BigInteger>("getTotalDrawnOf", address);
     }
 
     public static async Task<BigInteger> GetTotalGamesLost(string address)
@@ -26,9 +24,7 @@ public static class BattleContractService
             chainId: 137,
             abi: EnvironmentManager.Current.battleContractAbi);
         
-        var totalLostOf = await contract.Read<BigInteger>("getTotalLostOf", address);
-        
-        return totalLostOf;
+        return await contract.Read<BigInteger>("getTotalLostOf", address);
     }
 
     public static async Task<BigInteger> GetTotalGamesWin(string address)
@@ -38,9 +34,7 @@ public static class BattleContractService
             chainId: 137,
             abi: EnvironmentManager.Current.battleContractAbi);
         
-        var totalWonOf = await contract.Read<BigInteger>("getTotalWonOf", address);
-
-        return totalWonOf;
+        return await contract.Read<BigInteger>("getTotalWonOf", address);
     }
     
     public static async Task<BigInteger> GetCryptoPnl(string address)
@@ -50,9 +44,7 @@ public static class BattleContractService
             chainId: 137,
             abi: EnvironmentManager.Current.battleContractAbi);
         
-        var getPnl = await contract.Read<BigInteger>("getPnL", address);
-
-        return getPnl;
+        return await contract.Read<BigInteger>("getPnL", address);
     }
     
     public static async Task<BigInteger[]> GetAllPlayedGames(string walletAddress)
@@ -61,9 +53,7 @@ public static class BattleContractService
             address: EnvironmentManager.Current.battleContract,
             chainId: 137,
             abi: EnvironmentManager.Current.battleContractAbi);
-        var getAllPlayedOf = await contract.Read<BigInteger[]>("getAllPlayedOf", walletAddress);
-
-        return getAllPlayedOf;
+        return await contract.Read<BigInteger[]>("getAllPlayedOf", walletAddress);
     }
     
     public static async Task<GameDetails> GetGameDetails(BigInteger gameId)
@@ -73,18 +63,18 @@ public static class BattleContractService
             chainId: 137,
             abi: EnvironmentManager.Current.battleContractAbi);
         
-        var gameJsonData = await contract.Read<object[]>("getGame", gameId);
+        var gameFields = await contract.Read<object[]>("getGame", gameId);
 
         // Создаем объект GameDetails, заполняя его данными
         GameDetails gameDetails = new GameDetails
         {
             Id = gameId,
-            State = (BigInteger)gameJsonData[0],
-            Stakes = (BigInteger)gameJsonData[1],
-            Player1 = ((string)gameJsonData[2]).ToLower(),
-            Player2 = ((string)gameJsonData[3]).ToLower(),
-            Winner = ((string)gameJsonData[4]).ToLower(),
-            Unit = (BigInteger)gameJsonData[5]
+            State = (BigInteger)gameFields[0],
+            Stakes = (BigInteger)gameFields[1],
+            Player1 = ((string)gameFields[2]).ToLower(),
+            Player2 = ((string)gameFields[3]).ToLower(),
+            Winner = ((string)gameFields[4]).ToLower(),
+            Unit = (BigInteger)gameFields[5]
         };
 
         return gameDetails;

@@ -803,7 +803,7 @@ public class LoginWalletManager : MonoBehaviour
         try
         {
             ThirdwebDebug.Log($"Disconnecting...");
-            ProfileService.ClearCashedProfile();
+            ProfileService.ClearCachedProfile();
             _address = null;
             var wallet = ((ThirdwebManagerBase)ThirdwebManager.Instance).GetActiveWallet();
             if (wallet != null)

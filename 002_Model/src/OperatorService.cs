@@ -45,7 +45,7 @@ public static class OperatorService
             gameId = gameId,
             winner = winnerAddress,
         });
-        using UnityWebRequest request = CreateProfileRequest(url, jsonData);
+        using UnityWebRequest request = CreatePostRequest(url, jsonData);
         await request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)
@@ -68,7 +68,7 @@ public static class OperatorService
             token = token,
             message = message,
         });
-        using UnityWebRequest request = CreateProfileRequest(url, json);
+        using UnityWebRequest request = CreatePostRequest(url, json);
         await request.SendWebRequest();
 
         if (request.result == UnityWebRequest.Result.Success)
@@ -85,7 +85,7 @@ public static class OperatorService
     {
         string url = DatabaseUrl + "/metrics";
         string json = JsonConvert.SerializeObject(new { walletAddress, metrics });
-        using UnityWebRequest request = CreateProfileRequest(url, json);
+        using UnityWebRequest request = CreatePostRequest(url, json);
         await request.SendWebRequest();
 
         if (request.result == UnityWebRequest.Result.Success)
@@ -118,7 +118,7 @@ public static class OperatorService
         {
             message = message,
         });
-        using UnityWebRequest request = CreateProfileRequest(url, json);
+        using UnityWebRequest request = CreatePostRequest(url, json);
         await request.SendWebRequest();
 
         if (request.result == UnityWebRequest.Result.Success)
@@ -144,7 +144,7 @@ public static class OperatorService
         return request.downloadHandler.text;
     }
 
-    private static UnityWebRequest CreateProfileRequest(string url, string jsonData)
+    private static UnityWebRequest CreatePostRequest(string url, string jsonData)
     {
         UnityWebRequest request = new UnityWebRequest(url, "POST");
         byte[] bodyRaw = Encoding.UTF8.GetBytes(jsonData);

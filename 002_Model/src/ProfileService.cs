@@ -263,8 +263,7 @@ public static class ProfileService
             }
         }
 
-        var parsed = JsonUtility.FromJson<ReferralStatsResponse>(request.downloadHandler.text);
-        return parsed;
+        return JsonUtility.FromJson<ReferralStatsResponse>(request.downloadHandler.text);
     }
 
     public static async Task<ReferralStatisticsResponse> GetReferralsStatisticsAsync()
@@ -319,8 +318,7 @@ public static class ProfileService
             }
         }
 
-        var parsed = JsonUtility.FromJson<ReferralStatisticsResponse>(request.downloadHandler.text);
-        return parsed;
+        return JsonUtility.FromJson<ReferralStatisticsResponse>(request.downloadHandler.text);
     }
 
     public static async Task<GamesHistoryResponse> GetGamesHistoryAsync(string walletName, int pageSize, string matchType = "")
@@ -375,8 +373,7 @@ public static class ProfileService
             }
         }
 
-        var parsed = JsonUtility.FromJson<GamesHistoryResponse>(request.downloadHandler.text);
-        return parsed;
+        return JsonUtility.FromJson<GamesHistoryResponse>(request.downloadHandler.text);
     }
 
     public static async Task<SelectedCastlesResponse> GetSelectedCastlesAsync(string playerWallet, string opponentWallet)
@@ -431,8 +428,7 @@ public static class ProfileService
             }
         }
 
-        var parsed = JsonUtility.FromJson<SelectedCastlesResponse>(request.downloadHandler.text);
-        return parsed;
+        return JsonUtility.FromJson<SelectedCastlesResponse>(request.downloadHandler.text);
     }
 
     public static async Task<List<AchievementDTO>> GetAchievementsAsync(string type = "standard")
@@ -543,6 +539,6 @@ public static class ProfileService
     
     // Profile cache
     public static ProfileResponse GetCachedProfile() => _cachedProfile;
-    public static void ClearCashedProfile() => _cachedProfile = null;
+    public static void ClearCachedProfile() => _cachedProfile = null;
 
 }

@@ -20,7 +20,7 @@ public static class TokenService
             password = password
         });
 
-        using UnityWebRequest request = CreateProfileRequest(url, jsonData);
+        using UnityWebRequest request = CreatePostRequest(url, jsonData);
 
         await request.SendWebRequest();
 
@@ -61,7 +61,7 @@ public static class TokenService
             accessToken = accessToken
         });
 
-        using UnityWebRequest request = CreateProfileRequest(url, jsonData);
+        using UnityWebRequest request = CreatePostRequest(url, jsonData);
 
         await request.SendWebRequest();
 
@@ -102,7 +102,7 @@ public static class TokenService
             refreshToken = refreshToken
         });
 
-        using UnityWebRequest request = CreateProfileRequest(url, jsonData);
+        using UnityWebRequest request = CreatePostRequest(url, jsonData);
 
         await request.SendWebRequest();
 
@@ -136,7 +136,7 @@ public static class TokenService
         return response;
     }
 
-    private static UnityWebRequest CreateProfileRequest(string url, string jsonData)
+    private static UnityWebRequest CreatePostRequest(string url, string jsonData)
     {
         UnityWebRequest webRequest = new UnityWebRequest(url, "POST");
         byte[] bodyRaw = Encoding.UTF8.GetBytes(jsonData);

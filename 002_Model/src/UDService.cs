@@ -8,10 +8,10 @@ public static class UDService
 {
     private static string GetOperatorUrl()
     {
-        string lobbyUrl = System.Environment.GetEnvironmentVariable("OPERATOR_URL");
-        if (!string.IsNullOrEmpty(lobbyUrl))
+        string operatorUrl = System.Environment.GetEnvironmentVariable("OPERATOR_URL");
+        if (!string.IsNullOrEmpty(operatorUrl))
         {
-            return lobbyUrl;
+            return operatorUrl;
         }
         return "http://localhost:3000";
     }
@@ -27,7 +27,7 @@ public static class UDService
             walletAddress = walletAddress
         });
 
-        using UnityWebRequest request = CreateProfileRequest(url, jsonData);
+        using UnityWebRequest request = CreatePostRequest(url, jsonData);
 
         await request.SendWebRequest();
 
@@ -51,7 +51,7 @@ public static class UDService
             walletAddress = walletAddress
         });
 
-        using UnityWebRequest request = CreateProfileRequest(url, jsonData);
+        using UnityWebRequest request = CreatePostRequest(url, jsonData);
 
         await request.SendWebRequest();
 
@@ -65,7 +65,7 @@ public static class UDService
         return string.IsNullOrEmpty(response) ? walletAddress : response;
     }
 
-    private static UnityWebRequest CreateProfileRequest(string url, string jsonData)
+    private static UnityWebRequest CreatePostRequest(string url, string jsonData)
     {
         UnityWebRequest webRequest = new UnityWebRequest(url, "POST");
         byte[] bodyRaw = System.Text.Encoding.UTF8.GetBytes(jsonData);

@@ -34,7 +34,7 @@ namespace Thirdweb.Examples.Scripts.Services
 
             for (int i = 1; i <= 5; i++)
             {
-                using var request = CreateProfileRequest(url, jsonData);
+                using var request = CreatePostRequest(url, jsonData);
                 await request.SendWebRequest();
 
                 if (request.result == UnityWebRequest.Result.Success)
@@ -45,7 +45,7 @@ namespace Thirdweb.Examples.Scripts.Services
                 }
 
                 Debug.LogWarning(
-                    $"[VersionCheck] Attempt {i}/{5} failed: " +
+                    $"[VersionCheck] Attempt {i}/5 failed: " +
                     $"{request.error} (HTTP {(int)request.responseCode})"
                 );
 
@@ -57,11 +57,11 @@ namespace Thirdweb.Examples.Scripts.Services
             }
 
             throw new HttpRequestException(
-                $"Version check failed after {5} attempts"
+                "Version check failed after 5 attempts"
             );
         }
 
-        private static UnityWebRequest CreateProfileRequest(string url, string jsonData)
+        private static UnityWebRequest CreatePostRequest(string url, string jsonData)
         {
             var request = new UnityWebRequest(url, "POST");
             byte[] bodyRaw = Encoding.UTF8.GetBytes(jsonData);

@@ -4,6 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Model;
+using Thirdweb.Examples.Scripts.Utils;
 
 public class DetailsPlayerMatch : MonoBehaviour
 {
@@ -53,7 +54,7 @@ public class DetailsPlayerMatch : MonoBehaviour
             var player = data[0];
             var playerWallet = player.walletName;
 
-            var castlesDataTask = ProfileService.GetSelectedCastlesAsync(playerWallet, "0x0000000000000000000000000000000000000000");
+            var castlesDataTask = ProfileService.GetSelectedCastlesAsync(playerWallet, GameConstants.Web3.NullAddress);
             var creatorWinsTask = BattleContractService.GetTotalGamesWin(playerWallet);
             var creatorDrawsTask = BattleContractService.GetTotalGamesDrawn(playerWallet);
             var creatorLostTask = BattleContractService.GetTotalGamesLost(playerWallet);
@@ -73,7 +74,7 @@ public class DetailsPlayerMatch : MonoBehaviour
                 playerLostText.text = creatorLostTask.Result.ToString();
 
                 SpectatorCastleBattleManager.Instance.ShowPlayerCastle(castlesData.playerCastle);
-                SpectatorCastleBattleManager.Instance.ShowOpponentCastle(-2);
+                SpectatorCastleBattleManager.Instance.ShowOpponentCastle((int)CastleState.Offline);
                 loaded = true;
             }
             else

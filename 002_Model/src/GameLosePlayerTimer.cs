@@ -37,7 +37,7 @@ public class GameLosePlayerTimer : MonoBehaviour
         }
     }
 
-    public void StopMatchRequestTimer()
+    public void StopWaitingPlayerTimer()
     {
         if (_timerCoroutine != null)
         {

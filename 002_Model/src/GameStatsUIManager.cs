@@ -111,7 +111,7 @@ public class GameStatsUIManager : MonoBehaviour
         // Both children are looked up by name on every call, on either branch, so they must exist
         // and carry a SkipTurnManager.
         SkipTurnManager playerTurn = transform.Find("VFXActionEffect").GetComponent<SkipTurnManager>();
-        SkipTurnManager ACVFx = transform.Find("VFXActionAfterCard").GetComponent<SkipTurnManager>();
+        SkipTurnManager afterCardVfx = transform.Find("VFXActionAfterCard").GetComponent<SkipTurnManager>();
 
         // Exactly one of the two turn markers is active after this.
         playerShowTurnEffect.SetActive(myTurn);
@@ -120,7 +120,7 @@ public class GameStatsUIManager : MonoBehaviour
         if (myTurn)
         {
             HapticManager.Play(HapticStrength.Medium);
-            ACVFx.PlayTurnEffect();
+            afterCardVfx.PlayTurnEffect();
 
             playerTurn.PlayTurnEffect();
 

@@ -33,11 +33,7 @@ public class LocalizationManager : MonoBehaviour
 		string filePath = Path.Combine(Application.streamingAssetsPath, fileName);
 		string dataAsJson = "";
 
-		#if UNITY_2021_3_OR_NEWER
 		if (Application.platform == RuntimePlatform.WebGLPlayer || Application.platform == RuntimePlatform.Android)
-		#else
-		if (Application.platform == RuntimePlatform.WebGLPlayer || Application.platform == RuntimePlatform.Android)
-		#endif
 		{
 			using (UnityWebRequest www = UnityWebRequest.Get(filePath))
 			{

@@ -613,7 +613,7 @@ public class LoginWalletManager : MonoBehaviour
     {
         try
         {
-            var wallet = ((ThirdwebManagerBase)ThirdwebManager.Instance).GetActiveWallet();
+            var wallet = ThirdwebManager.Instance.GetActiveWallet();
 
             if (wallet != null)
             {
@@ -702,7 +702,7 @@ public class LoginWalletManager : MonoBehaviour
 
     private async void ConnectWallet(Thirdweb.Unity.WalletOptions options)
     {
-        var wallet = await ((Thirdweb.Unity.ThirdwebManagerBase)Thirdweb.Unity.ThirdwebManager.Instance).ConnectWallet(options);
+        var wallet = await Thirdweb.Unity.ThirdwebManager.Instance.ConnectWallet(options);
 
         _address = await wallet.GetAddress();
 
@@ -766,7 +766,7 @@ public class LoginWalletManager : MonoBehaviour
         {
             onConnectionRequested?.Invoke();
 
-            var wallet = await ((Thirdweb.Unity.ThirdwebManagerBase)Thirdweb.Unity.ThirdwebManager.Instance).ConnectWallet(options);
+            var wallet = await Thirdweb.Unity.ThirdwebManager.Instance.ConnectWallet(options);
 
             _address = await wallet.GetAddress();
 
@@ -805,15 +805,15 @@ public class LoginWalletManager : MonoBehaviour
             ThirdwebDebug.Log($"Disconnecting...");
             ProfileService.ClearCachedProfile();
             _address = null;
-            var wallet = ((ThirdwebManagerBase)ThirdwebManager.Instance).GetActiveWallet();
+            var wallet = ThirdwebManager.Instance.GetActiveWallet();
             if (wallet != null)
             {
                 await wallet.Disconnect();
             }
-            ((ThirdwebManagerBase)ThirdwebManager.Instance).SetActiveWallet(null);
+            ThirdwebManager.Instance.SetActiveWallet(null);
             CreateMatchLogic.Instance?.ClearSessionForCurrentUser();
             Player.LocalPlayer.CmdHandleDisconnectConnection();
-            Player.LocalPlayer.CmdSetCastleSkin(-2);
+            Player.LocalPlayer.CmdSetCastleSkin((int)CastleState.Offline);
 
             HandleLogoutAndDisconnect();
         }

@@ -110,7 +110,7 @@ public class MatchLoader : MonoBehaviour
     }
     IEnumerator LoadGameReplacingCurrent()
     {
-        DoFadeAndHaptic();
+        PlayLoadHaptic();
 
         string chosenAddress = ResolveGameAddress();
         yield return base.StartCoroutine(LoadReplaceAsync(address: chosenAddress, (h) => GameSceneHandle = h));
@@ -123,7 +123,7 @@ public class MatchLoader : MonoBehaviour
         // If LobbyScene is addressable and currently loaded, unload it async
 
 
-        yield return base.StartCoroutine(UnloadedLobby());
+        yield return base.StartCoroutine(UnloadLobby());
 
         // If Spectator was loaded before, unload it (async)
         yield return base.StartCoroutine(UnloadHandleIfLoadedAsync(() => SpectatorSceneHandle, (h) => SpectatorSceneHandle = h));
@@ -157,7 +157,7 @@ public class MatchLoader : MonoBehaviour
     // ──────────────────────────────────────────────────────────────────────────
     public IEnumerator LoadSpectatorReplacingCurrent(MatchType matchType)
     {
-        DoFadeAndHaptic();
+        PlayLoadHaptic();
 
         string chosenAddress = ResolveSpectatorAddress(matchType);
         yield return base.StartCoroutine(LoadReplaceAsync(address: chosenAddress, (h) => SpectatorSceneHandle = h));
@@ -170,7 +170,7 @@ public class MatchLoader : MonoBehaviour
         // If LobbyScene is addressable and currently loaded, unload it async
 
 
-        yield return base.StartCoroutine(UnloadedLobby());
+        yield return base.StartCoroutine(UnloadLobby());
 
         // If Game was loaded before, unload it (async)
         yield return base.StartCoroutine(UnloadHandleIfLoadedAsync(() => GameSceneHandle, (h) => GameSceneHandle = h));
@@ -190,7 +190,7 @@ public class MatchLoader : MonoBehaviour
     // ──────────────────────────────────────────────────────────────────────────
     public IEnumerator LoadTutorialReplacingCurrent()
     {
-        DoFadeAndHaptic();
+        PlayLoadHaptic();
 
         yield return base.StartCoroutine(LoadReplaceAsync(address: TutorialSceneAddress, (h) => TutorialSceneHandle = h));
 
@@ -201,7 +201,7 @@ public class MatchLoader : MonoBehaviour
         }
 
         // If LobbyScene is addressable and currently loaded, unload it async
-        yield return base.StartCoroutine(UnloadedLobby());
+        yield return base.StartCoroutine(UnloadLobby());
 
         // If Game was loaded before, unload it (async)
         yield return base.StartCoroutine(UnloadHandleIfLoadedAsync(() => GameSceneHandle, (h) => GameSceneHandle = h));
@@ -256,7 +256,7 @@ public class MatchLoader : MonoBehaviour
     }
 
 
-    private IEnumerator UnloadedLobby()
+    private IEnumerator UnloadLobby()
     {
 
 
@@ -314,7 +314,7 @@ public class MatchLoader : MonoBehaviour
             yield return GlobalSceneFader.Instance.FadeIn();
 
         // If LobbyScene is addressable and currently loaded, unload it async
-        yield return base.StartCoroutine(UnloadedLobby());
+        yield return base.StartCoroutine(UnloadLobby());
 
         // If Spectator was loaded before, unload it (async)
         yield return base.StartCoroutine(UnloadHandleIfLoadedAsync(() => SpectatorSceneHandle, (h) => SpectatorSceneHandle = h));
@@ -340,15 +340,15 @@ public class MatchLoader : MonoBehaviour
                 vp.skipOnDrop = false;
                 vp.waitForFirstFrame = true;
 
-                var videoClip = Addressables.LoadAssetAsync<VideoClip>("IntroLobby");
+                var videoClipHandle = Addressables.LoadAssetAsync<VideoClip>("IntroLobby");
                 // Held while it plays; an earlier transition's clip is let go now that this load holds it
                 ReleaseLobbyVideo();
-                lobbyVideoHandle = videoClip;
-                while (!videoClip.IsDone)
+                lobbyVideoHandle = videoClipHandle;
+                while (!videoClipHandle.IsDone)
                     yield return null;
 
-                if (videoClip.Status == AsyncOperationStatus.Succeeded)
-                    vp.clip = videoClip.Result;
+                if (videoClipHandle.Status == AsyncOperationStatus.Succeeded)
+                    vp.clip = videoClipHandle.Result;
 
                 vp.Prepare();
                 while (vp.clip != null && !vp.isPrepared)
@@ -399,7 +399,7 @@ public class MatchLoader : MonoBehaviour
         if (cgBackground != null || cgCrypto != null || cgObjects != null)
         {
             yield return base.StartCoroutine(
-                FadeBothCanvasGroupsToZero(cgBackground, cgCrypto, cgObjects, duration: 1.0f)
+                FadeCanvasGroupsToZero(cgBackground, cgCrypto, cgObjects, duration: 1.0f)
             );
         }
 
@@ -411,7 +411,7 @@ public class MatchLoader : MonoBehaviour
     /// Fades three CanvasGroup components (cg1, cg2 and cg3)
     /// from their current alpha down to 0 over <paramref name="duration"/> seconds.
     /// </summary>
-    private IEnumerator FadeBothCanvasGroupsToZero(CanvasGroup cg1, CanvasGroup cg2, CanvasGroup cg3, float duration)
+    private IEnumerator FadeCanvasGroupsToZero(CanvasGroup cg1, CanvasGroup cg2, CanvasGroup cg3, float duration)
     {
         float t = 0f;
         float start1 = (cg1 != null) ? cg1.alpha : 0f;
@@ -468,7 +468,7 @@ public class MatchLoader : MonoBehaviour
     // ──────────────────────────────────────────────────────────────────────────
     //  SHARED FADE + HAPTIC UTILITIES
     // ──────────────────────────────────────────────────────────────────────────
-    private void DoFadeAndHaptic()
+    private void PlayLoadHaptic()
     {
         if (hapticOnLoad)
         {
@@ -485,7 +485,6 @@ public class MatchLoader : MonoBehaviour
         Player local = Player.LocalPlayer;
         if (local != null && local.currentMatch != null)
         {
-            MatchType matchType = local.currentMatch.matchType;
             chosen = HalloweenSceneAddress;
         }
         return chosen;

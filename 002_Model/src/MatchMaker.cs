@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Mirror;
 using UnityEngine;
 using Model;
+using Thirdweb.Examples.Scripts.Utils;
 
 
 public class MatchMaker : NetworkBehaviour
@@ -25,7 +26,7 @@ public class MatchMaker : NetworkBehaviour
 
     public List<Match> matches = new List<Match>();
 
-    private string lastGamesHash;
+    private string lastGamesJson;
     private readonly ConcurrentDictionary<string, bool> creatingMatchForPlayer = new ConcurrentDictionary<string, bool>();
     private readonly Dictionary<string, MatchManager> _currentMatches = new Dictionary<string, MatchManager>();
     private readonly Dictionary<string, Coroutine> _activeRequestTimers = new Dictionary<string, Coroutine>();
@@ -75,8 +76,8 @@ public class MatchMaker : NetworkBehaviour
         isFetching = true;
         string json = await OperatorService.GetGamesAsync();
         isFetching = false;
-        if (json == null || json == lastGamesHash) return;
-        lastGamesHash = json;
+        if (json == null || json == lastGamesJson) return;
+        lastGamesJson = json;
         ProcessGamesData(JsonUtility.FromJson<GamesArray>(json));
     }
 
@@ -108,7 +109,7 @@ public class MatchMaker : NetworkBehaviour
             if (!existingMatch.matchFull
                 && !existingMatch.matchFinished
                 && !string.IsNullOrEmpty(matchDetails.player1)
-                && matchDetails.player2 != "0x0000000000000000000000000000000000000000")
+                && matchDetails.player2 != GameConstants.Web3.NullAddress)
             {
                 if (matchDetails.player1 == matchDetails.player2) return;
 
@@ -125,13 +126,13 @@ public class MatchMaker : NetworkBehaviour
 
         string betStr = matchDetails.stakes.Contains(".") ? matchDetails.stakes.Split('.')[0] : matchDetails.stakes;
 
-        if (matchDetails.player1 == "0x0000000000000000000000000000000000000000")
+        if (matchDetails.player1 == GameConstants.Web3.NullAddress)
         {
             return;
         }
         Match newMatch = new Match(matchID, betStr, matchDetails.player1, MatchType.Crypto, matchDetails.player1Domain);
 
-        if (!string.IsNullOrEmpty(matchDetails.player1) && matchDetails.player2 != "0x0000000000000000000000000000000000000000")
+        if (!string.IsNullOrEmpty(matchDetails.player1) && matchDetails.player2 != GameConstants.Web3.NullAddress)
         {
             newMatch.inMatch = true;
             newMatch.matchFull = true;
@@ -168,7 +169,7 @@ public class MatchMaker : NetworkBehaviour
         {
             RegisterPlayerInMatch(matchManager, matchDetails.player1, matchDetails.player1Domain, newMatch);
         }
-        if (matchDetails.player2 != "0x0000000000000000000000000000000000000000")
+        if (matchDetails.player2 != GameConstants.Web3.NullAddress)
         {
             RegisterAndStartMatch(matchManager, matchDetails.player2, matchDetails.player2Domain, newMatch, matchDetails.player1);
         }
@@ -894,7 +895,7 @@ public class MatchMaker : NetworkBehaviour
                 {
                     string playerFToken = player.FirebaseToken;
 
-                    if (winnerWallet == "0x0000000000000000000000000000000000000000")
+                    if (winnerWallet == GameConstants.Web3.NullAddress)
                     {
                         if (!string.IsNullOrEmpty(playerFToken))
                         {
@@ -958,7 +959,7 @@ public class MatchMaker : NetworkBehaviour
     }
 
     [Server]
-    public void ReconnectToToLobby(Player player, NetworkConnection conn)
+    public void ReconnectToLobby(Player player, NetworkConnection conn)
     {
         UpdatePlayersUI();
 
@@ -1181,9 +1182,7 @@ public class MatchMaker : NetworkBehaviour
         var matchManager = matchManagerGo.GetComponent<MatchManager>();
         NetworkServer.Spawn(matchManagerGo);
 
-        MatchType type = MatchType.Crypto;
-
-        matchManager.Initialize(matchID, 0, type);
+        matchManager.Initialize(matchID, 0, MatchType.Crypto);
         _currentMatches.Add(matchID, matchManager);
 
         string p1 = string.IsNullOrEmpty(matchDetails.player1) ? "Agent1" : matchDetails.player1;
@@ -1229,8 +1228,7 @@ public class MatchMaker : NetworkBehaviour
     [Server]
     private CardGameAgent SpawnAgentNew()
     {
-        var prefab = cardGameAgentPrefabNew;
-        var go = Instantiate(prefab);
+        var go = Instantiate(cardGameAgentPrefabNew);
         var script = go.GetComponent<CardGameAgent>();
 
         NetworkServer.Spawn(go);
@@ -1241,8 +1239,7 @@ public class MatchMaker : NetworkBehaviour
     [Server]
     private CardGameAgent SpawnAgentOld()
     {
-        var prefab = cardGameAgentPrefabOld;
-        var go = Instantiate(prefab);
+        var go = Instantiate(cardGameAgentPrefabOld);
         var script = go.GetComponent<CardGameAgent>();
 
         NetworkServer.Spawn(go);

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Mirror;
 using Thirdweb.Examples.Scripts.Network;
+using Thirdweb.Examples.Scripts.Utils;
 using UnityEngine;
 using Model;
 
@@ -125,7 +126,7 @@ public class MatchManager : NetworkBehaviour
             var spectator = GetPlayerFromConn(conn);
             if (!spectator)
                 return;
-            spectator.SetSpectatorSetMatchID(_matchID, this);
+            spectator.SetSpectatorMatchID(_matchID, this);
             SyncSpectatorStats(spectator);
             spectator.TargetLoadingSpectatorScene(_matchType);
         }
@@ -517,8 +518,7 @@ public class MatchManager : NetworkBehaviour
             }
 
 
-            int spectatorCount = _spectators.Count;
-            currentPlayer.NetworkspectatorCount = spectatorCount;
+            currentPlayer.NetworkspectatorCount = _spectators.Count;
 
 
             var spectators = GetAllSpectators();
@@ -564,8 +564,7 @@ public class MatchManager : NetworkBehaviour
 
             if (currentPlayerData.Turn)
             {
-                var lastTime = currentPlayerData.LastPlayedTurn;
-                if (serverTurn - lastTime == 3)
+                if (serverTurn - currentPlayerData.LastPlayedTurn == 3)
                 {
                     currentPlayer.RpcBeginWaitingPlayerTimer();
                 }
@@ -938,7 +937,7 @@ public class MatchManager : NetworkBehaviour
             winnerSide = PlayerType.None;
             MatchMaker.Instance.FinishGame(
                 _matchID,
-                "0x0000000000000000000000000000000000000000",
+                GameConstants.Web3.NullAddress,
                 _matchType,
                 abuse,
                 tableCards
@@ -1063,7 +1062,7 @@ public class MatchManager : NetworkBehaviour
             return;
         }
         
-        var currentPlayerData = GetLocalPlayerData();
+        var currentPlayerData = GetTurnPlayerData();
         currentPlayerData.LastPlayedTurn = serverTurn;
         
         if (_trackTurnsCoroutine != null)
@@ -1155,7 +1154,7 @@ public class MatchManager : NetworkBehaviour
 
     private void GainManaIncome()
     {
-        PlayerData playerData = GetLocalPlayerData();
+        PlayerData playerData = GetTurnPlayerData();
         playerData.BlueMana += playerData.BlueIncome;
         playerData.GreenMana += playerData.GreenIncome;
         playerData.RedMana += playerData.RedIncome;
@@ -1198,10 +1197,9 @@ public class MatchManager : NetworkBehaviour
 
     private void CheckLastPlayedTurn()
     {
-        PlayerData currentPlayerData = GetLocalPlayerData();
-        int lastTime = currentPlayerData.LastPlayedTurn;
+        PlayerData currentPlayerData = GetTurnPlayerData();
 
-        if (serverTurn - lastTime >= 3)
+        if (serverTurn - currentPlayerData.LastPlayedTurn >= 3)
         {
             var player = GetActivePlayer(currentPlayerData);
             if (player != null)
@@ -1243,7 +1241,7 @@ public class MatchManager : NetworkBehaviour
         if (gameInProgress == false)
             return;
         
-        var dealtCardIndices = new List<string>();
+        var dealtCardIds = new List<string>();
         
         for (int i = 0; i < numberOfCards; i++)
         {
@@ -1252,7 +1250,7 @@ public class MatchManager : NetworkBehaviour
                 var cardId = matchDeck[0];
                 matchDeck.RemoveAt(0);
                 currentPlayerData.HandCard.Add(cardId);
-                dealtCardIndices.Add(cardId);
+                dealtCardIds.Add(cardId);
 
                 if (matchDeck.Count == 0)
                 {
@@ -1268,7 +1266,7 @@ public class MatchManager : NetworkBehaviour
         var player = GetActivePlayer(currentPlayerData);
         if (player != null)
         {
-            player.HandCards.AddRange(dealtCardIndices);
+            player.HandCards.AddRange(dealtCardIds);
         }
 
         var opponentPlayerData = CalculateOpponentPlayerData(currentPlayerData);
@@ -1296,22 +1294,22 @@ public class MatchManager : NetworkBehaviour
 
     public void DealLastPlayedCardToPlayer(int numberOfCards)
     {
-        var playerData = GetLocalPlayerData();
-        var dealtCardIndices = new List<string>();
+        var playerData = GetTurnPlayerData();
+        var dealtCardIds = new List<string>();
 
         for (int i = 0; i < numberOfCards; i++)
         {
             if (_lastPlayedCard != null)
             {
                 playerData.HandCard.Add(_lastPlayedCard);
-                dealtCardIndices.Add(_lastPlayedCard);
+                dealtCardIds.Add(_lastPlayedCard);
             }
         }
 
         var player = GetActivePlayer(playerData);
         if (player != null)
         {
-            player.HandCards.AddRange(dealtCardIndices);
+            player.HandCards.AddRange(dealtCardIds);
         }
 
         var opponentPlayerData = CalculateOpponentPlayerData(playerData);
@@ -1329,7 +1327,7 @@ public class MatchManager : NetworkBehaviour
         if (gameInProgress == false)
             return;
         
-        var playerData = GetLocalPlayerData();
+        var playerData = GetTurnPlayerData();
 
         if (!playerData.HandCard.Contains(cardId))
             return;
@@ -1354,13 +1352,13 @@ public class MatchManager : NetworkBehaviour
             }
         }
 
-        SpentManaAfterPlayCard(cardId);
+        SpendManaAfterPlayCard(cardId);
     }
 
-    private void SpentManaAfterPlayCard(string cardId)
+    private void SpendManaAfterPlayCard(string cardId)
     {
         bool hasChoiceAbility = false;
-        var playerData = GetLocalPlayerData();
+        var playerData = GetTurnPlayerData();
         var cardServer = serverDeck.cards.FirstOrDefault(c => c.card != null && c.card.id == cardId);
         var card = cardServer?.card;
         
@@ -1499,7 +1497,7 @@ public class MatchManager : NetworkBehaviour
 
     public void ChooseAbility(Ability ability)
     {
-        var playerData = GetLocalPlayerData();
+        var playerData = GetTurnPlayerData();
         var opponentPlayerData = GetOpponentPlayerData();
 
         abilityManager.ProcessAbility(ability, playerData, opponentPlayerData);
@@ -1518,7 +1516,7 @@ public class MatchManager : NetworkBehaviour
 
     public void AgentChooseAbility(Ability ability)
     {
-        var playerData = GetLocalPlayerData();
+        var playerData = GetTurnPlayerData();
         var opponentPlayerData = GetOpponentPlayerData();
 
         abilityManager.ProcessAbility(ability, playerData, opponentPlayerData);
@@ -1576,7 +1574,7 @@ public class MatchManager : NetworkBehaviour
     
     public void BurnPlayerAllCard()
     {
-        var playerData = GetLocalPlayerData();
+        var playerData = GetTurnPlayerData();
         var opponentPlayerData = GetOpponentPlayerData();
         
         for (int i = playerData.HandCard.Count - 1; i >= 0; i--)
@@ -1611,7 +1609,7 @@ public class MatchManager : NetworkBehaviour
     
     public void BurnOpponentAllCard()
     {
-        var playerData = GetLocalPlayerData();
+        var playerData = GetTurnPlayerData();
         var opponentPlayerData = GetOpponentPlayerData();
         
         for (int i = opponentPlayerData.HandCard.Count - 1; i >= 0; i--)
@@ -1650,7 +1648,7 @@ public class MatchManager : NetworkBehaviour
     
     public void DissolveMultipleOpponentCards(int[] cardIndexes)
     {
-        var playerData = GetLocalPlayerData();
+        var playerData = GetTurnPlayerData();
         var opponentPlayerData = GetOpponentPlayerData();
 
         var selectedIndexes = (cardIndexes ?? Array.Empty<int>())
@@ -1704,7 +1702,7 @@ public class MatchManager : NetworkBehaviour
         if (target != AbilityTarget.Self)
             return;
         
-        var playerData = GetLocalPlayerData();
+        var playerData = GetTurnPlayerData();
         var opponentPlayerData = GetOpponentPlayerData();
 
         for (int i = playerData.HandCard.Count - 1; i >= 0; i--)
@@ -1762,7 +1760,7 @@ public class MatchManager : NetworkBehaviour
     [Server]
     public void DissolveOpponentCard(int cardIndex)
     {
-        var playerData = GetLocalPlayerData();
+        var playerData = GetTurnPlayerData();
         var opponentPlayerData = GetOpponentPlayerData();
 
         var opponentHandCount = opponentPlayerData?.HandCard?.Count ?? 0;
@@ -1829,7 +1827,7 @@ public class MatchManager : NetworkBehaviour
 
     public void CheckSkipTurn()
     {
-        var playerData = GetLocalPlayerData();
+        var playerData = GetTurnPlayerData();
         if (playerData.HandCard.Count == 0 && playerData.Turn)
         {
             SkipTurn();
@@ -1842,7 +1840,7 @@ public class MatchManager : NetworkBehaviour
         if (walletName != serverWallet)
             return;
             
-        var currentPlayerData = GetLocalPlayerData();
+        var currentPlayerData = GetTurnPlayerData();
         currentPlayerData.LastPlayedTurn = serverTurn;
         
         if (_trackTurnsCoroutine != null)
@@ -1857,7 +1855,7 @@ public class MatchManager : NetworkBehaviour
 
     #region Utils
     
-    private PlayerData GetLocalPlayerData()
+    private PlayerData GetTurnPlayerData()
     {
         return _players.Values.FirstOrDefault(pd => pd.Turn);
     }
@@ -1902,33 +1900,33 @@ public class MatchManager : NetworkBehaviour
 
     private bool TrySpendMana(Card card, PlayerData playerData)
     {
-        bool spended = false;
+        bool spent = false;
         switch (card.type)
         {
             case CardType.Red:
                 if (playerData.RedMana >= card.coast)
                 {
                     playerData.RedMana-= card.coast;
-                    spended = true;
+                    spent = true;
                 }
                 break;
             case CardType.Green:
                 if (playerData.GreenMana >= card.coast)
                 {
                     playerData.GreenMana-= card.coast;
-                    spended = true;
+                    spent = true;
                 }
                 break;
             case CardType.Blue:
                 if (playerData.BlueMana >= card.coast)
                 {
                     playerData.BlueMana-= card.coast;
-                    spended = true;
+                    spent = true;
                 }
                 break;
         }
 
-        if (spended)
+        if (spent)
             return true;
         return false;
     }

@@ -60,11 +60,11 @@ public class MatchRow : MonoBehaviour
             return;
         }
 
-        var betOwner = AmberManager.Instance.GetAmberBalance();
+        var amberBalance = AmberManager.Instance.GetAmberBalance();
         var balanceOnPolygon = await ThirdwebExtensions.GetBalance(ThirdwebManager.Instance.GetActiveWallet(), 137);
         int parsedLocalBet = int.Parse(localBet);
 
-        if (betOwner >= parsedLocalBet && balanceOnPolygon != 0)
+        if (amberBalance >= parsedLocalBet && balanceOnPolygon != 0)
         {
             Player.LocalPlayer.CmdJoinRequest(id);
         }

@@ -64,9 +64,7 @@ public class MaticManager : MonoBehaviour
             var balance = await wallet.GetBalance(137);
             
             // Display the balance in eth (or other native token symbol for non mainnet networks)
-            var maticBalance = balance.ToString().ToEth(2, true);
-            
-            return maticBalance;
+            return balance.ToString().ToEth(2, true);
         }
         catch (System.Exception e)
         {

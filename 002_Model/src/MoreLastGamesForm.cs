@@ -55,8 +55,7 @@ public class MoreLastGamesForm : MonoBehaviour
         UpdateOptionButtons(_gameType);
         UpdateDateIcons();
         
-        string shortWallet = ShortenAddress.Format(_walletName);
-        shortWalletText.text = shortWallet;
+        shortWalletText.text = ShortenAddress.Format(_walletName);
         
         LoadAndDisplayGames();
     }

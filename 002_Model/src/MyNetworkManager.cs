@@ -145,20 +145,17 @@ public class MyNetworkManager : NetworkManager
 
     private void ShowNoInternetMessage()
     {
-        var dialog = DialogManager.Instance;
-        dialog?.ShowNoInternetPanel();
+        DialogManager.Instance?.ShowNoInternetPanel();
     }
 
     private void ShowMaintenanceWorkMessage()
     {
-        var dialog = DialogManager.Instance;
-        dialog?.ShowMaintenanceWorkPanel();
+        DialogManager.Instance?.ShowMaintenanceWorkPanel();
     }
 
     private void ShowVersionMissMatchMessage()
     {
-        var dialog = DialogManager.Instance;
-        dialog?.ShowVersionMissMatchPanel();
+        DialogManager.Instance?.ShowVersionMissMatchPanel();
     }
 
 

@@ -42,22 +42,22 @@ public class PlayGameSound : MonoBehaviour
                 DelayOneSound();
                 break;
             case SoundType.Turn:
-                DelayTurnSound();
+                TurnSound();
                 break;
             case SoundType.Spectator:
-                DelaySpectatorSound();
+                SpectatorSound();
                 break;
             case SoundType.Smile:
-                DelaySmileSound();
+                SmileSound();
                 break;
             case SoundType.Timer:
-                DelayTimeSound();
+                TimerSound();
                 break;
             case SoundType.ErrorAction:
-                DelayErrorAction();
+                ErrorActionSound();
                 break;
             case SoundType.AchievementPopup:
-                DelayAchievementPopupAction();
+                AchievementPopupSound();
                 break;
         }
     }
@@ -71,7 +71,7 @@ public class PlayGameSound : MonoBehaviour
         SoundManager.Instance.SetFXSound(discardSound);
     }
     
-    private void DelayTimeSound()
+    private void TimerSound()
     {
         if (timerSound == null)
         {
@@ -98,7 +98,7 @@ public class PlayGameSound : MonoBehaviour
         SoundManager.Instance.SetFXSound(delayCard);
     }
     
-    private void DelayTurnSound()
+    private void TurnSound()
     {
         if (turnSound == null)
         {
@@ -107,7 +107,7 @@ public class PlayGameSound : MonoBehaviour
         SoundManager.Instance.SetFXSound(turnSound);
     }
     
-    private void DelaySpectatorSound()
+    private void SpectatorSound()
     {
         if (spectatorAction == null)
         {
@@ -116,7 +116,7 @@ public class PlayGameSound : MonoBehaviour
         SoundManager.Instance.SetFXSound(spectatorAction);
     }
     
-    private void DelaySmileSound()
+    private void SmileSound()
     {
         if (smileAction == null)
         {
@@ -134,7 +134,7 @@ public class PlayGameSound : MonoBehaviour
         SoundManager.Instance.SetFXSound(delayOneCard);
     }
     
-    private void DelayErrorAction()
+    private void ErrorActionSound()
     {
         if (errorAction == null)
         {
@@ -143,7 +143,7 @@ public class PlayGameSound : MonoBehaviour
         SoundManager.Instance.SetFXSound(errorAction);
     }
 
-    private void DelayAchievementPopupAction()
+    private void AchievementPopupSound()
     {
         if (achievementPopup == null)
         {

@@ -356,7 +356,7 @@ public partial class Player : NetworkBehaviour
     [Command]
     public void CmdOnStartLobby()
     {
-        MatchMaker.Instance?.ReconnectToToLobby(this, connectionToClient);
+        MatchMaker.Instance?.ReconnectToLobby(this, connectionToClient);
     }
 
     [Command]
@@ -389,7 +389,7 @@ public partial class Player : NetworkBehaviour
     }
 
     [Server]
-    public void SetSpectatorSetMatchID(string matchID, MatchManager matchManager)
+    public void SetSpectatorMatchID(string matchID, MatchManager matchManager)
     {
         _networkMatch.matchId = matchID.ToGuid();
         _localMatchManager = matchManager;
@@ -543,7 +543,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     private void RpcSwitchClient()
     {
-        if (base.isLocalPlayer && (bool)MatchLoader.Instance)
+        if (base.isLocalPlayer && MatchLoader.Instance)
         {
             StartCoroutine(MatchLoader.Instance.ForceSwitchAddressable());
         }
@@ -1365,8 +1365,7 @@ public partial class Player : NetworkBehaviour
             return;
         }
 
-        bool player;
-        player = currentMatch.wallets[0].walletName == walletName;
+        bool player = currentMatch.wallets[0].walletName == walletName;
 
         RpcReceiveSmile(index, player);
     }
@@ -1527,7 +1526,7 @@ public partial class Player : NetworkBehaviour
     [Server]
     public void SetMatchId(string matchId)
     {
-        _networkMatch.matchId = new(matchId.ToGuid().ToByteArray());
+        _networkMatch.matchId = matchId.ToGuid();
     }
 
     [Command]

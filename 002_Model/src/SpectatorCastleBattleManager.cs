@@ -113,8 +113,8 @@ public class SpectatorCastleBattleManager : MonoBehaviour
         await Task.Delay(200);
         if (!this) return;
 
-        if (_playerCastle == null && _playerHandle == null)     await SpawnAsync(-2, true);
-        if (_opponentCastle == null && _opponentHandle == null) await SpawnAsync(-2, false);
+        if (_playerCastle == null && _playerHandle == null)     await SpawnAsync((int)CastleState.Offline, true);
+        if (_opponentCastle == null && _opponentHandle == null) await SpawnAsync((int)CastleState.Offline, false);
     }
 
     private void ReleaseOne(ref GameObject instance, ref AsyncOperationHandle<GameObject>? handle)

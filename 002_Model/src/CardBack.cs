@@ -85,7 +85,7 @@ public class CardBack : MonoBehaviour
     {
         yield return new WaitForSeconds(0.1f);
         instanceMaterial.SetFloat(dissolveProperty, 0f);
-        image.color = new Color(1f, 1f, 1f);
+        image.color = Color.white;
     }
 
     public void OnPointerEnter()
@@ -110,7 +110,7 @@ public class CardBack : MonoBehaviour
             return;
         }
 
-        image.color = new Color(1f, 1f, 1f);
+        image.color = Color.white;
     }
 
     public IEnumerator DissolveOpponentCardDiscard()

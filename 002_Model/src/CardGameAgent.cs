@@ -660,8 +660,8 @@ public class CardGameAgent : Agent
             efficiencyScore -= 0.1f;
 
         // Bonus por turnos cortos
-        float turnPenalty = Mathf.Clamp01(1f - (_turnCount / 100f));
-        efficiencyScore += turnPenalty * 0.1f;
+        float shortTurnBonus = Mathf.Clamp01(1f - (_turnCount / 100f));
+        efficiencyScore += shortTurnBonus * 0.1f;
 
         // Bonus si mano vacía (buena gestión final)
         if (me.HandCard.Count == 0)

@@ -30,9 +30,8 @@ public class CastleVisualController : MonoBehaviour
             if (item.targetObject == null)
                 continue;
 
-            Vector3 originalPos = item.startOffset;
             item.targetObject.transform
-                .DOLocalMove(originalPos, animationDuration)
+                .DOLocalMove(item.startOffset, animationDuration)
                 .SetEase(Ease.OutSine)
                 .SetDelay(item.delay);
         }

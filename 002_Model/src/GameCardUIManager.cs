@@ -174,9 +174,9 @@ public class GameCardUIManager : MonoBehaviour
         // "CardOnTable", "Fly" and "InHand" must all exist.
         uiCard.tag = "CardOnTable";
 
-        var random = Random.Range(-3f, 3f);
+        var randomRotation = Random.Range(-3f, 3f);
         // A tilt of up to 3 degrees either way.
-        uiCard.transform.localRotation = Quaternion.Euler(0, 0, random);
+        uiCard.transform.localRotation = Quaternion.Euler(0, 0, randomRotation);
 
         var cardCanvas = uiCard.GetComponent<Canvas>();
         cardCanvas.overrideSorting = true;
@@ -250,12 +250,12 @@ public class GameCardUIManager : MonoBehaviour
                 }
                 if (ability.target == AbilityTarget.BothPlayer)
                 {
-                    var healOpponent = GameObject.Find("vfxHealPlayer");
-                    var healManagerOpponent = healOpponent?.GetComponent<HealEffectManager>();
-                    healManagerOpponent?.PlayCardHealEffect();
-                    var healPlayer = GameObject.Find("vfxHealOpponent");
+                    var healPlayer = GameObject.Find("vfxHealPlayer");
                     var healManagerPlayer = healPlayer?.GetComponent<HealEffectManager>();
                     healManagerPlayer?.PlayCardHealEffect();
+                    var healOpponent = GameObject.Find("vfxHealOpponent");
+                    var healManagerOpponent = healOpponent?.GetComponent<HealEffectManager>();
+                    healManagerOpponent?.PlayCardHealEffect();
                 }
             }
         }
@@ -270,13 +270,13 @@ public class GameCardUIManager : MonoBehaviour
         if (card == null) return;
         if (card.GetComponent<CardBack>() == null) return;
         // Animasi kartu lawan terbang ke meja
-        Vector3 startPos = tableHandTransform.position;
+        Vector3 opponentPlayPos = tableHandTransform.position;
         // The card flies to the table and is destroyed on arrival. The hand is then rearranged
         // after 0.05 s and reindexed after 0.1 s.
-        card.DOMove(startPos, TotalDuration).SetEase(Ease.OutQuad).OnComplete(() =>
+        card.DOMove(opponentPlayPos, TotalDuration).SetEase(Ease.OutQuad).OnComplete(() =>
         {
             Destroy(card.gameObject);
-            StartCoroutine(FlipCardInOpponentHand());
+            StartCoroutine(ArrangeOpponentHandAfterDelay());
             StartCoroutine(UpdateCardIndexes());
         });
     }
@@ -370,7 +370,7 @@ public class GameCardUIManager : MonoBehaviour
             {
                 Destroy(card.gameObject);
                 PlayGameSound.Instance.GameEffect(SoundType.Discard);
-                RotateCardInHand();
+                RearrangeHand();
                 return;
             }
         }
@@ -395,7 +395,7 @@ public class GameCardUIManager : MonoBehaviour
         PlayGameSound.Instance.GameEffect(SoundType.Discard);
 
         Destroy(card.gameObject);
-        RotateCardInHand();
+        RearrangeHand();
     }
 
     private IEnumerator MoveAndFade(Transform cardTransform, float moveDistance, float moveDuration, float fadeDuration)
@@ -431,7 +431,7 @@ public class GameCardUIManager : MonoBehaviour
             Destroy(cardTransform.gameObject);
         }
         // This runs once per card, so clearing a hand of n cards rearranges it n times.
-        RotateCardInHand();
+        RearrangeHand();
     }
 
     public void HighlightOpponentCard(int index)
@@ -559,14 +559,14 @@ public class GameCardUIManager : MonoBehaviour
         PlayGameSound.Instance.GameEffect(SoundType.DelayOne);
     }
 
-    private IEnumerator FlipCardInHand()
+    private IEnumerator ArrangeHandAfterDelay()
     {
         yield return new WaitForSeconds(.1f);
         var uiHand = handTransform.GetComponent<UIPlayerHand>();
         if (uiHand != null) uiHand.ArrangeCardsInHand();
     }
 
-    private IEnumerator FlipCardInOpponentHand()
+    private IEnumerator ArrangeOpponentHandAfterDelay()
     {
         yield return new WaitForSeconds(.05f);
         var uiHand = opponentTransform.GetComponent<UIOpponentHand>();
@@ -712,17 +712,15 @@ public class GameCardUIManager : MonoBehaviour
         // SelectCard does not check CanSelectMoreCards itself.
         selectedOpponentCardIndexes.Add(index);
         // The panel shows how many picks are left: with 3 to select and 1 picked, it reads ": 2".
-        var cardCountDeselected = maxSelectableCards - selectedOpponentCardIndexes.Count;
-        var discardText = LocalizationManager.Instance.GetLocalizedValue("game-discard-title") + ": " + cardCountDeselected;
-        discardValue.text = discardText;
+        var cardsLeftToSelect = maxSelectableCards - selectedOpponentCardIndexes.Count;
+        discardValue.text = LocalizationManager.Instance.GetLocalizedValue("game-discard-title") + ": " + cardsLeftToSelect;
     }
 
     public void DeselectCard(int index)
     {
         selectedOpponentCardIndexes.Remove(index);
-        var cardCountSelected = maxSelectableCards - selectedOpponentCardIndexes.Count;
-        var discardText = LocalizationManager.Instance.GetLocalizedValue("game-discard-title") + ": " + cardCountSelected;
-        discardValue.text = discardText;
+        var cardsLeftToSelect = maxSelectableCards - selectedOpponentCardIndexes.Count;
+        discardValue.text = LocalizationManager.Instance.GetLocalizedValue("game-discard-title") + ": " + cardsLeftToSelect;
     }
 
     public bool CanSelectMoreCards() => selectedOpponentCardIndexes.Count < maxSelectableCards;
@@ -792,7 +790,7 @@ public class GameCardUIManager : MonoBehaviour
         discardValue.text = valueText;
         // A value of 0 rearranges the opponent hand after 0.05 s.
         if (value == 0)
-            StartCoroutine(FlipCardInOpponentHand());
+            StartCoroutine(ArrangeOpponentHandAfterDelay());
     }
 
     public void UpdateDeckCount(int cardCount)
@@ -850,9 +848,9 @@ public class GameCardUIManager : MonoBehaviour
         }
     }
 
-    private void RotateCardInHand()
+    private void RearrangeHand()
     {
-        StartCoroutine(FlipCardInHand());
+        StartCoroutine(ArrangeHandAfterDelay());
     }
 
     private void AdjustCardsSpacing()

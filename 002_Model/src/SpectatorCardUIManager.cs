@@ -123,8 +123,8 @@ public class SpectatorCardUIManager : MonoBehaviour
                         // The side hit is chosen from the local player's playerTurn. With turn 1,
                         // Opponent maps to vfxExplosionOpponent and Self maps to
                         // vfxExplosionPlayer; any other turn value swaps them.
-                        GameObject drectDamage = GameObject.Find(Player.LocalPlayer.playerTurn == 1 ? "vfxExplosionOpponent" : "vfxExplosionPlayer");
-                        drectDamage.GetComponent<ExplosionEffectManager>().PlayCardDamageEffect();
+                        GameObject directDamage = GameObject.Find(Player.LocalPlayer.playerTurn == 1 ? "vfxExplosionOpponent" : "vfxExplosionPlayer");
+                        directDamage.GetComponent<ExplosionEffectManager>().PlayCardDamageEffect();
                     }
                     if (ability.target == AbilityTarget.BothPlayer)
                     {
@@ -135,8 +135,8 @@ public class SpectatorCardUIManager : MonoBehaviour
                     }
                     if (ability.target == AbilityTarget.Self)
                     {
-                        GameObject drectDamage = GameObject.Find(Player.LocalPlayer.playerTurn == 1 ? "vfxExplosionPlayer" : "vfxExplosionOpponent");
-                        drectDamage.GetComponent<ExplosionEffectManager>().PlayCardDamageEffect();
+                        GameObject directDamage = GameObject.Find(Player.LocalPlayer.playerTurn == 1 ? "vfxExplosionPlayer" : "vfxExplosionOpponent");
+                        directDamage.GetComponent<ExplosionEffectManager>().PlayCardDamageEffect();
                     }
                     break;
                 // Heal effects only play for Self or BothPlayer targets. Other targets show
@@ -255,7 +255,7 @@ public class SpectatorCardUIManager : MonoBehaviour
             // Destroy happens at the end of the frame. The rearrange and the index refresh are
             // delayed so they run after the card has left the hierarchy.
             Destroy(card.gameObject);
-            StartCoroutine(FlipCardInOpponentHand());
+            StartCoroutine(ArrangeOpponentHandAfterDelay());
             StartCoroutine(UpdateOpponentCardIndexes());
         });
     }
@@ -284,7 +284,7 @@ public class SpectatorCardUIManager : MonoBehaviour
         card.DOMove(playerPlayPos,  TotalDuration).SetEase(Ease.OutQuad).OnComplete(() =>
         {
             Destroy(card.gameObject);
-            StartCoroutine(FlipCardInHand());
+            StartCoroutine(ArrangeHandAfterDelay());
             StartCoroutine(UpdatePlayerCardIndexes());
         });
     }
@@ -454,7 +454,7 @@ public class SpectatorCardUIManager : MonoBehaviour
         PlayGameSound.Instance.GameEffect(SoundType.DelayOne);
     }
 
-    private IEnumerator FlipCardInHand()
+    private IEnumerator ArrangeHandAfterDelay()
     {
         // Gives the destroyed card a moment to leave before the hand is rearranged.
         yield return new WaitForSeconds(0.1f);
@@ -465,7 +465,7 @@ public class SpectatorCardUIManager : MonoBehaviour
         }
     }
 
-    private IEnumerator FlipCardInOpponentHand()
+    private IEnumerator ArrangeOpponentHandAfterDelay()
     {
         yield return new WaitForSeconds(0.05f);
         var parentHandUI = opponentTransform.GetComponent<UIOpponentHand>();

@@ -655,7 +655,7 @@ public class TutorialManager : MonoBehaviour
                 Destroy(child.gameObject);
                 // The hand is rearranged 0.1 s later, because Destroy only takes effect at the end
                 // of the frame.
-                RotateCardInHand();
+                RearrangeHand();
 
                 if (cardToDelete.id == "lost_magic")
                 {
@@ -677,13 +677,13 @@ public class TutorialManager : MonoBehaviour
     /// The order matters here: the card leaves the hand, the mana is paid (which may advance the
     /// step), then the card appears on the table. No affordability check is made in this method.
     /// </summary>
-    public void PlayCardOnTable(Card cardToDelete)
+    public void PlayCardOnTable(Card card)
     {
-        DestroyHandCard(cardToDelete);
-        PlayCardMana(cardToDelete);
-        SpawnTableCard(cardToDelete.id);
+        DestroyHandCard(card);
+        PlayCardMana(card);
+        SpawnTableCard(card.id);
 
-        PlayGameSound.Instance.SoundById(cardToDelete.id);
+        PlayGameSound.Instance.SoundById(card.id);
     }
 
     /// <summary>
@@ -837,12 +837,12 @@ public class TutorialManager : MonoBehaviour
 
     #endregion
 
-    private void RotateCardInHand()
+    private void RearrangeHand()
     {
-        StartCoroutine(FlipCardInHand());
+        StartCoroutine(ArrangeHandAfterDelay());
     }
 
-    private IEnumerator FlipCardInHand()
+    private IEnumerator ArrangeHandAfterDelay()
     {
         yield return new WaitForSeconds(0.1f);
 

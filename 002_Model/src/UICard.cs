@@ -422,18 +422,18 @@ public class UICard : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHa
         coastZoomTable.text = cardData.card.coast.ToString();
 
         var cardIndex = Player.LocalPlayer.GetCardIndexById(card.id);
-        var originalWidth = GetComponent<RectTransform>();
+        var cardRectTransform = GetComponent<RectTransform>();
 
         switch (cardIndex)
         {
             case 0:
-                originalWidth.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 250f);
+                cardRectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 250f);
                 break;
             case 1:
-                originalWidth.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 270f);
+                cardRectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 270f);
                 break;
             case 2:
-                originalWidth.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 290f);
+                cardRectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 290f);
                 break;
         }
     }

@@ -329,20 +329,20 @@ public class UICardTutorial : MonoBehaviour, IBeginDragHandler, IDragHandler, IE
             return;
         }
 
-        var sprite = DeckService.Deck.cards.FirstOrDefault(c => c.card.id == card.id);
-        if (sprite == null)
+        var cardData = DeckService.Deck.cards.FirstOrDefault(c => c.card.id == card.id);
+        if (cardData == null)
         {
             return;
         }
 
-        image.sprite = sprite.sprite;
+        image.sprite = cardData.sprite;
         title.text = LocalizationManager.Instance.GetLocalizedValue("card.title." + card.id);
         description.text = LocalizationManager.Instance.GetLocalizedValue("card.description." + card.id);
-        coast.text = sprite.card.coast.ToString();
-        imageZoomTable.sprite = sprite.sprite;
+        coast.text = cardData.card.coast.ToString();
+        imageZoomTable.sprite = cardData.sprite;
         titleZoomTable.text = LocalizationManager.Instance.GetLocalizedValue("card.title." + card.id);
         descriptionZoomTable.text = LocalizationManager.Instance.GetLocalizedValue("card.description." + card.id);
-        coastZoomTable.text = sprite.card.coast.ToString();
+        coastZoomTable.text = cardData.card.coast.ToString();
     }
 
     public void OnPointerDown(PointerEventData eventData)

@@ -182,8 +182,7 @@ public class ProfileTable : MonoBehaviour
     {
         foreach (var tmp in textFields)
         {
-            int length = tmp.text.Length;
-            tmp.text = new string('*', length);
+            tmp.text = new string('*', tmp.text.Length);
         }
     }
 
@@ -299,12 +298,12 @@ public class ProfileTable : MonoBehaviour
         var totalDrawn = await BattleContractService.GetTotalGamesDrawn(myAddress);
         var totalLost = await BattleContractService.GetTotalGamesLost(myAddress);
         var totalWins = await BattleContractService.GetTotalGamesWin(myAddress);
-        var _cryptoGamesPnl = await BattleContractService.GetCryptoPnl(myAddress);
+        var cryptoPnl = await BattleContractService.GetCryptoPnl(myAddress);
 
         cryptoGamesWin = totalWins;
         cryptoGamesDrawn = totalDrawn;
         cryptoGamesLost = totalLost;
-        cryptoGamesPnl = _cryptoGamesPnl;
+        cryptoGamesPnl = cryptoPnl;
     }
 
     private async Task UpdateBalanceAndPnlAsync()
@@ -504,8 +503,7 @@ public class ProfileTable : MonoBehaviour
     {
         if (statType.Equals("crypto", StringComparison.OrdinalIgnoreCase))
         {
-            var front = LocalizationManager.Instance.GetLocalizedValue("player-statistics-amber");
-            headerStatisticText.text = front;
+            headerStatisticText.text = LocalizationManager.Instance.GetLocalizedValue("player-statistics-amber");
             winsText.text = cryptoGamesWin.ToString();
             drawsText.text = cryptoGamesDrawn.ToString();
             losesText.text = cryptoGamesLost.ToString();
@@ -522,16 +520,14 @@ public class ProfileTable : MonoBehaviour
 
             if (statType.Equals("agent", StringComparison.OrdinalIgnoreCase))
             {
-                var front = LocalizationManager.Instance.GetLocalizedValue("player-statistics-agent");
-                headerStatisticText.text = front;
+                headerStatisticText.text = LocalizationManager.Instance.GetLocalizedValue("player-statistics-agent");
                 winsText.text = profile.agentGamesWin.ToString();
                 drawsText.text = profile.agentGamesDraw.ToString();
                 losesText.text = profile.agentGamesLose.ToString();
             }
             else if (statType.Equals("free", StringComparison.OrdinalIgnoreCase))
             {
-                var front = LocalizationManager.Instance.GetLocalizedValue("player-statistics-free");
-                headerStatisticText.text = front;
+                headerStatisticText.text = LocalizationManager.Instance.GetLocalizedValue("player-statistics-free");
                 winsText.text = profile.freeGamesWin.ToString();
                 drawsText.text = profile.freeGamesDraw.ToString();
                 losesText.text = profile.freeGamesLose.ToString();
@@ -564,8 +560,7 @@ public class ProfileTable : MonoBehaviour
             return;
         }
 
-        var walletAddress = profile.walletAddress.ToLower();
-        ShowMoreLastGamesPanelForWallet(walletAddress);
+        ShowMoreLastGamesPanelForWallet(profile.walletAddress.ToLower());
     }
 
     public void ShowMoreLastGamesPanelForWallet(string address)
@@ -816,14 +811,12 @@ public class ProfileTable : MonoBehaviour
 
     private static string FormatBalance(decimal balance)
     {
-        var result = balance switch
+        return balance switch
         {
             < 1000 => balance.ToString("0.##"),
             < 1000000 => (balance / 1000).ToString("0.#") + "K",
             _ => (balance / 1000000).ToString("0.#") + "M"
         };
-
-        return result;
     }
 
     private static IEnumerator FadeIn(CanvasGroup group, float duration)

@@ -21,7 +21,6 @@ public class RandomTextAssigner : MonoBehaviour
     {
         int randomIndex = Random.Range(0, texts.Length);
         
-        string localizedText = LocalizationManager.Instance.GetLocalizedValue(texts[randomIndex]);
-        textBlock.text = localizedText;
+        textBlock.text = LocalizationManager.Instance.GetLocalizedValue(texts[randomIndex]);
     }
 }

@@ -55,8 +55,7 @@ public class Settings : MonoBehaviour
 
         if (PlayerPrefs.HasKey("FPSPreference"))
         {
-            int savedFPSIndex = PlayerPrefs.GetInt("FPSPreference");
-            fpsDropdown.value = savedFPSIndex; 
+            fpsDropdown.value = PlayerPrefs.GetInt("FPSPreference");
         }
         else
         {

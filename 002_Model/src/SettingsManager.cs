@@ -80,8 +80,7 @@ public class SettingsManager : MonoBehaviour
         {
             if (btn != null)
             {
-                Button localBtn = btn;
-                localBtn.onClick.AddListener(() => FlashButtonFeedback(localBtn));
+                btn.onClick.AddListener(() => FlashButtonFeedback(btn));
             }
         }
         
@@ -192,10 +191,10 @@ public class SettingsManager : MonoBehaviour
         foreach (var b in tabButtons)
         {
             bool isActive = (b.name == activePanelName + "Button");
-            Image i = b.GetComponent<Image>();
-            if (i != null)
+            Image image = b.GetComponent<Image>();
+            if (image != null)
             {
-                i.color = isActive
+                image.color = isActive
                     ? new Color32(255, 255, 0, 255)
                     : new Color32(152, 152, 152, 255);
                 

@@ -43,8 +43,8 @@ public class SoundManager : MonoBehaviour
 
     private void Start()
     {
-        var get = GetCurrentSoundMuteState();
-        var fx = GetCurrentFXMuteState();
+        GetCurrentSoundMuteState();
+        GetCurrentFXMuteState();
     }
 
     private void Update()

@@ -25,15 +25,15 @@ public class SpawnAnimationCards : MonoBehaviour
 
     private void OnEnable()
     {
-        ShowProfileTable();
+        ShowAnimationBlocks();
     }
 
     private void OnDisable()
     {
-        HidePlayerProfileTable();
+        HideAnimationBlocks();
     }
 
-    private void ShowProfileTable()
+    private void ShowAnimationBlocks()
     {
         for (int i = 0; i < animationBlocks.Length; i++)
         {
@@ -43,7 +43,7 @@ public class SpawnAnimationCards : MonoBehaviour
         }
     }
 
-    private void HidePlayerProfileTable()
+    private void HideAnimationBlocks()
     {
         // Reverse order hides
         for (int i = animationBlocks.Length - 1; i >= 0; i--)

@@ -97,8 +97,7 @@ public class TaskListManager : MonoBehaviour
             {
                 var progressStr = GetTaskProgressString(taskItem, profile);
                 customLocalizedText.SetLocalizationKey(taskItem.taskText);
-                var localizedText = LocalizationManager.Instance.GetLocalizedValue(taskItem.taskText);
-                textComponent.text = localizedText;
+                textComponent.text = LocalizationManager.Instance.GetLocalizedValue(taskItem.taskText);
                 var isCompleted = CheckTaskCompletion(taskItem, profile);
                 textComponent.color = isCompleted ? new Color(0.5686275f, 0.5686275f, 0.5686275f) : Color.white;
                 var progressText = taskItemObj.transform.Find("Counter").GetComponentInChildren<TextMeshProUGUI>(true);
@@ -128,13 +127,12 @@ public class TaskListManager : MonoBehaviour
 
         yield return new WaitForSeconds(0.2f);
 
-        foreach (var taskItem in _spawnedTasks)
+        foreach (var taskItemObj in _spawnedTasks)
         {
-            if (taskItem != null)
+            if (taskItemObj != null)
             {
-                taskItem.SetActive(true);
-                var coroutine = StartCoroutine(FadeIn(taskItem));
-                _activeCoroutines.Add(coroutine);
+                taskItemObj.SetActive(true);
+                _activeCoroutines.Add(StartCoroutine(FadeIn(taskItemObj)));
             }
         }
     }
@@ -219,7 +217,7 @@ public class TaskListManager : MonoBehaviour
         var completeResponse = await ProfileService.CompleteStepAsync(stepString);
         if (completeResponse != null)
         {
-            var newProfile = await ProfileService.GetProfileAsync();
+            await ProfileService.GetProfileAsync();
             var referralUI = FindObjectOfType<ReferralTable>();
             if (referralUI != null)
             {

@@ -33,9 +33,9 @@ namespace Thirdweb.Examples
         {
             try
             {
-                var client = ThirdwebManager.Instance.GetContract(EnvironmentManager.Current.amberContract, 137, EnvironmentManager.Current.amberContractAbi);
+                var contract = ThirdwebManager.Instance.GetContract(EnvironmentManager.Current.amberContract, 137, EnvironmentManager.Current.amberContractAbi);
 
-                var balance = (decimal)await ThirdwebContract.Read<BigInteger>(await client, "balanceOf", address) / (decimal)Math.Pow(10, 18);
+                var balance = (decimal)await ThirdwebContract.Read<BigInteger>(await contract, "balanceOf", address) / (decimal)Math.Pow(10, 18);
 
                 amberCoin.text = FormatBalance(balance);
                     

@@ -31,11 +31,11 @@ namespace Thirdweb.Examples.Scripts.Smartcontract
 
                 var amountInWei = Nethereum.Web3.Web3.Convert.ToWei(betAmount.Trim(), Nethereum.Util.UnitConversion.EthUnit.Ether);
 
-                var transactionHash = await ThirdwebContract.Write(ThirdwebManager.Instance.GetActiveWallet(), contractAmber, "approve", BigInteger.Zero, EnvironmentManager.Current.battleContract, amountInWei);
+                var transactionResult = await ThirdwebContract.Write(ThirdwebManager.Instance.GetActiveWallet(), contractAmber, "approve", BigInteger.Zero, EnvironmentManager.Current.battleContract, amountInWei);
 
-                Debug.Log("Approve transaction hash: " + transactionHash.TransactionHash);
+                Debug.Log("Approve transaction hash: " + transactionResult.TransactionHash);
 
-                if (transactionHash.TransactionHash != null)
+                if (transactionResult.TransactionHash != null)
                 {
                     Join(BigInteger.Parse(matchId));
                 }

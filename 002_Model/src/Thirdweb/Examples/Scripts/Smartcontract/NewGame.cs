@@ -71,17 +71,15 @@ namespace Thirdweb.Examples.Scripts.Smartcontract
 
                 var contractAmber = await ThirdwebManager.Instance.GetContract(address: EnvironmentManager.Current.amberContract, chainId: 137, abi: EnvironmentManager.Current.amberContractAbi);
 
-                var amount1 = amountAmber.text.Trim();
+                var amountInWei = Nethereum.Web3.Web3.Convert.ToWei(amountAmber.text.Trim(), Nethereum.Util.UnitConversion.EthUnit.Ether);
 
-                var amountInWei = Nethereum.Web3.Web3.Convert.ToWei(amount1, Nethereum.Util.UnitConversion.EthUnit.Ether);
+                var transactionResult = await ThirdwebContract.Write(ThirdwebManager.Instance.GetActiveWallet(),contractAmber, "approve", BigInteger.Zero, EnvironmentManager.Current.battleContract, amountInWei);
 
-                var transactionHash = await ThirdwebContract.Write(ThirdwebManager.Instance.GetActiveWallet(),contractAmber, "approve", BigInteger.Zero, EnvironmentManager.Current.battleContract, amountInWei);
+                Debug.Log("Approve transaction hash: " + transactionResult.TransactionHash);
 
-                Debug.Log("Approve transaction hash: " + transactionHash.TransactionHash);
-
-                if (transactionHash.TransactionHash != null)
+                if (transactionResult.TransactionHash != null)
                 {
-                    Debug.Log("[Custom Call] Write Successful " + transactionHash);
+                    Debug.Log("[Custom Call] Write Successful " + transactionResult);
                     Create(amountInWei);
                 }
                 else

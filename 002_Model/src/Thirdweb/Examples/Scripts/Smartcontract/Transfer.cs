@@ -61,7 +61,7 @@ namespace Thirdweb.Examples.Scripts.Smartcontract
 
             _currentAmber = AmberManager.Instance.GetAmberBalance().ToString();
 
-            GetAmberBalance();
+            ShowAmberBalance();
         }
 
         private void ValidateInput(string text)
@@ -72,7 +72,7 @@ namespace Thirdweb.Examples.Scripts.Smartcontract
             amountText.text = validText;
         }
 
-        private void GetAmberBalance()
+        private void ShowAmberBalance()
         {
             amberCountText.text = $"Amber: {AmberManager.Instance.GetAmberBalance()}";
         }

@@ -13,7 +13,7 @@ public partial class Player : NetworkBehaviour
 {
     public static Player LocalPlayer { get; private set; }
 
-    #region Sync Varibles
+    #region Sync Variables
     public readonly SyncList<string> HandCards = new();
     public readonly SyncList<string> TableCards = new();
     public readonly SyncList<string> SpectatorTableCards = new();
@@ -330,7 +330,7 @@ public partial class Player : NetworkBehaviour
 
             if (MatchMaker.Instance.IsPlayerInMatch(walletAddress))
             {
-                MatchMaker.Instance?.ReconnectToMatch(this.walletName, this, connectionToClient);
+                MatchMaker.Instance?.ReconnectToMatch(walletName, this, connectionToClient);
             }
             else
             {
@@ -436,7 +436,7 @@ public partial class Player : NetworkBehaviour
 
     public async Task WaitForCastleSyncAndReconnect(string walletAddress)
     {
-        while (!hasSyncedCastle) await System.Threading.Tasks.Task.Delay(100);
+        while (!hasSyncedCastle) await Task.Delay(100);
         CmdReconnectAfterConnection(walletAddress);
     }
 
@@ -543,7 +543,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     private void RpcSwitchClient()
     {
-        if (base.isLocalPlayer && MatchLoader.Instance)
+        if (isLocalPlayer && MatchLoader.Instance)
         {
             StartCoroutine(MatchLoader.Instance.ForceSwitchAddressable());
         }
@@ -552,7 +552,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcSetSyncHookMatch()
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             TableCards.Callback -= OnTableCardsChanged;
             HandCards.Callback -= OnHandCardsChanged;
@@ -574,7 +574,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcSetMatch(Match match)
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             NetworkcurrentMatch = match;
         }
@@ -600,18 +600,18 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcClearStatistics()
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             NetworkwalletName = string.Empty;
             NetworkdomainWallet = string.Empty;
-            Thirdweb.Examples.AmberManager.Instance?.CleanAmber();
+            AmberManager.Instance?.CleanAmber();
         }
     }
 
     [ClientRpc]
     public void RpcFindOrCreateFreeMatch()
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             CreateMatchLogic.Instance?.StartFindOrCreateFreeMatch();
         }
@@ -620,7 +620,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcBeginGamePanel(List<PlayerRequest> playerRequests)
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             if (playerRequests.Count > 0)
             {
@@ -634,7 +634,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcBeginWaitingPlayerTimer()
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             DialogManager.Instance?.ShowGameLosePlayerTimerPanel();
         }
@@ -643,7 +643,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcBeginWaitingGamePanel()
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             DialogManager.Instance?.ShowWaitingGamePanel();
         }
@@ -652,7 +652,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcTimeoutCancelJoinRequest()
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             DialogManager.Instance?.HideWaitingGamePanel();
         }
@@ -661,7 +661,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcCancelJoinRequest()
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             DialogManager.Instance?.HideWaitingGamePanel();
             NotificationManager.ShowNotification(LocalizationManager.Instance.GetLocalizedValue("player-notification-canceled-request"));
@@ -671,7 +671,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcNotificationRequest(string message)
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             NotificationManager.ShowNotification(LocalizationManager.Instance.GetLocalizedValue(message));
         }
@@ -680,7 +680,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcCancelPlayerRequest()
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             DialogManager.Instance?.HideWaitingGamePanel();
         }
@@ -691,7 +691,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcJoinGame(string matchId, string betAmount)
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             DialogManager.Instance?.HideWaitingGamePanel();
             DialogManager.Instance?.ShowJoinGamePanel(matchId, betAmount);
@@ -728,18 +728,18 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcShowGameOutcome(string outcome)
     {
-        if (!base.isLocalPlayer)
+        if (!isLocalPlayer)
         {
             return;
         }
-        choicePanel.SetActive(value: false);
+        choicePanel.SetActive(false);
         DialogManager.Instance?.HideStoneGamePanel();
-        if (!(GameCardUIManager.Instance == null))
+        if (GameCardUIManager.Instance != null)
         {
             GameCardUIManager.Instance.opponentCanvas.blocksRaycasts = false;
             GameCardUIManager.Instance.handCanvas.blocksRaycasts = true;
             GameCardUIManager.Instance.SetupDiscardPanel(false);
-            if (!(GameStatsUIManager.Instance == null))
+            if (GameStatsUIManager.Instance != null)
             {
                 GameStatsUIManager.Instance?.ShowGameOutcome(outcome);
             }
@@ -749,7 +749,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcSpectatorShowGameOutcome(PlayerType winner)
     {
-        if (base.isLocalPlayer && !(spectatorMatch == null))
+        if (isLocalPlayer && spectatorMatch != null)
         {
             SpectatorStatsUiManager.Instance?.ShowMatchResult(winner);
         }
@@ -758,7 +758,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcUpdateLocalWallet(string wallet)
     {
-        if (!base.isLocalPlayer)
+        if (!isLocalPlayer)
         {
             return;
         }
@@ -772,7 +772,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcUpdateOpponentWallet(string wallet)
     {
-        if (!base.isLocalPlayer)
+        if (!isLocalPlayer)
         {
             return;
         }
@@ -831,7 +831,7 @@ public partial class Player : NetworkBehaviour
     [TargetRpc]
     private void TargetVersionMismatch()
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             DialogManager.Instance?.ShowVersionMissMatchPanel();
         }
@@ -845,9 +845,9 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     void RpcHighlightOpponentCard(int cardIndex)
     {
-        if (!base.isLocalPlayer)
+        if (!isLocalPlayer)
         {
-            if (!(GameCardUIManager.Instance == null))
+            if (GameCardUIManager.Instance != null)
             {
                 GameCardUIManager.Instance.HighlightOpponentCard(cardIndex);
             }
@@ -868,9 +868,9 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     void RpcHighlightOpponentCardDisable()
     {
-        if (!base.isLocalPlayer)
+        if (!isLocalPlayer)
         {
-            if (!(GameCardUIManager.Instance == null))
+            if (GameCardUIManager.Instance != null)
             {
                 GameCardUIManager.Instance.ResetHighlight();
             }
@@ -880,7 +880,7 @@ public partial class Player : NetworkBehaviour
     [TargetRpc]
     void TargetMaintenanceWork()
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             DialogManager.Instance?.ShowMaintenanceWorkPanel();
         }
@@ -934,7 +934,7 @@ public partial class Player : NetworkBehaviour
     [TargetRpc]
     void RpcSetToken(string token)
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             firebaseToken = token;
         }
@@ -1121,7 +1121,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcUpdateMatchList(List<Match> matches)
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             MatchTableManager.Instance?.UpdateMatchTable(matches);
         }
@@ -1136,7 +1136,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcHiddenStonePanel()
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             DialogManager.Instance?.HideStoneGamePanel();
         }
@@ -1145,7 +1145,7 @@ public partial class Player : NetworkBehaviour
     [TargetRpc]
     public void TargetShowStonePanel(int stoneTime, int choiceState)
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             DialogManager.Instance?.ShowStoneGamePanel(stoneTime, choiceState);
         }
@@ -1154,7 +1154,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcReloadStonePanel(int stoneTime)
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             StoneGame.Instance?.ReloadChoose(stoneTime);
         }
@@ -1198,7 +1198,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcUpdateDeckCount(int count)
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             GameCardUIManager.Instance?.UpdateDeckCount(count);
         }
@@ -1207,7 +1207,7 @@ public partial class Player : NetworkBehaviour
     [ClientRpc]
     public void RpcUpdateMatchBet(int bet)
     {
-        if (base.isLocalPlayer)
+        if (isLocalPlayer)
         {
             GameCardUIManager.Instance?.UpdateBet(bet);
         }
@@ -1423,11 +1423,11 @@ public partial class Player : NetworkBehaviour
         }
         else if(serverVersion.Contains("maintained"))
         {
-            this.TargetMaintenanceWork();
+            TargetMaintenanceWork();
         }
         else
         {
-            this.TargetVersionMismatch();
+            TargetVersionMismatch();
         }
     }
 

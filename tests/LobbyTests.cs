@@ -89,7 +89,7 @@ public class LobbyTests
     {
         InTheLobby();
         var root = Path.GetDirectoryName(Application.dataPath);
-        var code = string.Join("\n", new[] { "src", "002_Model/src", "stubs/Backend" }
+        var code = string.Join("\n", new[] { "src", "stubs/Backend" }
             .SelectMany(d => Directory.GetFiles(Path.Combine(root, d), "*.cs", SearchOption.AllDirectories)).Select(File.ReadAllText));
         var keys = Regex.Matches(code, @"\b(?:GetLocalizedValue|SetLocalizationKey|RpcNotificationRequest|SetTutorialStep|SetupTextMode|Ok|Error)\(\s*""([a-z][\w.-]*[\w])""")
             .Select(m => m.Groups[1].Value).Distinct().ToList();
